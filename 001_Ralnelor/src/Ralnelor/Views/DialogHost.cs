@@ -1,0 +1,162 @@
+using Ralnelor.Controls;
+using Ralnelor.ViewModels;
+using Ralnelor.Core.Online;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using System.Net.Http;
+using Avalonia.Controls.Shapes;
+using System.Diagnostics.CodeAnalysis;
+using CommunityToolkit.Mvvm.ComponentModel;
+using System.Runtime.CompilerServices;
+using Avalonia.Media.Immutable;
+using System.Security.Cryptography;
+
+namespace Ralnelor.Views;
+
+public partial class DialogHost : UserControl
+{
+    public DialogHost()
+    {
+        InitializeComponent();
+    }
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    private Control BuildPlaceLookupDialog()
+    {
+        var dialog = new StackPanel();
+        dialog.Classes.Add("dialog");
+
+        var title = new TextBlock();
+        dialog.Children.Add(title);
+        title.Classes.Add("h2");
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.TextWrapping = TextWrapping.Wrap;
+
+        var searchRow = new Grid();
+        dialog.Children.Add(searchRow);
+        searchRow.ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto");
+        searchRow.ColumnSpacing = 8;
+
+        var query = new TextBox();
+        searchRow.Children.Add(query);
+        query.Name = "Query";
+        query.Bind(TextBox.TextProperty, new Binding("Query"));
+        query.PlaceholderText = "Name of the place";
+        FocusOnShow.SetIsEnabled(query, true);
+        var enterBinding = new KeyBinding();
+        enterBinding.Gesture = KeyGesture.Parse("Enter");
+        enterBinding.Bind(KeyBinding.CommandProperty, new Binding("SearchCommand"));
+        query.KeyBindings.Add(enterBinding);
+
+        var option = new CheckBox();
+        searchRow.Children.Add(option);
+        Grid.SetColumn(option, 1);
+        option.Bind(ToggleButton.IsCheckedProperty, new Binding("Option"));
+        option.Bind(ContentControl.ContentProperty, new Binding("OptionLabel"));
+        option.Bind(Visual.IsVisibleProperty, new Binding("ShowOption"));
+
+        var search = new Button();
+        searchRow.Children.Add(search);
+        Grid.SetColumn(search, 2);
+        search.Classes.Add("primary");
+        search.Bind(Button.CommandProperty, new Binding("SearchCommand"));
+        search.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+
+        var searchContent = new StackPanel();
+        search.Content = searchContent;
+        searchContent.Classes.Add("navitem");
+
+        var searchIcon = new Icon();
+        searchContent.Children.Add(searchIcon);
+        searchIcon.SetValue(Icon.DataProperty, this.FindResource("Solnolio.Icon.Search"));
+        searchIcon.Size = 14;
+
+        var searchText = new TextBlock();
+        searchContent.Children.Add(searchText);
+        searchText.Text = "Search";
+        searchText.Margin = new Thickness(6, 0, 0, 0);
+
+        var progress = new ProgressBar();
+        dialog.Children.Add(progress);
+        progress.IsIndeterminate = true;
+        progress.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
+
+        var error = new TextBlock();
+        dialog.Children.Add(error);
+        error.Classes.Add("muted");
+        error.Bind(TextBlock.TextProperty, new Binding("Error"));
+        error.TextWrapping = TextWrapping.Wrap;
+        error.Bind(Visual.IsVisibleProperty, new Binding("Error") { Converter = ObjectConverters.IsNotNull });
+
+        var results = new ListBox();
+        dialog.Children.Add(results);
+        results.Classes.Add("people-list");
+        results.Classes.Add("lookup-results");
+        results.Bind(ItemsControl.ItemsSourceProperty, new Binding("Results"));
+        results.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedResult"));
+        results.MaxHeight = 300;
+        results.ItemTemplate = new FuncDataTemplate<GeoResult>((_, _) => BuildResultRow());
+
+        var boundary = new StackPanel();
+        dialog.Children.Add(boundary);
+        boundary.Spacing = 4;
+        boundary.Bind(Visual.IsVisibleProperty, new Binding("SelectedResult.HasBoundary") { FallbackValue = false });
+
+        var takeBoundary = new CheckBox();
+        boundary.Children.Add(takeBoundary);
+        takeBoundary.Bind(ToggleButton.IsCheckedProperty, new Binding("TakeBoundary"));
+        takeBoundary.Content = "Take the boundary too";
+
+        var boundaryAsFile = new CheckBox();
+        boundary.Children.Add(boundaryAsFile);
+        boundaryAsFile.Bind(ToggleButton.IsCheckedProperty, new Binding("BoundaryAsFile"));
+        boundaryAsFile.Bind(InputElement.IsEnabledProperty, new Binding("TakeBoundary"));
+        boundaryAsFile.Bind(Visual.IsVisibleProperty, new Binding("CanSaveBoundaryFile"));
+        boundaryAsFile.Content = "Save the boundary as a file beside the pack (keeps the pack small; recommended)";
+
+        var footer = new Grid();
+        dialog.Children.Add(footer);
+        footer.ColumnDefinitions = new ColumnDefinitions("*,Auto");
+
+        var summary = new TextBlock();
+        footer.Children.Add(summary);
+        summary.Classes.Add("small");
+        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.VerticalAlignment = VerticalAlignment.Center;
+        summary.TextWrapping = TextWrapping.Wrap;
+
+        var buttons = new StackPanel();
+        footer.Children.Add(buttons);
+        Grid.SetColumn(buttons, 1);
+        buttons.Classes.Add("dialog-buttons");
+
+        var cancel = new Button();
+        buttons.Children.Add(cancel);
+        cancel.Classes.Add("outlined");
+        cancel.Content = "Cancel";
+        cancel.Bind(Button.CommandProperty, new Binding("CancelCommand"));
+
+        var confirm = new Button();
+        buttons.Children.Add(confirm);
+        confirm.Classes.Add("primary");
+        confirm.Content = "Use this place";
+        confirm.Bind(Button.CommandProperty, new Binding("ConfirmCommand"));
+
+        return dialog;
+    }
+}

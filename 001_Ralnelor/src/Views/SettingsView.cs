@@ -1,0 +1,46 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Media;
+using Ralnelor.ViewModels;
+
+namespace Ralnelor.Views;
+
+public partial class SettingsView : UserControl
+{
+    private partial class XamlClosure_16
+    {
+        public static object Build_13(IServiceProvider serviceProvider)
+        {
+            var root = new StackPanel { Spacing = 8.0 };
+
+            var header = new StackPanel { Spacing = 2.0 };
+            root.Children.Add(header);
+
+            var heading = new TextBlock();
+            heading.Classes.Add("group-heading");
+            heading.Bind(TextBlock.TextProperty, new Binding("CreditsTitle"));
+            header.Children.Add(heading);
+
+            var help = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            help.Classes.Add("muted");
+            help.Classes.Add("small-help");
+            help.Bind(TextBlock.TextProperty, new Binding("CreditsDescription"));
+            header.Children.Add(help);
+
+            var card = new Border();
+            card.Classes.Add("card");
+            card.Classes.Add("settings-group");
+            root.Children.Add(card);
+
+            var credits = new ItemsControl();
+            credits.Classes.Add("credits");
+            credits.Bind(ItemsControl.ItemsSourceProperty, new Binding("Credits"));
+            credits.ItemTemplate = new FuncDataTemplate<CreditRow>((_, _) => (Control)Build_14(serviceProvider));
+            card.Child = credits;
+
+            return root;
+        }
+    }
+}

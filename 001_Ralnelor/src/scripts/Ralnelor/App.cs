@@ -1,0 +1,48 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Ralnelor.Core.Geo;
+using Ralnelor.Core.Settings;
+using Ralnelor.Services;
+using Ralnelor.ViewModels;
+using Ralnelor.Views;
+using System.Threading;
+
+namespace Ralnelor;
+
+public class App : Application
+{
+    public static string? StartupPack { get; set; }
+    public static IAppUpdater? Updater { get; set; }
+    public static bool CanRestart { get; set; }
+    public static bool RestartRequested { get; set; }
+
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            var paths = RalnelorPaths.Resolve();
+            var store = new SettingsStore(paths.SettingsFile);
+            var settings = store.Load();
+
+            var tiles = new TileCache(paths.MapTilesFolder);
+            _ = tiles.PruneAsync(314_572_800L, CancellationToken.None);
+            var vectors = new VectorTiles(
+                action => Avalonia.Threading.Dispatcher.UIThread.Post(action,
+                    Avalonia.Threading.DispatcherPriority.Background),
+                () => settings.OnlineMaps ? "https://tiles.example/tiles/{z}/{x}/{y}.mvt" : "",
+                tiles,
+                null);
+
+            var viewModel = new MainViewModel(settings, store, paths, new AppearanceService(), vectors, Updater);
+            var window = new MainWindow(viewModel);
+            window.Opened += async (_, _) => await viewModel.StartAsync(StartupPack);
+            desktop.MainWindow = window;
+            desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
+        }
+        base.OnFrameworkInitializationCompleted();
+    }
+}

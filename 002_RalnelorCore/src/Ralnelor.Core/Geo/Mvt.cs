@@ -1,0 +1,12 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
+using Ralnelor.Core.Data;
+
+namespace Ralnelor.Core.Geo;
+
+[InlineArray(256)]
+internal struct TileCandidateCountBuffer
+{
+    private int _value;
+}
