@@ -56,7 +56,7 @@ public sealed class BaseMap
                     {
                         latitude += Unzig(Varint(data, ref at));
                         longitude += Unzig(Varint(data, ref at));
-                        var world = WebMercator.ToWorld(new GeoPoint(longitude / 100d, latitude / 100d));
+                        var world = WebMercator.ToWorld(new GeoPoint(latitude / 100d, longitude / 100d));
                         ring[point * 2] = world.X;
                         ring[point * 2 + 1] = world.Y;
                         west = Math.Min(west, world.X);

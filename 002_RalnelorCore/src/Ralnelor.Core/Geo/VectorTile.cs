@@ -157,6 +157,65 @@ internal ref partial struct ProtoReader
 
     public ProtoReader(ReadOnlySpan<byte> data) => _data = data;
 
+    /// <summary>Reads the next field's key; false at the end of the message.</summary>
+    public bool Next(out int field, out int wire)
+    {
+        field = wire = 0;
+        if (_at >= _data.Length) return false;
+        var key = Varint();
+        field = (int)(key >> 3);
+        wire = (int)(key & 7);
+        return true;
+    }
+
+    public ulong Varint()
+    {
+        ulong value = 0;
+        for (var shift = 0; shift < 64; shift += 7)
+        {
+            var b = Take(1)[0];
+            value |= (ulong)(b & 0x7F) << shift;
+            if (b < 0x80) return value;
+        }
+        throw new InvalidDataException("A vector tile has a number it cannot read.");
+    }
+
+    /// <summary>A length-delimited field: a varint length, then that many bytes.</summary>
+    public ReadOnlySpan<byte> Bytes()
+    {
+        var length = Varint();
+        if (length > (ulong)(_data.Length - _at))
+            throw new InvalidDataException("A vector tile ends inside a field.");
+        return Take((int)length);
+    }
+
+    /// <summary>A repeated uint32 field, packed (wire type 2) or one value at a time (wire type 0).</summary>
+    public void Packed(int wire, List<uint> into)
+    {
+        if (wire == 0)
+        {
+            into.Add((uint)Varint());
+            return;
+        }
+        if (wire != 2)
+        {
+            Skip(wire);
+            return;
+        }
+        var packed = new ProtoReader(Bytes());
+        while (packed._at < packed._data.Length)
+            into.Add((uint)packed.Varint());
+    }
+
+    public ReadOnlySpan<byte> Take(int count)
+    {
+        if (count > _data.Length - _at)
+            throw new InvalidDataException("A vector tile ends inside a field.");
+        var taken = _data.Slice(_at, count);
+        _at += count;
+        return taken;
+    }
+
     public uint Fixed32() => BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
     public ulong Fixed64() => BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
 
