@@ -369,3 +369,78 @@ public sealed partial class TypeRow : ObservableObject
 
     public void Refresh() => OnPropertyChanged(string.Empty);
 }
+
+/// <summary>One coverage entry: from which date the pack holds every division of a type.</summary>
+public sealed partial class CoverageRow(TypesPageViewModel page, CoverageEntry entry) : ObservableObject
+{
+    public CoverageEntry Entry { get; } = entry;
+
+    public IReadOnlyList<string> TypeIds => page.Document.Types.Select(t => t.Id).ToList();
+
+    public string TypeId
+    {
+        get => Entry.Type;
+        set
+        {
+            if (value is null || value == Entry.Type) return;
+            Entry.Type = value;
+            page.Document.Edited($"Changed the coverage of {value}");
+        }
+    }
+
+    public string From
+    {
+        get => Entry.CompleteFrom;
+        set
+        {
+            Entry.CompleteFrom = DateText.Required(value, isEnd: false);
+            page.Document.Edited($"Changed when {Entry.Type} is complete from");
+            OnPropertyChanged(nameof(FromInvalid));
+        }
+    }
+
+    public bool FromInvalid => DateText.IsBad(Entry.CompleteFrom);
+
+    [RelayCommand]
+    private void Remove() => page.RemoveCoverage(this);
+}
+
+/// <summary>One union the country was in: with whom, from and to.</summary>
+public sealed partial class UnionRow(TypesPageViewModel page, UnionEntry entry) : ObservableObject
+{
+    public UnionEntry Entry { get; } = entry;
+
+    /// <summary>The countries of the union, as codes separated by commas.</summary>
+    public string Id
+    {
+        get => string.Join(", ", Entry.With);
+        set
+        {
+            Entry.With = value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
+            page.Document.Edited("Changed a union");
+        }
+    }
+
+    public string From
+    {
+        get => Entry.StartDate;
+        set
+        {
+            Entry.StartDate = DateText.Required(value, isEnd: false);
+            page.Document.Edited("Changed when a union started");
+        }
+    }
+
+    public string? To
+    {
+        get => Entry.EndDate;
+        set
+        {
+            Entry.EndDate = DateText.Optional(value ?? "", isEnd: true);
+            page.Document.Edited("Changed when a union ended");
+        }
+    }
+
+    [RelayCommand]
+    private void Remove() => page.RemoveUnion(this);
+}

@@ -26,16 +26,6 @@ namespace Ralnelor.Views;
 
 public partial class DialogHost : UserControl
 {
-    public DialogHost()
-    {
-        InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private Control BuildPlaceLookupDialog()
     {
         var dialog = new StackPanel();
