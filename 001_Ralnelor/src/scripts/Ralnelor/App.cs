@@ -24,25 +24,30 @@ public class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var paths = RalnelorPaths.Resolve();
-            var store = new SettingsStore(paths.SettingsFile);
-            var settings = store.Load();
-
-            var tiles = new TileCache(paths.MapTilesFolder);
-            _ = tiles.PruneAsync(314_572_800L, CancellationToken.None);
-            var vectors = new VectorTiles(
-                action => Avalonia.Threading.Dispatcher.UIThread.Post(action,
-                    Avalonia.Threading.DispatcherPriority.Background),
-                () => settings.OnlineMaps ? "https://tiles.example/tiles/{z}/{x}/{y}.mvt" : "",
-                tiles,
-                null);
-
-            var viewModel = new MainViewModel(settings, store, paths, new AppearanceService(), vectors, Updater);
-            var window = new MainWindow(viewModel);
-            window.Opened += async (_, _) => await viewModel.StartAsync(StartupPack);
-            desktop.MainWindow = window;
+            desktop.MainWindow = CreateMainWindow(RalnelorPaths.Resolve());
             desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
         }
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The window and everything behind it, joined as the program runs them.</summary>
+    public static MainWindow CreateMainWindow(RalnelorPaths paths)
+    {
+        var store = new SettingsStore(paths.SettingsFile);
+        var settings = store.Load();
+
+        var tiles = new TileCache(paths.MapTilesFolder);
+        _ = tiles.PruneAsync(314_572_800L, CancellationToken.None);
+        var vectors = new VectorTiles(
+            action => Avalonia.Threading.Dispatcher.UIThread.Post(action,
+                Avalonia.Threading.DispatcherPriority.Background),
+            () => settings.OnlineMaps ? "https://tiles.example/tiles/{z}/{x}/{y}.mvt" : "",
+            tiles,
+            null);
+
+        var viewModel = new MainViewModel(settings, store, paths, new AppearanceService(), vectors, Updater);
+        var window = new MainWindow(viewModel);
+        window.Opened += async (_, _) => await viewModel.StartAsync(StartupPack);
+        return window;
     }
 }
