@@ -48,7 +48,7 @@ public sealed class UndoHistory
     {
         if (_undo.Last is not { } node) return null;
         _undo.RemoveLast();
-        _redo.Push(_current);
+        _redo.Push(_current with { Description = node.Value.Description });
         _current = node.Value;
         Bytes = _current.Data;
         return Unpack(_current.Data);
