@@ -12,6 +12,9 @@ public sealed class AppStart : IDisposable
     {
         Folder = Directory.CreateTempSubdirectory("stadr-test-").FullName;
         Paths = new RalnelorPaths(Path.Combine(Folder, "config"), Path.Combine(Folder, "cache"));
+        // The map's tile server on this machine, where nothing answers.
+        Directory.CreateDirectory(Paths.Root);
+        File.WriteAllText(Paths.SettingsFile, """{ "mapTileServer": "http://127.0.0.1:9/tiles/{z}/{x}/{y}.mvt" }""");
         App.StartupPack = pack;
         Window = App.CreateMainWindow(Paths);
         Window.Show();

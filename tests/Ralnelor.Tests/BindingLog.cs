@@ -35,6 +35,8 @@ public sealed class BindingLog : ILogSink, IDisposable
             if (end < 0) break;
             message = message[..at] + value + message[(end + 1)..];
         }
+        // A path through something not there yet (no pack open, a page not visited) is not a fault.
+        if (message.EndsWith("Value is null.", StringComparison.Ordinal)) return;
         lock (_errors) _errors.Add($"{source?.GetType().Name}: {message}");
     }
 

@@ -29,7 +29,7 @@ public partial class MainView : UserControl
         Focusable = true;
         IsTabStop = false;
         Classes.Add("shell");
-        this.BindClass("reduce-motion", new Binding("Settings.ReduceMotion"), null!);
+        this.BindClass("reduce-motion", new Binding("SettingsPage.ReduceMotion"), null!);
 
         KeyBindings.Add(Shortcut("Ctrl+S", "SaveCommand"));
         KeyBindings.Add(Shortcut("Ctrl+Shift+S", "SaveAsCommand"));
@@ -37,8 +37,8 @@ public partial class MainView : UserControl
         KeyBindings.Add(Shortcut("Ctrl+Z", "UndoCommand"));
         KeyBindings.Add(Shortcut("Ctrl+Y", "RedoCommand"));
         KeyBindings.Add(Shortcut("Ctrl+Shift+Z", "RedoCommand"));
-        KeyBindings.Add(Shortcut("Ctrl+OemComma", "OpenSettingsCommand"));
-        KeyBindings.Add(Shortcut("Escape", "CloseDialogCommand"));
+        KeyBindings.Add(Shortcut("Ctrl+OemComma", "ToggleSettingsCommand"));
+        KeyBindings.Add(Shortcut("Escape", "CloseSettingsCommand"));
         // The section switcher in the app bar — mirrors the tooltips' accelerators.
         KeyBindings.Add(Shortcut("Ctrl+D1", "SelectSectionCommand", "0"));
         KeyBindings.Add(Shortcut("Ctrl+D2", "SelectSectionCommand", "1"));
@@ -48,11 +48,11 @@ public partial class MainView : UserControl
         //   Ctrl++ / Ctrl+=      — zoom in
         //   Ctrl+-               — zoom out
         //   Ctrl+0               — reset to 100%
-        KeyBindings.Add(Shortcut("Ctrl+OemPlus", "Settings.ZoomInCommand"));
-        KeyBindings.Add(Shortcut("Ctrl+Add", "Settings.ZoomInCommand"));
-        KeyBindings.Add(Shortcut("Ctrl+OemMinus", "Settings.ZoomOutCommand"));
-        KeyBindings.Add(Shortcut("Ctrl+Subtract", "Settings.ZoomOutCommand"));
-        KeyBindings.Add(Shortcut("Ctrl+D0", "Settings.ResetZoomCommand"));
+        KeyBindings.Add(Shortcut("Ctrl+OemPlus", "SettingsPage.ScaleUpCommand"));
+        KeyBindings.Add(Shortcut("Ctrl+Add", "SettingsPage.ScaleUpCommand"));
+        KeyBindings.Add(Shortcut("Ctrl+OemMinus", "SettingsPage.ScaleDownCommand"));
+        KeyBindings.Add(Shortcut("Ctrl+Subtract", "SettingsPage.ScaleDownCommand"));
+        KeyBindings.Add(Shortcut("Ctrl+D0", "SettingsPage.ResetScaleCommand"));
 
         // App bar
         var brand = new Collapser
@@ -66,10 +66,10 @@ public partial class MainView : UserControl
         {
             [Grid.ColumnProperty] = 1,
             Classes = { "nav" },
-            [!SelectingItemsControl.SelectedIndexProperty] = new Binding("SelectedSectionIndex"),
+            [!SelectingItemsControl.SelectedIndexProperty] = new Binding("SectionIndex"),
             [!IsVisibleProperty] = new Binding("HasPack"),
             [AutomationProperties.NameProperty] = "Sections",
-            ItemsPanel = new FuncTemplate<Panel?>(BuildSectionsPanel),
+            ItemsPanel = new FuncTemplate<Panel?>(BuildPackItemsPanel),
             Items =
             {
                 SectionItem("Divisions (Ctrl+1)", "Ralnelor.Icon.Divisions", "Divisions"),
@@ -79,8 +79,8 @@ public partial class MainView : UserControl
                     new Border
                     {
                         Classes = { "count-badge", "error" },
-                        [!IsVisibleProperty] = new Binding("Pack.ErrorCount") { Converter = Converters.IsPositive, FallbackValue = false },
-                        Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("Pack.ErrorCount") { FallbackValue = "" } },
+                        [!IsVisibleProperty] = new Binding("Document.ErrorCount") { Converter = Converters.IsPositive, FallbackValue = false },
+                        Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("Document.ErrorCount") { FallbackValue = "" } },
                     },
                     new Border
                     {
@@ -90,11 +90,11 @@ public partial class MainView : UserControl
                             Converter = BoolConverters.And,
                             Bindings =
                             {
-                                new Binding("Pack.ErrorCount") { Converter = Converters.IsZero, FallbackValue = false },
-                                new Binding("Pack.WarningCount") { Converter = Converters.IsPositive, FallbackValue = false },
+                                new Binding("Document.ErrorCount") { Converter = Converters.IsZero, FallbackValue = false },
+                                new Binding("Document.WarningCount") { Converter = Converters.IsPositive, FallbackValue = false },
                             },
                         },
-                        Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("Pack.WarningCount") { FallbackValue = "" } },
+                        Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("Document.WarningCount") { FallbackValue = "" } },
                     }),
             },
         };
@@ -118,14 +118,14 @@ public partial class MainView : UserControl
                 },
                 new StackPanel
                 {
-                    [!IsVisibleProperty] = new Binding("HasSiblingPacks"),
+                    [!IsVisibleProperty] = new Binding("HasSiblings"),
                     Children =
                     {
                         new TextBlock { Classes = { "menu-heading" }, Text = "IN THE SAME FOLDER" },
                         new ItemsControl
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("SiblingPacks"),
-                            ItemTemplate = new FuncDataTemplate<RecentPack>((_, _) => BuildSiblingPackRow()),
+                            ItemTemplate = new FuncDataTemplate<RecentPack>((_, _) => BuildPackRow()),
                         },
                         new Separator { Classes = { "menu" } },
                     },
@@ -133,14 +133,14 @@ public partial class MainView : UserControl
                 new TextBlock { Classes = { "menu-heading" }, Text = "RECENT PACKS" },
                 new ItemsControl
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("RecentPacks"),
-                    ItemTemplate = new FuncDataTemplate<RecentPack>((_, _) => BuildRecentPackMenuRow()),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Recent"),
+                    ItemTemplate = new FuncDataTemplate<RecentPack>((_, _) => BuildPackRowWithLocation()),
                 },
                 new TextBlock
                 {
                     Classes = { "muted", "menu-empty" },
                     Text = "No packs opened yet.",
-                    [!IsVisibleProperty] = new Binding("!HasRecentPacks"),
+                    [!IsVisibleProperty] = new Binding("!HasRecent"),
                 },
                 new Separator { Classes = { "menu" } },
                 new Button
@@ -167,7 +167,7 @@ public partial class MainView : UserControl
             Child = new TextBlock
             {
                 Classes = { "picker-name" },
-                [!TextBlock.TextProperty] = new Binding("Pack.Name") { FallbackValue = "No pack open" },
+                [!TextBlock.TextProperty] = new Binding("Document.Title") { FallbackValue = "No pack open" },
             },
         };
 
@@ -177,7 +177,7 @@ public partial class MainView : UserControl
             [Grid.ColumnProperty] = 3,
             Classes = { "picker" },
             [AutomationProperties.NameProperty] = "Switch pack",
-            [!ToolTip.TipProperty] = new Binding("Pack.FilePath") { FallbackValue = "Open or create a pack" },
+            [!ToolTip.TipProperty] = new Binding("Document.Path") { FallbackValue = "Open or create a pack" },
             Flyout = new Flyout
             {
                 Placement = PlacementMode.BottomEdgeAlignedRight,
@@ -206,7 +206,7 @@ public partial class MainView : UserControl
             [AutomationProperties.NameProperty] = "Save",
             Content = new Icon { Data = Resource("Ralnelor.Icon.Save"), Size = 18 },
         };
-        saveButton.BindClass("unsaved", new Binding("Pack.IsDirty") { FallbackValue = false }, null!);
+        saveButton.BindClass("unsaved", new Binding("Document.IsDirty") { FallbackValue = false }, null!);
 
         var settingsToggle = new ToggleButton
         {
@@ -236,7 +236,7 @@ public partial class MainView : UserControl
         // Welcome screen, shown while no pack is open
         var welcome = new ScrollViewer
         {
-            [!IsVisibleProperty] = new Binding("ShowWelcome"),
+            [!IsVisibleProperty] = new Binding("NoDocument"),
             Content = new StackPanel
             {
                 Classes = { "welcome" },
@@ -264,7 +264,7 @@ public partial class MainView : UserControl
                     new Border
                     {
                         Classes = { "card" },
-                        [!IsVisibleProperty] = new Binding("HasRecentPacks"),
+                        [!IsVisibleProperty] = new Binding("HasRecent"),
                         Margin = new Thickness(0, 12, 0, 0),
                         Child = new StackPanel
                         {
@@ -274,8 +274,8 @@ public partial class MainView : UserControl
                                 new TextBlock { Classes = { "card-heading" }, Text = "Recent packs" },
                                 new ItemsControl
                                 {
-                                    [!ItemsControl.ItemsSourceProperty] = new Binding("RecentPacks"),
-                                    ItemTemplate = new FuncDataTemplate<RecentPack>((_, _) => BuildRecentPackCardRow()),
+                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Recent"),
+                                    ItemTemplate = new FuncDataTemplate<RecentPack>((_, _) => BuildPackRowWithLocation()),
                                 },
                             },
                         },
@@ -287,7 +287,7 @@ public partial class MainView : UserControl
         var settings = new Border
         {
             Classes = { "settings" },
-            Child = new SettingsView { [!DataContextProperty] = new Binding("Settings") },
+            Child = new SettingsView { [!DataContextProperty] = new Binding("SettingsPage") },
         };
         settings.BindClass("open", new Binding("IsSettingsOpen"), null!);
 
@@ -303,9 +303,9 @@ public partial class MainView : UserControl
                     Children =
                     {
                         SectionView(new DivisionsView(), "Divisions", "IsDivisionsSection"),
-                        SectionView(new PackView(), "PackDetails", "IsPackSection"),
-                        SectionView(new TypesView(), "Types", "IsTypesSection"),
-                        SectionView(new IssuesView(), "Issues", "IsIssuesSection"),
+                        SectionView(new PackView(), "PackPage", "IsPackSection"),
+                        SectionView(new TypesView(), "TypesPage", "IsTypesSection"),
+                        SectionView(new IssuesView(), "IssuesPage", "IsIssuesSection"),
                     },
                 },
                 settings,
@@ -325,20 +325,20 @@ public partial class MainView : UserControl
                     new TextBlock
                     {
                         Classes = { "small", "status-name" },
-                        [!TextBlock.TextProperty] = new Binding("Pack.FileName") { FallbackValue = "Staðr" },
-                        [!ToolTip.TipProperty] = new Binding("Pack.FilePath") { FallbackValue = "" },
+                        [!TextBlock.TextProperty] = new Binding("Document.FileName") { FallbackValue = "Staðr" },
+                        [!ToolTip.TipProperty] = new Binding("Document.Path") { FallbackValue = "" },
                     },
                     new TextBlock
                     {
                         [Grid.ColumnProperty] = 1,
                         Classes = { "small" },
-                        [!TextBlock.TextProperty] = new Binding("Divisions.Summary") { FallbackValue = "" },
+                        [!TextBlock.TextProperty] = new Binding("Divisions.CountText") { FallbackValue = "" },
                     },
                     new TextBlock
                     {
                         [Grid.ColumnProperty] = 2,
                         Classes = { "small", "notice" },
-                        [!TextBlock.TextProperty] = new Binding("StatusMessage"),
+                        [!TextBlock.TextProperty] = new Binding("Notice"),
                         HorizontalAlignment = HorizontalAlignment.Center,
                         TextTrimming = TextTrimming.CharacterEllipsis,
                     },
@@ -349,15 +349,15 @@ public partial class MainView : UserControl
                         [!IsVisibleProperty] = new Binding("HasPack"),
                         Children =
                         {
-                            HistoryButton("UndoCommand", "Pack.CanUndo", "Pack.UndoTip", "Undo", "Solnolio.Icon.Undo"),
-                            HistoryButton("RedoCommand", "Pack.CanRedo", "Pack.RedoTip", "Redo", "Solnolio.Icon.Redo"),
+                            HistoryButton("UndoCommand", "Document.CanUndo", "Document.UndoText", "Undo", "Solnolio.Icon.Undo"),
+                            HistoryButton("RedoCommand", "Document.CanRedo", "Document.RedoText", "Redo", "Solnolio.Icon.Redo"),
                         },
                     },
                     new TextBlock
                     {
                         [Grid.ColumnProperty] = 4,
                         Classes = { "small" },
-                        [!TextBlock.TextProperty] = new Binding("Pack.IsDirty") { Converter = Converters.SavedText, FallbackValue = "" },
+                        [!TextBlock.TextProperty] = new Binding("Document.IsDirty") { Converter = Converters.SavedText, FallbackValue = "" },
                     },
                 },
             },
@@ -376,13 +376,13 @@ public partial class MainView : UserControl
             Name = "DialogLayer",
             [Grid.RowSpanProperty] = 3,
             Classes = { "dialog-backdrop" },
-            [!IsVisibleProperty] = new Binding("IsDialogOpen"),
+            [!IsVisibleProperty] = new Binding("HasDialog"),
             Child = dialogCard,
         };
 
         Content = new UiScaler
         {
-            [!UiScaler.ScaleProperty] = new Binding("Settings.UiScale"),
+            [!UiScaler.ScaleProperty] = new Binding("SettingsPage.Scale"),
             Child = new Grid
             {
                 RowDefinitions = new RowDefinitions("Auto,*,Auto"),
@@ -410,7 +410,7 @@ public partial class MainView : UserControl
         return binding;
     }
 
-    private static object? Resource(string key) => Application.Current?.FindResource(key);
+    private static Geometry? Resource(string key) => Application.Current?.FindResource(key) as Geometry;
 
     private static ListBoxItem SectionItem(string tip, string icon, string label, params Control[] badges)
     {

@@ -20,13 +20,13 @@ public partial class SettingsView : UserControl
 
             var heading = new TextBlock();
             heading.Classes.Add("group-heading");
-            heading.Bind(TextBlock.TextProperty, new Binding("CreditsTitle"));
+            heading.Bind(TextBlock.TextProperty, new Binding("Title"));
             header.Children.Add(heading);
 
             var help = new TextBlock { TextWrapping = TextWrapping.Wrap };
             help.Classes.Add("muted");
             help.Classes.Add("small-help");
-            help.Bind(TextBlock.TextProperty, new Binding("CreditsDescription"));
+            help.Bind(TextBlock.TextProperty, new Binding("Description"));
             header.Children.Add(help);
 
             var card = new Border();

@@ -154,5 +154,14 @@ public sealed class RalnelorSettings
     /// </summary>
     public bool OnlineMaps { get; set; } = true;
 
+    /// <summary>The vector tile server the online map is drawn from, its address with {z}, {x} and {y}.</summary>
+    public string MapTileServer { get; set; } = "https://tiles.example/tiles/{z}/{x}/{y}.mvt";
+
+    /// <summary>
+    ///     Where the online lookups go: empty for the public services (OpenStreetMap, Wikidata,
+    ///     Wikimedia Commons), else the base address of a server answering the same paths.
+    /// </summary>
+    public string LookupServer { get; set; } = "";
+
     public UpdateSettings Updates { get; set; } = new();
 }

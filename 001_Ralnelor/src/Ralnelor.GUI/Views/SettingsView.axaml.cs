@@ -13,7 +13,7 @@ namespace Ralnelor.Views;
 
 public partial class SettingsView : UserControl
 {
-    private Control BuildCreditCard()
+    private static Control Build_14(IServiceProvider serviceProvider)
     {
         var name = new TextBlock { TextWrapping = TextWrapping.Wrap };
         name.Classes.Add("setting-name");
@@ -22,11 +22,11 @@ public partial class SettingsView : UserControl
         var description = new TextBlock { TextWrapping = TextWrapping.Wrap };
         description.Classes.Add("muted");
         description.Classes.Add("small-help");
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding("UsedFor"));
 
         var copyright = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap };
         copyright.Classes.Add("small-help");
-        copyright.Bind(TextBlock.TextProperty, new Binding("Copyright"));
+        copyright.Bind(TextBlock.TextProperty, new Binding("Notice"));
 
         var details = new StackPanel { Spacing = 2 };
         details.Children.Add(name);
@@ -34,7 +34,7 @@ public partial class SettingsView : UserControl
         details.Children.Add(copyright);
 
         var licenceName = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        licenceName.Bind(TextBlock.TextProperty, new Binding("LicenceName"));
+        licenceName.Bind(TextBlock.TextProperty, new Binding("Licence"));
 
         var chip = new Border
         {
@@ -58,7 +58,7 @@ public partial class SettingsView : UserControl
             ItemsPanel = new FuncTemplate<Panel?>(BuildLicenceTextsPanel),
             ItemTemplate = new FuncDataTemplate<LicenceTextRow>((_, _) => BuildLicenceTextItem())
         };
-        licenceTexts.Bind(ItemsControl.ItemsSourceProperty, new Binding("LicenceTexts"));
+        licenceTexts.Bind(ItemsControl.ItemsSourceProperty, new Binding("Texts"));
 
         var links = new WrapPanel { ItemSpacing = 16, LineSpacing = 6 };
         links.Children.Add(BuildLinkButton("Website", "HasWebsite", "Website", "Website of {0}"));
@@ -70,12 +70,12 @@ public partial class SettingsView : UserControl
             ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildLicenceLine())
         };
         licenceLines.Classes.Add("licence-lines");
-        licenceLines.Bind(ItemsControl.ItemsSourceProperty, new Binding("LicenceLines"));
-        licenceLines.Bind(AutomationProperties.NameProperty, new Binding("OpenLicenceText.Title") { FallbackValue = "" });
+        licenceLines.Bind(ItemsControl.ItemsSourceProperty, new Binding("Lines"));
+        licenceLines.Bind(AutomationProperties.NameProperty, new Binding("ShownText.Name") { FallbackValue = "" });
 
         var licenceBox = new Border { Child = licenceLines };
         licenceBox.Classes.Add("licence-box");
-        licenceBox.Bind(Visual.IsVisibleProperty, new Binding("IsLicenceTextOpen"));
+        licenceBox.Bind(Visual.IsVisibleProperty, new Binding("IsTextShown"));
 
         var content = new StackPanel { Spacing = 6 };
         content.Children.Add(header);
@@ -87,13 +87,13 @@ public partial class SettingsView : UserControl
         return card;
     }
 
-    private Button BuildLinkButton(string urlPath, string visiblePath, string caption, string automationFormat)
+    private static Button BuildLinkButton(string urlPath, string visiblePath, string caption, string automationFormat)
     {
         var text = new TextBlock { Text = caption };
         text.Classes.Add("small");
 
         var icon = new Icon { Width = 13, Height = 13 };
-        icon.SetValue(Icon.DataProperty, this.FindResource("Ralnelor.Icon.External"));
+        icon.Bind(Icon.DataProperty, icon.GetResourceObservable("Ralnelor.Icon.External"));
 
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         content.Children.Add(text);

@@ -111,15 +111,15 @@ public sealed class TimelineCanvas : Control
         {
             var (barBrush, barText, prefix) = lane.Kind switch
             {
-                TimelineLaneKind.Current => (accent, onAccent, ""),
-                TimelineLaneKind.Division => (Brush("Solnolio.Brush.AccentSoft"), text, ""),
-                TimelineLaneKind.DerivationTarget => (Brush("Solnolio.Brush.FanQuarter3"), text, "From "),
+                TimelineLaneKind.Self => (accent, onAccent, ""),
+                TimelineLaneKind.Parent => (Brush("Solnolio.Brush.AccentSoft"), text, ""),
+                TimelineLaneKind.Before => (Brush("Solnolio.Brush.FanQuarter3"), text, "From "),
                 _ => (Brush("Solnolio.Brush.FanQuarter1"), text, "To "),
             };
-            var label = Text(prefix + lane.Label, typeface, fontSize, lane.Kind == TimelineLaneKind.Current ? text : muted, LabelWidth - 10);
+            var label = Text(prefix + lane.Label, typeface, fontSize, lane.Kind == TimelineLaneKind.Self ? text : muted, LabelWidth - 10);
             context.DrawText(label, new Point(0, y + ((barHeight - label.Height) / 2)));
 
-            if (lane.Kind is not (TimelineLaneKind.Current or TimelineLaneKind.Division) && lane.DivisionId is not null)
+            if (lane.Kind is not (TimelineLaneKind.Self or TimelineLaneKind.Parent) && lane.DivisionId is not null)
             {
                 _hits.Add((new Rect(0, y, LabelWidth - 6, barHeight), "Open " + lane.Label, lane.DivisionId));
             }
@@ -145,7 +145,7 @@ public sealed class TimelineCanvas : Control
                 }
 
                 var tip = $"{bar.Start:yyyy-MM-dd} – {(bar.End is { } e ? e.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "today")}";
-                var divisionId = lane.Kind != TimelineLaneKind.Current ? bar.DivisionId : null;
+                var divisionId = lane.Kind != TimelineLaneKind.Self ? bar.DivisionId : null;
                 _hits.Add((box, $"{bar.Label}\n{tip}" + (divisionId is null ? "" : "\nClick to open"), divisionId));
             }
 

@@ -147,6 +147,9 @@ public sealed partial class PeriodRow(PackDocument document, DivisionEditorViewM
         }
     }
 
+    /// <summary>How a date may be typed, shown beside the date boxes.</summary>
+    public string DateHint => "yyyy-mm-dd; a year or a month alone is completed to the first day of a start or the last day of an end.";
+
     /// <summary>Whether the period has no end.</summary>
     public bool IsOpen => string.IsNullOrEmpty(Record.EndDate);
 
@@ -160,7 +163,7 @@ public sealed partial class PeriodRow(PackDocument document, DivisionEditorViewM
     /// period's type belongs to the church hierarchy.</summary>
     public bool ShowsWithin => Record.Within.Count > 0 || document.TypeOf(Record.Type)?.Hierarchy == "church";
 
-    [ObservableProperty] private bool showsMore;
+    [ObservableProperty] private bool showDetails;
 
     [RelayCommand]
     private void Remove() => owner.RemovePeriod(this);
@@ -209,6 +212,7 @@ public sealed partial class EventRow(PackDocument document, DivisionEditorViewMo
             Event.Date = date;
             document.Edited($"Changed the date of an event of {owner.Division.Name}");
             OnPropertyChanged(nameof(DateIsBad));
+            OnPropertyChanged(nameof(DateError));
             owner.EventDatesChanged();
         }
     }
@@ -243,6 +247,9 @@ public sealed partial class EventRow(PackDocument document, DivisionEditorViewMo
 
     /// <summary>Whether the date is missing or cannot be read; an event must have one.</summary>
     public bool DateIsBad => string.IsNullOrEmpty(Event.Date) || DateText.IsBad(Event.Date);
+
+    /// <summary>What is wrong with the date, or null where nothing is.</summary>
+    public string? DateError => DateIsBad ? "An event needs a date: yyyy-mm-dd, or a year or a month, completed to its first day." : null;
 
     [RelayCommand]
     private void Remove() => owner.RemoveEvent(this);

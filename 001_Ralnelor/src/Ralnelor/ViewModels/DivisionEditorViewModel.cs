@@ -164,7 +164,7 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
         get => Division.StartDate;
         set
         {
-            Division.StartDate = DateText.Optional(value, end: false);
+            Division.StartDate = DateText.Optional(value, isEnd: false);
             _document.Edited($"Changed when {Division.Name} starts");
             RefreshHeader();
         }
@@ -175,7 +175,7 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
         get => Division.EndDate;
         set
         {
-            Division.EndDate = DateText.Optional(value, end: true);
+            Division.EndDate = DateText.Optional(value, isEnd: true);
             _document.Edited($"Changed when {Division.Name} ends");
             RefreshHeader();
         }
@@ -241,7 +241,7 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
     private void RenameTo(string id, string by)
     {
         var count = PackEdits.RenameDivision(_document.Pack, Division, id);
-        _page.Renamed(Division, automatic: by == "auto");
+        _page.Renamed(Division, keepFollowing: by == "auto");
         IsNew = by == "auto" && IsNew;
         IdText = id;
         IdError = null;
@@ -263,7 +263,7 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
         var suggested = SuggestedId;
         if (suggested == Division.Id) return;
         PackEdits.RenameDivision(_document.Pack, Division, suggested);
-        _page.Renamed(Division, automatic: true);
+        _page.Renamed(Division, keepFollowing: true);
         IdText = suggested;
         IdError = null;
         // No commit here: the field it came from is still being edited, and
@@ -481,6 +481,8 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
         !string.IsNullOrEmpty(Division.GeometryRef) && Division.Geometry == null && _fileGeometry == null
         && _loadedRef == Division.GeometryRef;
 
+    public bool HasInlineGeometry => Division.Geometry != null;
+
     [ObservableProperty] public partial MapContent Map { get; private set; } = MapContent.Empty;
     [ObservableProperty] public partial bool IsPickingOnMap { get; set; }
 
@@ -509,7 +511,7 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
     private async Task LookUpAsync()
     {
         var dialog = new GeoLookupDialogViewModel(_host.Lookups, Division.Name, _document.Pack.Id,
-            packSaved: _document.Path != null)
+            canSaveFile: _document.Path != null)
         {
             Title = $"Find {Division.Name} on OpenStreetMap",
         };

@@ -38,7 +38,7 @@ public sealed class DivisionRow : ObservableObject
     public bool InTree { get; set; }
     public bool HasChildren { get; set; }
     public bool IsOpen { get; set; }
-    public string ToggleName => IsOpen ? "Hide the divisions within " + Name : "Show the divisions within " + Name;
+    public string ToggleLabel => IsOpen ? "Hide the divisions within " + Name : "Show the divisions within " + Name;
     public bool HasError { get; private set; }
     public bool HasWarning { get; private set; }
 

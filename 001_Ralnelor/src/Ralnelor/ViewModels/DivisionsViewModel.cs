@@ -195,7 +195,7 @@ public sealed partial class DivisionsViewModel : ObservableObject
     // --- Add and delete ---
 
     [RelayCommand]
-    private Task AddDivisionAsync() => AddAsync(null);
+    private Task NewDivisionAsync() => AddAsync(null);
 
     [RelayCommand]
     private Task AddChildAsync() => AddAsync(Editor?.Division);
@@ -211,7 +211,7 @@ public sealed partial class DivisionsViewModel : ObservableObject
         Division division = PackEdits.NewDivision(_document.Pack, _document.Types,
             dialog.Name.Trim(), dialog.Type?.Id ?? "",
             string.IsNullOrWhiteSpace(dialog.ParentText) ? null : dialog.ParentText.Trim(),
-            DateText.Optional(dialog.StartText));
+            DateText.Optional(dialog.StartText, isEnd: false));
         _document.Pack.Divisions.Add(division);
         _new.Add(division);
         _document.Commit($"Added {division.Name}");

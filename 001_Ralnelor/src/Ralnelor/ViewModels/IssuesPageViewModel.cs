@@ -97,36 +97,24 @@ public sealed partial class IssuesPageViewModel : ObservableObject
     {
         if (!await _saveFirst()) return;
         var id = _document.Pack.Id;
-        if (id.Length != 2) { _host.Notify("Give the pack a two-letter country code first.", NotificationKind.Error); return; }
-        if (!CanCompile) { _host.Notify(CompileHelp, NotificationKind.Error); return; }
+        if (id.Length != 2) { _host.Notify("Give the pack a two-letter country code first."); return; }
+        if (!CanCompile) { _host.Notify(CompileHelp); return; }
 
         var dialog = new CompileDialogViewModel($"Compiling {id}.pack")
         {
-            StartsRunning = true,
-            Waiting = "Running Ættir's tool. This takes a moment.",
+            Status = "Running Ættir's tool. This takes a moment.",
         };
-        dialog.CopyOutputCommand.NotifyCanExecuteChanged();
-        dialog.Cancelled += dialog.Close;
-        var window = _host.NewWindow();
-        window.DataContext = dialog;
 
-        var shown = window.ShowDialog<DialogResult>(_host.Window);
-        var process = CompileDialogViewModel.Start(
-            SolnolioLink.JoinArguments(["tools/placepack.cs", id]),
+        var shown = _host.ShowDialogAsync(dialog);
+        var exit = await SolnolioLink.CompileAsync(
             _host.Settings.SolnolioFolder!,
+            _document.Path!,
             line => Avalonia.Threading.Dispatcher.UIThread.Post(() => dialog.Output.Add(line)));
-        if (process is null)
-        {
-            dialog.Close();
-            _host.Notify(SolnolioLink.CheckingTask + " is not there. " + SolnolioLink.AddTaskSteps, NotificationKind.Error);
-            return;
-        }
-
-        await dialog.WatchAsync(process, SolnolioLink.CheckTimeout, kill: () => { try { process.Kill(true); } catch { } });
-        dialog.Activate();
+        dialog.Succeeded = exit == 0;
+        dialog.Status = exit == 0 ? $"Passed: Ættir's tool wrote sources/{id}/{id}.pack.gz." : $"Failed: Ættir's tool stopped (exit code {exit}).";
+        dialog.IsRunning = false;
         await shown;
-        dialog.Close();
-        _host.Notify(dialog.Outcome, dialog.Passed ? NotificationKind.Success : NotificationKind.Error);
+        _host.Notify(dialog.Status);
     }
 
     private void Rebuild()

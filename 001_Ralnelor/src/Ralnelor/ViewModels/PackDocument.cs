@@ -242,7 +242,7 @@ public sealed partial class PackDocument : ObservableObject
 		Types = types;
 		TypeSource = source;
 		TypeChoices = CountryTypes.Grouped(types)
-			.Select(g => new TypeChoice(g.Entry.Id, g.Entry.DisplayName, g.Group, g.Entry))
+			.Select(g => new TypeChoice(g.Type.Id, g.Type.DisplayName, g.Group, g.Type))
 			.ToList();
 		ById = PackEdits.Index(Pack);
 		// A new division has no id yet; it is left out of the choices.

@@ -41,7 +41,12 @@ public sealed partial class NewDivisionDialogViewModel : DialogViewModel
 
     [ObservableProperty] public partial string? ParentText { get; set; } = "";
 
+    [NotifyPropertyChangedFor(nameof(EstablishedError))]
     [ObservableProperty] public partial string? StartText { get; set; } = "";
+
+    /// <summary>What is wrong with the date typed, or null where it reads as a date or is left out.</summary>
+    public string? EstablishedError => DateText.IsBad(DateText.Optional(StartText ?? "", isEnd: false))
+        ? "Not a date: yyyy-mm-dd, or a year or a month, completed to its first day." : null;
 
     public string IdPreview => Name.Trim().Length == 0
         ? "The id is made from the type and the name."
@@ -114,6 +119,9 @@ public sealed partial class GeoLookupDialogViewModel : DialogViewModel
 
     public bool HasCountry => _countryCode.Length == 2;
 
+    // The credit OpenStreetMap's licence asks for wherever its data is shown.
+    public string Summary => "Places from OpenStreetMap (© OpenStreetMap contributors, ODbL).";
+
     [ObservableProperty] public partial bool TakeBoundary { get; set; } = true;
 
     [ObservableProperty] public partial bool SaveBoundaryAsFile { get; set; }
@@ -145,7 +153,7 @@ public sealed partial class GeoLookupDialogViewModel : DialogViewModel
 
         try
         {
-            var found = await _lookups.SearchPlacesAsync(Query, OnlyInCountry ? _countryCode : null);
+            var found = await _lookups.SearchPlacesAsync(Query, OnlyInCountry ? _countryCode : "", withGeometry: true);
             foreach (GeoResult r in found)
             {
                 Results.Add(r);

@@ -44,17 +44,17 @@ public sealed partial class TypesPageViewModel : ObservableObject
     public string SourceText => _document.TypeSource switch
     {
         TypeSource.Pack => $"The pack has its own types. Ættir's compiler uses them; an overlay beside the pack ({Pack.Id}.overlay.json) would add to or replace them.",
-        TypeSource.Overlay => $"The pack has no types of its own, so the types of the overlay beside it ({Pack.Id}.overlay.json) apply: they are what Ættir's compiler checks the pack against.",
-        TypeSource.Country => $"This file has no types of its own, so the types of {Pack.Id}.json apply: Ættir's compiler joins this file to that pack and checks it against them.",
-        TypeSource.CountryDefaults => $"The pack has no types of its own. Staðr suggests the usual types for {Pack.Country}, but Ættir needs the types in the pack (or in an overlay beside it).",
+        TypeSource.SolnolioOverlay => $"The pack has no types of its own, so the types of the overlay beside it ({Pack.Id}.overlay.json) apply: they are what Ættir's compiler checks the pack against.",
+        TypeSource.JoinedPack => $"This file has no types of its own, so the types of {Pack.Id}.json apply: Ættir's compiler joins this file to that pack and checks it against them.",
+        TypeSource.Country => $"The pack has no types of its own. Staðr suggests the usual types for {Pack.Country}, but Ættir needs the types in the pack (or in an overlay beside it).",
         _ => "The pack has no types of its own. Staðr suggests a general list, but Ættir needs the types in the pack (or in an overlay beside it).",
     };
 
     /// <summary>What the copy button beside the list says, which depends on whose types they are.</summary>
     public string CopyText => _document.TypeSource switch
     {
-        TypeSource.Overlay => "Copy the overlay's types into the pack",
-        TypeSource.Country => $"Copy {Pack.Id}.json's types into this file",
+        TypeSource.SolnolioOverlay => "Copy the overlay's types into the pack",
+        TypeSource.JoinedPack => $"Copy {Pack.Id}.json's types into this file",
         _ => "Copy these types into the pack",
     };
 
@@ -260,7 +260,7 @@ public sealed partial class TypeRow : ObservableObject
     {
         _page = page;
         Entry = entry;
-        IsEditable = editable;
+        IsNew = editable;
     }
 
     public DivisionTypeEntry Entry { get; }
@@ -270,8 +270,8 @@ public sealed partial class TypeRow : ObservableObject
     /// overlay beside the pack or to the country pack (see <see cref="PackDocument"/>) the
     /// rows are shown as what Ættir's compiler will use, untouched.
     /// </summary>
-    public bool IsEditable { get; }
-    public bool IsReadOnly => !IsEditable;
+    public bool IsNew { get; }
+    public bool IsBuiltIn => !IsNew;
 
     /// <summary>How many places use this type, shown beside it so the ones nothing uses show.</summary>
     [ObservableProperty]
@@ -375,16 +375,17 @@ public sealed partial class CoverageRow(TypesPageViewModel page, CoverageEntry e
 {
     public CoverageEntry Entry { get; } = entry;
 
-    public IReadOnlyList<string> TypeIds => page.Document.Types.Select(t => t.Id).ToList();
+    /// <summary>The types to choose from, shown as TypeChoiceTemplate shows them.</summary>
+    public IReadOnlyList<TypeChoice> TypeIds => page.TypeChoices;
 
-    public string TypeId
+    public TypeChoice? TypeId
     {
-        get => Entry.Type;
+        get => TypeIds.FirstOrDefault(c => c.Id == Entry.Type);
         set
         {
-            if (value is null || value == Entry.Type) return;
-            Entry.Type = value;
-            page.Document.Edited($"Changed the coverage of {value}");
+            if (value is null || value.Id == Entry.Type) return;
+            Entry.Type = value.Id;
+            page.Document.Edited($"Changed the coverage of {value.Id}");
         }
     }
 

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -11,6 +12,10 @@ namespace Ralnelor.Views;
 /// </summary>
 public partial class DialogHost : UserControl
 {
+    /// <summary>The compile dialog's output lines, one console line each.</summary>
+    public static IDataTemplate ConsoleLineTemplate { get; } =
+        new FuncDataTemplate<string>((_, _) => BuildConsoleLine());
+
     /// <summary>
     /// Builds one console output line, bound to the line text held in its data context.
     /// </summary>

@@ -12,6 +12,7 @@ public partial class DialogHost : UserControl
         InitializeComponent();
         // The dialogs built in code; the others are templates in DialogHost.axaml.
         DataTemplates.Add(new FuncDataTemplate<NewDivisionDialogViewModel>((_, _) => BuildAddDivisionDialog()));
+        DataTemplates.Add(new FuncDataTemplate<DeleteDivisionDialogViewModel>((_, _) => BuildDeleteDivisionDialog()));
         DataTemplates.Add(new FuncDataTemplate<GeoLookupDialogViewModel>((_, _) => BuildPlaceLookupDialog()));
         DataTemplates.Add(new FuncDataTemplate<NewPackDialogViewModel>((_, _) => BuildNewPackDialog()));
     }

@@ -50,22 +50,22 @@ public partial class DialogHost : UserControl
         FocusOnShow.SetIsEnabled(query, true);
         var enterBinding = new KeyBinding();
         enterBinding.Gesture = KeyGesture.Parse("Enter");
-        enterBinding.Bind(KeyBinding.CommandProperty, new Binding("SearchCommand"));
+        enterBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext?.SearchCommand") { Source = query });
         query.KeyBindings.Add(enterBinding);
 
         var option = new CheckBox();
         searchRow.Children.Add(option);
         Grid.SetColumn(option, 1);
-        option.Bind(ToggleButton.IsCheckedProperty, new Binding("Option"));
-        option.Bind(ContentControl.ContentProperty, new Binding("OptionLabel"));
-        option.Bind(Visual.IsVisibleProperty, new Binding("ShowOption"));
+        option.Bind(ToggleButton.IsCheckedProperty, new Binding("OnlyInCountry"));
+        option.Bind(ContentControl.ContentProperty, new Binding("OnlyInCountryText"));
+        option.Bind(Visual.IsVisibleProperty, new Binding("HasCountry"));
 
         var search = new Button();
         searchRow.Children.Add(search);
         Grid.SetColumn(search, 2);
         search.Classes.Add("primary");
         search.Bind(Button.CommandProperty, new Binding("SearchCommand"));
-        search.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+        search.Bind(InputElement.IsEnabledProperty, new Binding("!IsSearching"));
 
         var searchContent = new StackPanel();
         search.Content = searchContent;
@@ -84,28 +84,28 @@ public partial class DialogHost : UserControl
         var progress = new ProgressBar();
         dialog.Children.Add(progress);
         progress.IsIndeterminate = true;
-        progress.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
+        progress.Bind(Visual.IsVisibleProperty, new Binding("IsSearching"));
 
         var error = new TextBlock();
         dialog.Children.Add(error);
         error.Classes.Add("muted");
-        error.Bind(TextBlock.TextProperty, new Binding("Error"));
+        error.Bind(TextBlock.TextProperty, new Binding("Message"));
         error.TextWrapping = TextWrapping.Wrap;
-        error.Bind(Visual.IsVisibleProperty, new Binding("Error") { Converter = ObjectConverters.IsNotNull });
+        error.Bind(Visual.IsVisibleProperty, new Binding("Message") { Converter = ObjectConverters.IsNotNull });
 
         var results = new ListBox();
         dialog.Children.Add(results);
         results.Classes.Add("people-list");
         results.Classes.Add("lookup-results");
         results.Bind(ItemsControl.ItemsSourceProperty, new Binding("Results"));
-        results.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedResult"));
+        results.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Chosen"));
         results.MaxHeight = 300;
         results.ItemTemplate = new FuncDataTemplate<GeoResult>((_, _) => BuildResultRow());
 
         var boundary = new StackPanel();
         dialog.Children.Add(boundary);
         boundary.Spacing = 4;
-        boundary.Bind(Visual.IsVisibleProperty, new Binding("SelectedResult.HasBoundary") { FallbackValue = false });
+        boundary.Bind(Visual.IsVisibleProperty, new Binding("Chosen?.HasBoundary") { TargetNullValue = false });
 
         var takeBoundary = new CheckBox();
         boundary.Children.Add(takeBoundary);
@@ -114,9 +114,9 @@ public partial class DialogHost : UserControl
 
         var boundaryAsFile = new CheckBox();
         boundary.Children.Add(boundaryAsFile);
-        boundaryAsFile.Bind(ToggleButton.IsCheckedProperty, new Binding("BoundaryAsFile"));
+        boundaryAsFile.Bind(ToggleButton.IsCheckedProperty, new Binding("SaveBoundaryAsFile"));
         boundaryAsFile.Bind(InputElement.IsEnabledProperty, new Binding("TakeBoundary"));
-        boundaryAsFile.Bind(Visual.IsVisibleProperty, new Binding("CanSaveBoundaryFile"));
+        boundaryAsFile.Bind(Visual.IsVisibleProperty, new Binding("CanSaveFile"));
         boundaryAsFile.Content = "Save the boundary as a file beside the pack (keeps the pack small; recommended)";
 
         var footer = new Grid();
@@ -148,5 +148,45 @@ public partial class DialogHost : UserControl
         confirm.Bind(Button.CommandProperty, new Binding("ConfirmCommand"));
 
         return dialog;
+    }
+
+    // One place found: its name and kind, where it lies, and its coordinates.
+    private static Control BuildResultRow()
+    {
+        var row = new Grid();
+        row.ColumnDefinitions = new ColumnDefinitions("*,Auto");
+        row.ColumnSpacing = 10;
+
+        var text = new StackPanel();
+        row.Children.Add(text);
+
+        var name = new TextBlock();
+        text.Children.Add(name);
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.FontWeight = FontWeight.Medium;
+
+        var where = new TextBlock();
+        text.Children.Add(where);
+        where.Classes.Add("small");
+        where.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        where.TextWrapping = TextWrapping.Wrap;
+
+        var facts = new StackPanel();
+        row.Children.Add(facts);
+        Grid.SetColumn(facts, 1);
+
+        var kind = new TextBlock();
+        facts.Children.Add(kind);
+        kind.Classes.Add("small");
+        kind.Bind(TextBlock.TextProperty, new Binding("Kind"));
+        kind.HorizontalAlignment = HorizontalAlignment.Right;
+
+        var coordinates = new TextBlock();
+        facts.Children.Add(coordinates);
+        coordinates.Classes.Add("small");
+        coordinates.Bind(TextBlock.TextProperty, new Binding("CoordinatesText"));
+        coordinates.HorizontalAlignment = HorizontalAlignment.Right;
+
+        return row;
     }
 }

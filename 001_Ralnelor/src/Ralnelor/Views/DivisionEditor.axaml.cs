@@ -18,7 +18,7 @@ public partial class DivisionEditor : UserControl
         public static object Build_3(System.IServiceProvider provider)
         {
             var textBlock = new TextBlock();
-            textBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
+            textBlock.Bind(TextBlock.TextProperty, new Binding("Label"));
             textBlock.Bind(ToolTip.TipProperty, new Binding("Description"));
             return textBlock;
         }
@@ -29,7 +29,7 @@ public partial class DivisionEditor : UserControl
             button.Classes.Add("menu-row");
             button.Classes.Add("child-row");
             button.BindClass("historical", new Binding("!IsCurrent"), null);
-            button.Bind(Button.CommandProperty, new Binding("DataContext.EditCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenChildCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -55,7 +55,7 @@ public partial class DivisionEditor : UserControl
             var detailText = new TextBlock();
             Grid.SetColumn(detailText, 1);
             detailText.Classes.Add("small");
-            detailText.Bind(TextBlock.TextProperty, new Binding("Period"));
+            detailText.Bind(TextBlock.TextProperty, new Binding("Note"));
             grid.Children.Add(detailText);
 
             return button;

@@ -42,16 +42,16 @@ public partial class DivisionEditor : UserControl
 
             var startBox = new TextBox();
             Grid.SetColumn(startBox, 0);
-            startBox.Bind(TextBox.TextProperty, new Binding("StartText") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
-            startBox.BindClass("bad", new Binding("StartInvalid"), null);
+            startBox.Bind(TextBox.TextProperty, new Binding("Start") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
+            startBox.BindClass("bad", new Binding("StartIsBad"), null);
             startBox.PlaceholderText = "Start";
             startBox.Bind(ToolTip.TipProperty, new Binding("DateHint"));
             grid.Children.Add(startBox);
 
             var endBox = new TextBox();
             Grid.SetColumn(endBox, 1);
-            endBox.Bind(TextBox.TextProperty, new Binding("EndText") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
-            endBox.BindClass("bad", new Binding("EndInvalid"), null);
+            endBox.Bind(TextBox.TextProperty, new Binding("End") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
+            endBox.BindClass("bad", new Binding("EndIsBad"), null);
             endBox.PlaceholderText = "Still";
             endBox.Bind(ToolTip.TipProperty, new Binding("DateHint"));
             grid.Children.Add(endBox);
@@ -64,7 +64,7 @@ public partial class DivisionEditor : UserControl
             var typeBox = new ComboBox();
             Grid.SetColumn(typeBox, 3);
             typeBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("TypeChoices"));
-            typeBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedType"));
+            typeBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Type"));
             typeBox.HorizontalAlignment = HorizontalAlignment.Stretch;
             typeBox.Bind(ItemsControl.ItemTemplateProperty, typeBox.GetResourceObservable("TypeChoiceTemplate"));
             grid.Children.Add(typeBox);
@@ -81,7 +81,7 @@ public partial class DivisionEditor : UserControl
             parentBox.Bind(AutoCompleteBox.ItemTemplateProperty, parentBox.GetResourceObservable("DivisionChoiceTemplate"));
             parentBox.MinimumPrefixLength = 1;
             parentBox.PlaceholderText = "As before";
-            parentBox.Bind(ToolTip.TipProperty, new Binding("ParentSummary"));
+            parentBox.Bind(ToolTip.TipProperty, new Binding("ParentName"));
             parentBox.BindClass("missing", new Binding("ParentMissing"), null);
             grid.Children.Add(parentBox);
 
@@ -112,7 +112,7 @@ public partial class DivisionEditor : UserControl
             grid.Children.Add(removeButton);
 
             var parentLine = new TextBlock();
-            parentLine.Bind(TextBlock.TextProperty, new Binding("ParentSummary") { StringFormat = "Within: {0}" });
+            parentLine.Bind(TextBlock.TextProperty, new Binding("ParentName") { StringFormat = "Within: {0}" });
             parentLine.Classes.Add("small");
             parentLine.BindClass("warning", new Binding("ParentMissing"), null);
             parentLine.Margin = new Thickness(2.0, 0.0, 0.0, 0.0);
@@ -132,13 +132,13 @@ public partial class DivisionEditor : UserControl
 
             var civilPanel = new StackPanel();
             civilPanel.Spacing = 4.0;
-            civilPanel.Bind(Visual.IsVisibleProperty, new Binding("ShowCivilParents"));
+            civilPanel.Bind(Visual.IsVisibleProperty, new Binding("ShowsWithin"));
             var civilLabel = new TextBlock();
             civilLabel.Classes.Add("small");
             civilLabel.Text = "Civil units it lay within (church units)";
             civilPanel.Children.Add(civilLabel);
             var civilList = new IdListEditor();
-            civilList.Bind(StyledElement.DataContextProperty, new Binding("CivilParents"));
+            civilList.Bind(StyledElement.DataContextProperty, new Binding("Within"));
             civilPanel.Children.Add(civilList);
             rowStack.Children.Add(civilPanel);
 

@@ -56,9 +56,9 @@ public partial class MainView : UserControl
     {
         var button = new Button();
         button.Classes.Add("menu-row");
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenPackCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenRecentCommand")
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl), Tree = TreeType.Logical },
         });
         button.Bind(Button.CommandParameterProperty, new Binding());
         button.Bind(ToolTip.TipProperty, new Binding("Description"));

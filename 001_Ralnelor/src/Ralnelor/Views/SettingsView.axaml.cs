@@ -14,9 +14,7 @@ namespace Ralnelor.Views;
 
 public partial class SettingsView : UserControl
 {
-    private partial class XamlClosure_16
-    {
-        public static object Build_15(IServiceProvider provider)
+        private static Panel BuildLicenceTextsPanel()
         {
             var panel = new StackPanel();
             panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
@@ -24,13 +22,13 @@ public partial class SettingsView : UserControl
             return panel;
         }
 
-        public static object Build_16(IServiceProvider provider)
+        private static Control BuildLicenceTextItem()
         {
             var button = new Button();
             button.Classes.Add("link");
             button.Classes.Add("licence-text");
             button.BindClass("shown", new Binding("IsShown"), null);
-            button.Bind(Button.CommandProperty, new Binding("DataContext.ToggleLicenceCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.ToggleTextCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -66,11 +64,10 @@ public partial class SettingsView : UserControl
             return button;
         }
 
-        public static object Build_17(IServiceProvider provider)
+        private static Control BuildLicenceLine()
         {
             var text = new TextBlock();
             text.Bind(TextBlock.TextProperty, new Binding());
             return text;
         }
-    }
 }

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -10,6 +11,8 @@ using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Styling;
 using Ralnelor.Controls;
+using Ralnelor.Services;
+using Ralnelor.ViewModels;
 
 namespace Ralnelor.Views;
 
@@ -170,7 +173,7 @@ public partial class SettingsView : UserControl
     private static Control BuildHeader()
     {
         var title = Classed(new TextBlock(), "h2");
-        title.Bind(TextBlock.TextProperty, new Binding("CategoryTitle"));
+        title.Bind(TextBlock.TextProperty, new Binding("CategoryName"));
 
         var note = Classed(new TextBlock { Text = "Changes apply immediately and are saved on this device." }, "muted");
         note.Bind(Visual.IsVisibleProperty, new Binding("ShowsSaveNote"));
@@ -197,25 +200,25 @@ public partial class SettingsView : UserControl
     private static Control BuildAppearancePage()
     {
         var followHelp = Classed(new TextBlock(), "muted", "setting-help");
-        followHelp.Bind(TextBlock.TextProperty, new Binding("FollowSolnolioHelp"));
+        followHelp.Bind(TextBlock.TextProperty, new Binding("FollowHelp"));
         var followText = SettingText("Look like Ættir");
         followText.Children.Add(followHelp);
 
         var custom = Card(Stack(
             Row(SettingText("Theme", "System follows the light or dark setting of your computer."),
-                Segmented("Themes", "SelectedTheme")),
+                Segmented("ThemeOptions", "Theme")),
             Separator(),
             Row(SettingText("Colors", "The same sets of colors as Ættir."),
-                Segmented("ColorSets", "SelectedColorSet")),
+                Segmented("ColorOptions", "Colors")),
             Separator(),
-            Row(SettingText("Corners"), Segmented("CornerOptions", "SelectedCorners")),
+            Row(SettingText("Corners"), Segmented("CornerOptions", "Corners")),
             Separator(),
-            Row(SettingText("Depth"), Segmented("DepthOptions", "SelectedDepth")),
+            Row(SettingText("Depth"), Segmented("DepthOptions", "Depth")),
             Separator(),
-            Row(SettingText("Text font"), FontPicker("TextFonts", "SelectedTextFont")),
+            Row(SettingText("Text font"), FontPicker("TextFonts", "TextFont")),
             Separator(),
-            Row(SettingText("Heading font"), FontPicker("HeadingFonts", "SelectedHeadingFont"))));
-        custom.Bind(InputElement.IsEnabledProperty, new Binding("IsCustomLook"));
+            Row(SettingText("Heading font"), FontPicker("HeadingFonts", "HeadingFont"))));
+        custom.Bind(InputElement.IsEnabledProperty, new Binding("OwnAppearance"));
 
         var zoom = new TextBlock
         {
@@ -223,7 +226,7 @@ public partial class SettingsView : UserControl
             MinWidth = 48,
             TextAlignment = TextAlignment.Center
         };
-        zoom.Bind(TextBlock.TextProperty, new Binding("ZoomText"));
+        zoom.Bind(TextBlock.TextProperty, new Binding("ScaleText"));
 
         var size = Card(Row(
             SettingText("Size", "Ctrl+Plus and Ctrl+Minus change it, Ctrl+0 resets it. Changing it here stops following Ættir's size."),
@@ -231,7 +234,7 @@ public partial class SettingsView : UserControl
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
-                Children = { CommandButton("−", "ZoomOutCommand"), zoom, CommandButton("+", "ZoomInCommand") }
+                Children = { CommandButton("−", "ScaleDownCommand"), zoom, CommandButton("+", "ScaleUpCommand") }
             }));
 
         return Page("IsAppearancePage",
@@ -243,16 +246,16 @@ public partial class SettingsView : UserControl
     private static Control BuildFolderPage()
     {
         var folder = new TextBox { PlaceholderText = "The folder of Ættir's repository" };
-        folder.Bind(TextBox.TextProperty, new Binding("SourceFolder") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
+        folder.Bind(TextBox.TextProperty, new Binding("SolnolioFolder") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
 
-        var browse = CommandButton("Browse…", "BrowseSourceFolderCommand");
+        var browse = CommandButton("Browse…", "BrowseSolnolioCommand");
         Grid.SetColumn(browse, 1);
 
         var status = Classed(new TextBlock { TextWrapping = TextWrapping.Wrap }, "small");
-        status.Bind(TextBlock.TextProperty, new Binding("SourceFolderStatus"));
-        status.BindClass("ok", new Binding("IsSourceFolderOk"), null);
+        status.Bind(TextBlock.TextProperty, new Binding("SolnolioStatus"));
+        status.BindClass("ok", new Binding("SolnolioFolderOk"), null);
 
-        return Page("IsFolderPage",
+        return Page("IsSolnolioPage",
             Card(new StackPanel
             {
                 Spacing = 10,
@@ -274,20 +277,40 @@ public partial class SettingsView : UserControl
     {
         var rules = new ItemsControl();
         rules.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rules"));
+        rules.ItemTemplate = new FuncDataTemplate<RuleOption>((_, _) => BuildRuleRow());
 
-        return Page("IsHintsPage",
+        return Page("IsChecksPage",
             Card(Stack(Row(
                 SettingText("Show hints", "Hints point to data that could be more complete, such as an event whose other side is not recorded."),
                 Toggle(new Binding("ShowHints"))))),
             Card(rules));
     }
 
+    /// <summary>One validation rule: its name, how much it matters and what it checks, with its switch.</summary>
+    private static Control BuildRuleRow()
+    {
+        var name = Classed(new TextBlock(), "setting-name");
+        name.Bind(TextBlock.TextProperty, new Binding("Rule.Label"));
+        var severity = Classed(new TextBlock { VerticalAlignment = VerticalAlignment.Center }, "muted", "small");
+        severity.Bind(TextBlock.TextProperty, new Binding("SeverityText"));
+        var help = Classed(new TextBlock { TextWrapping = TextWrapping.Wrap }, "muted", "setting-help");
+        help.Bind(TextBlock.TextProperty, new Binding("Rule.Description"));
+
+        var text = Classed(new StackPanel(), "setting-text");
+        text.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { name, severity } });
+        text.Children.Add(help);
+
+        var toggle = Toggle(new Binding("IsOn"));
+        toggle.Bind(AutomationProperties.NameProperty, new Binding("Rule.Label"));
+        return Row(text, toggle);
+    }
+
     private static Control BuildPrivacyPage()
     {
-        return Page("IsPrivacyPage",
+        return Page("IsEditingPage",
             Card(Stack(
                 Row(SettingText("Keep recovery copies", "A copy of unsaved changes is kept in Staðr's own folder (not beside the pack), and offered again if Staðr closes without saving them."),
-                    Toggle(new Binding("KeepRecoveryCopies"))),
+                    Toggle(new Binding("RecoveryCopies"))),
                 Separator(),
                 Row(SettingText("Online lookups", "Offer to look up coordinates and boundaries on OpenStreetMap, and countries on Wikidata and Wikimedia Commons. Only what you search for is sent."),
                     Toggle(new Binding("OnlineLookups"))),
@@ -302,7 +325,7 @@ public partial class SettingsView : UserControl
         version.Bind(TextBlock.TextProperty, new Binding("About.Version") { FallbackValue = "" });
 
         var details = Classed(new SelectableTextBlock { TextWrapping = TextWrapping.Wrap }, "muted", "small-help");
-        details.Bind(TextBlock.TextProperty, new Binding("About.Details") { FallbackValue = "" });
+        details.Bind(TextBlock.TextProperty, new Binding("About.Platform") { FallbackValue = "" });
 
         var intro = Card(new StackPanel
         {
@@ -323,7 +346,7 @@ public partial class SettingsView : UserControl
             }
         });
 
-        var checkOnStartup = Toggle(new Binding("Updates.CheckOnStartup") { FallbackValue = false });
+        var checkOnStartup = Toggle(new Binding("Updates.CheckAtStart") { FallbackValue = false });
         AutomationProperties.SetName(checkOnStartup, "Look for new versions when Staðr starts");
 
         var startupText = SettingText("Look for new versions when Staðr starts");
@@ -354,13 +377,13 @@ public partial class SettingsView : UserControl
                 }
             }
         }, "link");
-        download.Bind(Control.TagProperty, new Binding("Updates.DownloadUrl") { FallbackValue = "" });
+        download.Bind(Control.TagProperty, new Binding("Updates.DownloadPage") { FallbackValue = "" });
         download.Click += OpenLink;
-        download.Bind(Visual.IsVisibleProperty, new Binding("Updates.HasDownload") { FallbackValue = false });
-        download.Bind(ToolTip.TipProperty, new Binding("Updates.DownloadUrl") { FallbackValue = "" });
+        download.Bind(Visual.IsVisibleProperty, new Binding("Updates.ShowsDownloadPage") { FallbackValue = false });
+        download.Bind(ToolTip.TipProperty, new Binding("Updates.DownloadPage") { FallbackValue = "" });
 
         var check = Classed(new Button { Content = "Look for a new version" }, "outlined");
-        check.Bind(Button.CommandProperty, new Binding("Updates.CheckCommand") { FallbackValue = null });
+        check.Bind(Button.CommandProperty, new Binding("Updates.CheckNowCommand") { FallbackValue = null });
 
         var updates = new StackPanel
         {
@@ -374,7 +397,7 @@ public partial class SettingsView : UserControl
                     Row(Classed(new StackPanel { Children = { updateStatus, download } }, "setting-text"), check)))
             }
         };
-        updates.Bind(Visual.IsVisibleProperty, new Binding("CanUpdate"));
+        updates.Bind(Visual.IsVisibleProperty, new Binding("HasUpdates"));
 
         var creditsIntro = Classed(new TextBlock
         {
@@ -383,7 +406,8 @@ public partial class SettingsView : UserControl
         }, "muted");
 
         var credits = new ItemsControl();
-        credits.Bind(ItemsControl.ItemsSourceProperty, new Binding("About.Credits") { FallbackValue = null });
+        credits.Bind(ItemsControl.ItemsSourceProperty, new Binding("About.Groups") { FallbackValue = null });
+        credits.ItemTemplate = new FuncDataTemplate<CreditGroupRow>((_, _) => (Control)XamlClosure_16.Build_13(null!));
 
         return Page("IsAboutPage", intro, updates, creditsIntro, credits);
     }
@@ -442,6 +466,7 @@ public partial class SettingsView : UserControl
         var list = Classed(new ListBox(), "segmented");
         list.Bind(ItemsControl.ItemsSourceProperty, new Binding(items));
         list.Bind(ListBox.SelectedItemProperty, new Binding(selected));
+        list.DisplayMemberBinding = new Binding(nameof(AppearanceOption.Name));
         return list;
     }
 
@@ -450,6 +475,12 @@ public partial class SettingsView : UserControl
         var picker = new ComboBox { MinWidth = 220 };
         picker.Bind(ItemsControl.ItemsSourceProperty, new Binding(items));
         picker.Bind(ComboBox.SelectedItemProperty, new Binding(selected));
+        // Each font is shown in itself.
+        picker.ItemTemplate = new FuncDataTemplate<FontOption>((_, _) => new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding(nameof(FontOption.Name)),
+            [!TextBlock.FontFamilyProperty] = new Binding(nameof(FontOption.PreviewFamily)),
+        });
         return picker;
     }
 

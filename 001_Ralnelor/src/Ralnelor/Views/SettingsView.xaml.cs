@@ -9,14 +9,14 @@ public partial class SettingsView : UserControl
 {
     public SettingsView() => InitializeComponent();
 
-    private async void OpenLink(object? sender, RoutedEventArgs e)
+    private static async void OpenLink(object? sender, RoutedEventArgs e)
     {
         if (sender is not Control { Tag: string target } ||
             !Uri.TryCreate(target, UriKind.Absolute, out var uri) ||
             uri.Scheme is not ("http" or "https"))
             return;
 
-        var launcher = TopLevel.GetTopLevel(this)?.Launcher;
+        var launcher = TopLevel.GetTopLevel(sender as Control)?.Launcher;
         if (launcher is not null)
             await launcher.LaunchUriAsync(uri);
     }

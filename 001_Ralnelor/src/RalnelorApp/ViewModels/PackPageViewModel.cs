@@ -39,7 +39,7 @@ public sealed partial class PackPageViewModel : ObservableObject
 
     // — Country —
 
-    public string Country
+    public string Name
     {
         get => Pack.Country;
         set { Pack.Country = value; _document.Edited("Changed the country's name"); }
@@ -91,7 +91,7 @@ public sealed partial class PackPageViewModel : ObservableObject
     // — Version and country code —
 
     [RelayCommand]
-    void Bump(string part)
+    void RaiseVersion(string part)
     {
         var v = Pack.Version.Split('.').Select(p => int.TryParse(p, NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : 0)
             .Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
@@ -108,7 +108,7 @@ public sealed partial class PackPageViewModel : ObservableObject
     }
 
     [RelayCommand]
-    void ApplyId()
+    void ChangeCountryCode()
     {
         var text = IdText.Trim().ToUpperInvariant();
         IdText = text;
@@ -234,7 +234,7 @@ public sealed partial class PackPageViewModel : ObservableObject
     }
 
     [RelayCommand]
-    async Task OpenFileAsync(string which)
+    async Task OpenImageAsync(string which)
     {
         var reference = which == "flag" ? Pack.FlagRef : Pack.CoatOfArmsRef;
         if (GeometryFiles.Resolve(_document.Path, Pack.Id, reference) is { } path &&

@@ -205,6 +205,135 @@ public sealed partial class VectorTiles
         return new TileKey(tile.Zoom - drop, tile.X >> drop, tile.Y >> drop);
     }
 
+    /// <summary>
+    /// Brings a tile into memory: from the cache when it is there and fresh, else from the server while a
+    /// drawing still wants it, else from a stale cached copy. A tile that does not come is not asked for
+    /// again for a while, and a server that does not answer at all is not asked for anything for a while.
+    /// </summary>
+    private async Task LoadAsync(TileKey tile)
+    {
+        try
+        {
+            string server = Server;
+            TileKey source = Within(tile, MaxZoom);
+            if (server.Length == 0)
+            {
+                return;
+            }
+
+            byte[]? data = null;
+            bool fresh = false;
+            if (_cache is not null && await _cache.ReadAsync(server, source, CancellationToken.None).ConfigureAwait(false) is { } cached)
+            {
+                data = cached.Data;
+                fresh = DateTimeOffset.UtcNow - cached.ModifiedUtc < Stale;
+            }
+
+            bool nothingHere = false;
+            byte[]? fetched = null;
+            if (!fresh)
+            {
+                await _fetching.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    bool offline;
+                    lock (_lock)
+                    {
+                        offline = DateTime.UtcNow < _offlineUntil;
+                    }
+                    if (!offline && StillAsked(tile))
+                    {
+                        (fetched, nothingHere) = await FetchAsync(server, source).ConfigureAwait(false);
+                        data = fetched ?? data;
+                    }
+                    else if (data is null)
+                    {
+                        return;
+                    }
+                }
+                finally
+                {
+                    _fetching.Release();
+                }
+            }
+
+            if (data is null && !nothingHere)
+            {
+                lock (_lock)
+                {
+                    _failed[tile] = DateTime.UtcNow;
+                }
+                return;
+            }
+
+            // Read and sorted here; the geometries belong to the UI thread, so they are made there.
+            VectorTilePaints? paints = data is null ? null
+                : VectorMapStyle.Sort(VectorTileReader.Read(data, VectorMapStyle.Layers.Contains), source.Zoom, tolerance: 2, _nameKey);
+            // Only a tile that could be read is kept, so a damaged one is fetched again rather than read again.
+            if (fetched is not null && _cache is not null)
+            {
+                await _cache.WriteAsync(server, source, fetched).ConfigureAwait(false);
+            }
+            _onUiThread(() =>
+            {
+                VectorTileDrawing drawing = paints is null ? VectorTileDrawing.None : Build(source, paints);
+                lock (_lock)
+                {
+                    _failed.Remove(tile);
+                    Keep(tile, drawing);
+                }
+                PostLoaded();
+            });
+        }
+        catch (InvalidDataException)
+        {
+            // A tile that cannot be read draws nothing until it is tried again.
+            lock (_lock)
+            {
+                _failed[tile] = DateTime.UtcNow;
+            }
+        }
+        finally
+        {
+            lock (_lock)
+            {
+                _loading.Remove(tile);
+            }
+        }
+    }
+
+    /// <summary>One tile from the server: its bytes, or none with whether the server said there is nothing there.</summary>
+    private async Task<(byte[]? Data, bool NothingHere)> FetchAsync(string server, TileKey source)
+    {
+        try
+        {
+            using HttpResponseMessage response = await _http.GetAsync(AddressOf(server, source)).ConfigureAwait(false);
+            lock (_lock)
+            {
+                _failuresInARow = 0;
+            }
+            if (response.StatusCode is System.Net.HttpStatusCode.NotFound or System.Net.HttpStatusCode.NoContent)
+            {
+                return (null, true);
+            }
+            if (!response.IsSuccessStatusCode)
+            {
+                return (null, false);
+            }
+            return (Unpacked(await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false)), false);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        {
+            // No answer at all: the longer the server stays silent, the longer it is left alone.
+            lock (_lock)
+            {
+                _failuresInARow++;
+                _offlineUntil = DateTime.UtcNow + Offline * Math.Min(_failuresInARow, 10);
+            }
+            return (null, false);
+        }
+    }
+
     /// <summary>A tile server answers with what the tile is packed in as well as with it; what is kept, and what is read through the same connection, is the one inside.</summary>
     internal static byte[] Unpacked(byte[] data)
     {
@@ -218,7 +347,7 @@ public sealed partial class VectorTiles
         return output.ToArray();
     }
 
-    /// <summary>The geometries of one tile's drawing; built off the UI thread, without styling them to any theme, which the control does.</summary>
+    /// <summary>The geometries of one tile's drawing; built on the UI thread, which Avalonia geometries belong to, without styling them to any theme, which the control does.</summary>
     private static VectorTileDrawing Build(TileKey key, VectorTilePaints paints)
     {
         List<(MapPaint Paint, Geometry Geometry)> layers = [];

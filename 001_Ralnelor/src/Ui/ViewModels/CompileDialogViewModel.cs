@@ -8,6 +8,8 @@ namespace Ralnelor.ViewModels;
 /// </summary>
 public sealed partial class CompileDialogViewModel : DialogViewModel
 {
+    public CompileDialogViewModel(string title) => Title = title;
+
     public ObservableCollection<string> Output { get; } = new ObservableCollection<string>();
 
     [ObservableProperty]

@@ -41,7 +41,7 @@ public class App : Application
         var vectors = new VectorTiles(
             action => Avalonia.Threading.Dispatcher.UIThread.Post(action,
                 Avalonia.Threading.DispatcherPriority.Background),
-            () => settings.OnlineMaps ? "https://tiles.example/tiles/{z}/{x}/{y}.mvt" : "",
+            () => settings.OnlineMaps ? settings.MapTileServer : "",
             tiles,
             null);
 

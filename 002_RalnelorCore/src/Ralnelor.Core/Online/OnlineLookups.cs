@@ -15,12 +15,18 @@ public sealed class OnlineLookups : IDisposable {
   private readonly SemaphoreSlim _nominatimGate = new(1, 1);
   private readonly Dictionary<string, IReadOnlyList<GeoResult>> _cache = [];
   private DateTime _lastNominatim = DateTime.MinValue;
+  private readonly string? _server;
 
   /// <param name="handler">
   /// A message handler to use instead of creating one — lets tests drive the client with a scripted
   /// responder. null (the default) uses the standard HTTP handler.
   /// </param>
-  public OnlineLookups(HttpMessageHandler? handler = null) {
+  /// <param name="server">
+  /// The base address of a server that answers in the services' place (the same paths and queries);
+  /// null or empty asks the public services.
+  /// </param>
+  public OnlineLookups(HttpMessageHandler? handler = null, string? server = null) {
+    _server = string.IsNullOrWhiteSpace(server) ? null : server.Trim().TrimEnd('/');
     _http = handler is null ? new HttpClient() : new HttpClient(handler);
     _http.Timeout = TimeSpan.FromSeconds(30);
     _http.DefaultRequestHeaders.UserAgent.ParseAdd("Ralnelor/0.1 (PlacePack editor, companion to the Solnolio genealogy app)");
@@ -50,7 +56,7 @@ public sealed class OnlineLookups : IDisposable {
       var wait = _lastNominatim.AddMilliseconds(1100) - DateTime.UtcNow;
       if (wait > TimeSpan.Zero) await Task.Delay(wait, cancel).ConfigureAwait(false);
 
-      using var response = await _http.GetAsync(url, cancel).ConfigureAwait(false);
+      using var response = await _http.GetAsync(At(url), cancel).ConfigureAwait(false);
       _lastNominatim = DateTime.UtcNow;
       if (!response.IsSuccessStatusCode)
         throw new LookupException($"OpenStreetMap answered {(int)response.StatusCode} {response.ReasonPhrase}.");
@@ -91,12 +97,42 @@ public sealed class OnlineLookups : IDisposable {
     return places;
   }
 
+  // The public address, or the same path and query on the server the settings name instead.
+  private string At(string url) => _server is null ? url : _server + new Uri(url).PathAndQuery;
+
   private async Task<JsonDocument> GetJsonAsync(string url, CancellationToken cancel) {
-    using var response = await _http.GetAsync(url, cancel).ConfigureAwait(false);
+    using var response = await _http.GetAsync(At(url), cancel).ConfigureAwait(false);
     if (!response.IsSuccessStatusCode)
       throw new LookupException($"{new Uri(url).Host} answered {(int)response.StatusCode}. Try again later.");
     await using var stream = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false);
     return await JsonDocument.ParseAsync(stream, cancellationToken: cancel).ConfigureAwait(false);
+  }
+
+  /// <summary>
+  /// What Wikidata has on the country with this ISO 3166-1 alpha-2 code, with the licence, maker and
+  /// credit of its flag and coat of arms from Wikimedia Commons.
+  /// </summary>
+  public async Task<CountryInfo> LookUpCountryAsync(string code, CancellationToken cancel = default) {
+    try {
+      CountryInfo country;
+      using (var answer = await GetJsonAsync("https://query.wikidata.org/sparql?format=json&query="
+               + Uri.EscapeDataString(CountryQuery(code.ToUpperInvariant())), cancel).ConfigureAwait(false))
+        country = ParseCountry(code, answer.RootElement)
+          ?? throw new LookupException($"Wikidata knows no country with the code {code}.");
+
+      var files = new[] { country.Flag, country.CoatOfArms }.OfType<CommonsFile>().ToList();
+      if (files.Count == 0) return country;
+      using var details = await GetJsonAsync("https://commons.wikimedia.org/w/api.php?action=query&format=json"
+          + "&formatversion=2&prop=imageinfo&iiprop=url%7Cextmetadata&titles="
+          + Uri.EscapeDataString(string.Join("|", files.Select(f => "File:" + f.Name))), cancel).ConfigureAwait(false);
+      var found = ParseCommonsFiles(details.RootElement);
+      return country with {
+        Flag = country.Flag is { } flag ? found.GetValueOrDefault(flag.Name, flag) : null,
+        CoatOfArms = country.CoatOfArms is { } arms ? found.GetValueOrDefault(arms.Name, arms) : null,
+      };
+    } catch (HttpRequestException ex) {
+      throw new LookupException("Could not reach Wikidata. Check the internet connection.", ex);
+    }
   }
 
   // The SPARQL query for one ISO 3166-1 alpha-2 code: labels, official and native names, official
@@ -222,7 +258,7 @@ public sealed class OnlineLookups : IDisposable {
   /// </summary>
   public async Task DownloadAsync(string url, string path, CancellationToken cancel = default) {
     try {
-      var bytes = await _http.GetByteArrayAsync(url, cancel).ConfigureAwait(false);
+      var bytes = await _http.GetByteArrayAsync(At(url), cancel).ConfigureAwait(false);
       Directory.CreateDirectory(Path.GetDirectoryName(path)!);
       await File.WriteAllBytesAsync(path, bytes, cancel).ConfigureAwait(false);
     } catch (HttpRequestException ex) {

@@ -20,6 +20,9 @@ public sealed partial record GeoResult(
     public string CoordinatesText =>
         string.Create(CultureInfo.InvariantCulture,
             $"{Lat:0.0000}, {Lng:0.0000}");
+
+    /// <summary>Whether the place came with a boundary to take.</summary>
+    public bool HasBoundary => Geometry is not null;
 }
 
 /// <summary>One spelling of a country's name, in the language, common and official.</summary>

@@ -10,7 +10,7 @@ public sealed partial class LicenceTextRow(LicenceText text) : ObservableObject
     public LicenceText Text { get; } = text;
 
     /// <summary>What the button is called.</summary>
-    public string Title => Text.Title;
+    public string Name => Text.Title;
 
     /// <summary>True while this one's text is the one being shown.</summary>
     [ObservableProperty]

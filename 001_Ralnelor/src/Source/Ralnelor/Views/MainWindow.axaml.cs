@@ -43,6 +43,7 @@ public partial class MainWindow : Window, IFileDialogs
             View.SetTitleBarInsets(0, 135);
         }
         RestorePlacement(viewModel.Settings.Window);
+        KeyBindings.AddRange(View.KeyBindings);   // the shortcuts also when what had the focus is gone (an undo rebuilds the list)
         Activated += async (_, _) => await viewModel.ActivatedAsync();
 
         if (viewModel.Updates is { } updates)

@@ -14,8 +14,8 @@ namespace Ralnelor.Services;
 /// <param name="LicenceUrl">A link to the licence itself.</param>
 /// <param name="Texts">The licence text or texts, shown whole.</param>
 public sealed record Credit(
-    string Name, string UsedFor, string Licence, string Notice, string Website, string LicenceUrl,
-    IReadOnlyList<LicenceText> Texts);
+    string Name, string UsedFor, string Licence, string Notice, string Website, string? LicenceUrl,
+    params IReadOnlyList<LicenceText> Texts);
 
 /// <summary>One text of a licence to show: the bundled resource, and what it belongs to.</summary>
 /// <param name="Title">What this text belongs to, such as code or data; empty when there is only one.</param>

@@ -178,7 +178,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// <summary>Takes one zoom step up or down from the current one.</summary>
     private void StepScale(int direction)
     {
-        int i = Array.FindIndex(Steps, s => s >= _settings.Appearance.Scale - 0.001);
+        int i = Array.FindIndex(Steps, s => s >= Scale - 0.001);
         i = Math.Clamp((i < 0 ? 3 : i) + direction, 0, Steps.Length - 1);
         _settings.Appearance.Scale = Steps[i];
         if (FollowSolnolio && SolnolioFound)

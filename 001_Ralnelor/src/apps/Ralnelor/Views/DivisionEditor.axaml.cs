@@ -14,6 +14,7 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using Ralnelor.Controls;
 using Ralnelor.Core.Model;
+using Row = Ralnelor.ViewModels.EventRow;
 
 namespace Ralnelor.Views
 {
@@ -51,7 +52,7 @@ namespace Ralnelor.Views
                             {
                                 UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
                             }.ProvideValue(prov));
-                            instance3.BindClass("bad", new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("HasDateError", static obj => ((Row)obj).HasDateError, null, typeof(bool)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov), null);
+                            instance3.BindClass("bad", new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("DateIsBad", static obj => ((Row)obj).DateIsBad, null, typeof(bool)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov), null);
                             instance3.PlaceholderText = "Date";
                             instance3.Bind(ToolTip.TipProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("DateError", static obj => ((Row)obj).DateError, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
                             instance3.EndInit();
@@ -61,10 +62,10 @@ namespace Ralnelor.Views
                             instance3.BeginInit();
                             instance2.Children.Add(instance3);
                             Grid.SetColumn(instance3, 1);
-                            instance3.Bind(ItemsControl.ItemsSourceProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("EventTypes", static obj => ((DivisionEditor)obj).EventTypes, null, typeof(IReadOnlyList<EventTypeInfo>)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            instance3.Bind(ItemsControl.ItemsSourceProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Ancestor(typeof(DivisionEditor), 0).Property(new ClrPropertyInfo("EventTypes", static obj => ((DivisionEditor)obj).EventTypes, null, typeof(IReadOnlyList<EventTypeInfo>)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
                             instance3.Bind(SelectingItemsControl.SelectedItemProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("Type", static obj => ((Row)obj).Type, static (obj, val) => ((Row)obj).Type = (EventTypeInfo)val, typeof(EventTypeInfo)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
                             instance3.HorizontalAlignment = HorizontalAlignment.Stretch;
-                            instance3.Bind(ToolTip.TipProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("TypeError", static obj => ((Row)obj).TypeError, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            instance3.Bind(ToolTip.TipProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("TypeHelp", static obj => ((Row)obj).TypeHelp, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
                             instance3.ItemTemplate = new FuncDataTemplate<EventTypeInfo>((_, _) => (Control)Build_3(prov));
                             instance3.EndInit();
                         }
@@ -75,7 +76,7 @@ namespace Ralnelor.Views
                             Grid.SetColumn(instance3, 2);
                             instance3.Classes.Add("small-help");
                             instance3.Classes.Add("muted");
-                            instance3.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("TypeError", static obj => ((Row)obj).TypeError, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            instance3.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("TypeHelp", static obj => ((Row)obj).TypeHelp, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
                             instance3.VerticalAlignment = VerticalAlignment.Center;
                             instance3.TextWrapping = TextWrapping.Wrap;
                             instance3.EndInit();

@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Ralnelor.Core.Model;
 using Ralnelor.ViewModels;
 
 namespace Ralnelor.Views;
@@ -13,4 +15,12 @@ public partial class DivisionEditor : UserControl
     }
 
     public Panel SectionsPanel => Sections;
+
+    /// <summary>The kinds of event an event row offers.</summary>
+    public IReadOnlyList<EventTypeInfo> EventTypes => EventRow.Types;
+
+    // The rows of the lists, built in code.
+    public static IDataTemplate PeriodRowTemplate { get; } = new FuncDataTemplate<PeriodRow>((_, _) => (Control)XamlClosure_10.Build_1(null!));
+    public static IDataTemplate EventRowTemplate { get; } = new FuncDataTemplate<EventRow>((_, _) => (Control)XamlClosure_10.Build_2(null!));
+    public static IDataTemplate ChildRowTemplate { get; } = new FuncDataTemplate<ChildRow>((_, _) => (Control)XamlClosure_10.Build_4(null!));
 }

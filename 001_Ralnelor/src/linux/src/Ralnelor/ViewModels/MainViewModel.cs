@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
     private bool _checkingFile;
 
     /// <summary>Lookups against the online services.</summary>
-    public OnlineLookups Lookups { get; } = new();
+    public OnlineLookups Lookups => field ??= new(server: Settings.LookupServer);
 
     /// <summary>The recent packs, openable from the toolbar.</summary>
     public System.Collections.ObjectModel.ObservableCollection<RecentPack> Recent { get; } = new();
@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
     public AppUpdatesViewModel? Updates { get; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasDocument), nameof(NoDocument))]
+    [NotifyPropertyChangedFor(nameof(HasPack), nameof(NoDocument))]
     public partial PackDocument? Document { get; private set; }
 
     [ObservableProperty]
@@ -89,7 +89,7 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
     [ObservableProperty]
     public partial IssuesPageViewModel? IssuesPage { get; private set; }
 
-    public bool HasDocument => Document is not null;
+    public bool HasPack => Document is not null;
     public bool NoDocument => Document is null;
 
     [ObservableProperty]
@@ -255,6 +255,42 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
     [RelayCommand]
     private Task SaveAsAsync() => SaveCoreAsync(saveAs: true);
 
+    /// <summary>Saves the pack, to a file asked for when saving as (or when it has none yet).
+    /// True when it was saved; a file that cannot be written is said, not thrown.</summary>
+    private async Task<bool> SaveCoreAsync(bool saveAs)
+    {
+        if (Document is not { } document)
+            return false;
+
+        var path = document.Path;
+        if (saveAs || path is null)
+        {
+            path = Files is null ? null
+                : await Files.SavePackAsync(document.Pack.Id + ".json", path is null ? null : Path.GetDirectoryName(path));
+            if (path is null)
+                return false;
+        }
+
+        try
+        {
+            document.Save(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await ShowDialogAsync(new MessageDialogViewModel
+            {
+                Title = "Could not save the pack",
+                Message = $"{Path.GetFileName(path)}: {ex.Message}",
+                CancelText = null,
+            });
+            return false;
+        }
+
+        Remember(path);
+        Notify($"Saved {Path.GetFileName(path)}.");
+        return true;
+    }
+
     [RelayCommand]
     private void Undo() => Document?.Undo();
 
@@ -262,7 +298,7 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
     private void Redo() => Document?.Redo();
 
     [RelayCommand]
-    private void ShowSection(string index)
+    private void SelectSection(string index)
     {
         SectionIndex = int.Parse(index, System.Globalization.CultureInfo.InvariantCulture);
     }

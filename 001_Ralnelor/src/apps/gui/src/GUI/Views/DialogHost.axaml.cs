@@ -33,8 +33,8 @@ namespace Ralnelor.Views
             fields.Children.Add(Field("Name", nameBox, 0, 0));
 
             var typeBox = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-            typeBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Types"));
-            typeBox.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedType"));
+            typeBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("TypeChoices"));
+            typeBox.Bind(ComboBox.SelectedItemProperty, new Binding("Type"));
             typeBox.ItemTemplate = this.FindResource("TypeChoiceTemplate") as IDataTemplate;
             fields.Children.Add(Field("Type", typeBox, 0, 1));
 
@@ -46,12 +46,12 @@ namespace Ralnelor.Views
                 MinimumPrefixLength = 1,
             };
             parentBox.Bind(AutoCompleteBox.TextProperty, new Binding("ParentText"));
-            parentBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("Divisions"));
+            parentBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("DivisionChoices"));
             parentBox.ItemTemplate = this.FindResource("DivisionChoiceTemplate") as IDataTemplate;
             fields.Children.Add(Field("Within", parentBox, 1, 0));
 
             var establishedBox = new TextBox { PlaceholderText = "yyyy-mm-dd, or a year" };
-            establishedBox.Bind(TextBox.TextProperty, new Binding("Established"));
+            establishedBox.Bind(TextBox.TextProperty, new Binding("StartText"));
             establishedBox.Bind(ToolTip.TipProperty, new Binding("EstablishedError"));
             fields.Children.Add(Field("Established", establishedBox, 1, 1));
 
@@ -59,7 +59,7 @@ namespace Ralnelor.Views
 
             var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
             message.Classes.Add("small");
-            message.Bind(TextBlock.TextProperty, new Binding("Message"));
+            message.Bind(TextBlock.TextProperty, new Binding("IdPreview"));
             dialog.Children.Add(message);
 
             var help = new TextBlock
@@ -81,7 +81,7 @@ namespace Ralnelor.Views
 
             var addButton = new Button { Content = "Add", IsDefault = true };
             addButton.Classes.Add("primary");
-            addButton.Bind(Button.CommandProperty, new Binding("AddCommand"));
+            addButton.Bind(Button.CommandProperty, new Binding("ConfirmCommand"));
             buttons.Children.Add(addButton);
 
             dialog.Children.Add(buttons);
