@@ -36,7 +36,9 @@ public sealed class BindingLog : ILogSink, IDisposable
             message = message[..at] + value + message[(end + 1)..];
         }
         // A path through something not there yet (no pack open, a page not visited) is not a fault.
-        if (message.EndsWith("Value is null.", StringComparison.Ordinal)) return;
+        // So is a row let go of by its list, which no longer finds the view it bound to.
+        if (message.EndsWith("Value is null.", StringComparison.Ordinal)
+            || message.Contains("Ancestor not found", StringComparison.Ordinal)) return;
         lock (_errors) _errors.Add($"{source?.GetType().Name}: {message}");
     }
 

@@ -238,7 +238,7 @@ public class MainWindowTests
         var undo = Shown<Button>(app).Single(b => ReferenceEquals(b.Command, vm.UndoCommand));
         Assert.Equal("Undo: Renamed the country (Ctrl+Z)", ToolTip.GetTip(undo));
 
-        app.Window.FocusManager!.ClearFocus();   // as when an undo rebuilds the list that had it
+        app.Window.FocusManager!.Focus(null!, NavigationMethod.Unspecified, KeyModifiers.None);   // nothing has it, as when an undo rebuilds the list that had it
         app.Window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
         app.Settle();
         Assert.Equal("Norway", vm.Document.Pack.Country);
