@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -35,10 +36,6 @@ public class MainWindowTests
         }
         Assert.True(condition());
     }
-
-    /// <summary>No binding names a member its source lacks (a path through a null is not one).</summary>
-    private static void Clean(BindingLog log) =>
-        Assert.DoesNotContain(log.Errors, e => !e.EndsWith(": Value is null."));
 
     private static void Edit(PackDocument document, string country)
     {
@@ -95,7 +92,7 @@ public class MainWindowTests
         Assert.Same(app.ViewModel.OpenRecentCommand, row.Command);
         row.Command!.Execute(row.CommandParameter);
         await Until(app, () => app.ViewModel.Document?.Path == sweden);
-        Clean(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -136,7 +133,7 @@ public class MainWindowTests
 
         Assert.Null(app.ViewModel.Document);
         Assert.False(app.ViewModel.HasDialog);
-        Clean(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -148,8 +145,15 @@ public class MainWindowTests
 
         var create = vm.NewPackCommand.ExecuteAsync(null);
         app.Settle();
-        var country = Shown<AutoCompleteBox>(app).Single();
-        country.SelectedItem = ((NewPackDialogViewModel)vm.Dialog!).Countries.First(c => c.Code == "NO");
+        Shown<AutoCompleteBox>(app).Single().Focus();
+        app.Window.KeyTextInput("Norw");
+        ListBoxItem? choice = null;
+        await Until(app, () => (choice = Shown<AutoCompleteBox>(app).Single().GetVisualDescendants().OfType<Popup>()
+            .Single().Child?.GetVisualDescendants().OfType<ListBoxItem>().SingleOrDefault()) is { IsArrangeValid: true });
+        var list = TopLevel.GetTopLevel(choice)!;
+        var at = choice!.TranslatePoint(new Point(4, 4), list)!.Value;
+        list.MouseDown(at, MouseButton.Left);   // picked with the mouse, as the country is lost that way otherwise
+        list.MouseUp(at, MouseButton.Left);
         Shown<TextBox>(app).Single(t => t.PlaceholderText == "The folder to keep the pack in").Text = app.Folder;
         Press(app, "Create");
         await Until(app, () => create.IsCompleted);
@@ -160,7 +164,7 @@ public class MainWindowTests
         Assert.True(vm.IsPackSection);
         Assert.False(vm.Document!.IsDirty);
         Assert.NotEmpty(PackReader.ReadFile(file).DivisionTypes!);
-        Clean(log);
+        log.AssertClean();
 
         var existing = WritePack(app.Folder, "SE", "Sverige as it was");
         create = vm.NewPackCommand.ExecuteAsync(null);
@@ -248,7 +252,7 @@ public class MainWindowTests
         app.Settle();
         Assert.Equal("Noreg", vm.Document.Pack.Country);
         Assert.True(vm.Document.IsDirty);
-        Clean(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -352,6 +356,6 @@ public class MainWindowTests
         app.Window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.Control);
         app.Settle();
         Assert.True(vm.IsDivisionsSection);
-        Clean(log);
+        log.AssertClean();
     }
 }

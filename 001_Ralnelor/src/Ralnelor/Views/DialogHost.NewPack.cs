@@ -28,8 +28,10 @@ public partial class DialogHost : UserControl
             PlaceholderText = "Type the country's name or code",
             MinimumPrefixLength = 1,
         };
-        countryBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("Countries"));
+        // The choice is bound before the list: when the dialog closes, the list empties and the box drops
+        // its choice, which must then no longer reach the dialog's country.
         countryBox.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("Country") { Mode = BindingMode.TwoWay });
+        countryBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("Countries"));
         FocusOnShow.SetIsEnabled(countryBox, true);
         dialog.Children.Add(Field("Country", countryBox, 0, 0));
 
