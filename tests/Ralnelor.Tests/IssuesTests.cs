@@ -142,7 +142,13 @@ public class IssuesTests
         Assert.Equal(0, o.Main.Document!.ErrorCount);
 
         // Settings > Checks turns one on again.
-        o.Main.SettingsPage.Rules.Single(r => r.Rule.Id == "types").IsOn = true;
+        var types = o.Main.SettingsPage.Rules.Single(r => r.Rule.Id == "types");
+        var shown = new List<string?>();
+        types.PropertyChanged += (_, e) => shown.Add(e.PropertyName);
+        o.Main.ToggleSettingsCommand.Execute(null);
+        Assert.Equal([nameof(types.IsOn)], shown);
+        Assert.False(types.IsOn);
+        types.IsOn = true;
         Assert.Equal(["summary"], o.Main.Settings.DisabledRules);
         Assert.Equal(["types"], o.Issues.Groups.Select(g => g.RuleId));
         log.AssertClean();

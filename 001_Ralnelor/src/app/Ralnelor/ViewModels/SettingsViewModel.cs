@@ -327,4 +327,7 @@ public sealed class RuleOption : ObservableObject
             _changed();
         }
     }
+
+    /// <summary>Shows the switch as the settings have it, after the Issues page turned the rule off.</summary>
+    public void Refresh() => OnPropertyChanged(nameof(IsOn));
 }

@@ -105,6 +105,12 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
     [ObservableProperty]
     private bool _isSettingsOpen;
 
+    partial void OnIsSettingsOpenChanged(bool value)
+    {
+        foreach (var rule in SettingsPage.Rules)
+            rule.Refresh();
+    }
+
     [ObservableProperty]
     public partial string? Notice { get; private set; }
 
