@@ -16,10 +16,7 @@ public partial class DialogHost : UserControl
         var dialog = new StackPanel();
         dialog.Classes.Add("dialog");
 
-        var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        title.Classes.Add("h2");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
-        dialog.Children.Add(title);
+        dialog.Children.Add(DialogTitle());
 
         var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
         message.Bind(TextBlock.TextProperty, new Binding("Message"));
@@ -47,22 +44,10 @@ public partial class DialogHost : UserControl
         removeReferences.Bind(Visual.IsVisibleProperty, new Binding("HasReferences"));
         dialog.Children.Add(removeReferences);
 
-        var buttons = new StackPanel();
-        buttons.Classes.Add("dialog-buttons");
-
-        var cancelButton = new Button { Content = "Cancel" };
-        cancelButton.Classes.Add("outlined");
-        cancelButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
-        buttons.Children.Add(cancelButton);
-
         var deleteButton = new Button { Content = "Delete" };
-        deleteButton.Classes.Add("primary");
         deleteButton.Classes.Add("danger");
-        deleteButton.Bind(Button.CommandProperty, new Binding("ConfirmCommand"));
         FocusOnShow.SetIsEnabled(deleteButton, true);
-        buttons.Children.Add(deleteButton);
-
-        dialog.Children.Add(buttons);
+        dialog.Children.Add(DialogButtons(deleteButton));
 
         return dialog;
     }

@@ -16,10 +16,7 @@ public partial class DialogHost : UserControl
         var dialog = new StackPanel();
         dialog.Classes.Add("dialog");
 
-        var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        title.Classes.Add("h2");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
-        dialog.Children.Add(title);
+        dialog.Children.Add(DialogTitle());
 
         var countryBox = new AutoCompleteBox
         {
@@ -60,20 +57,7 @@ public partial class DialogHost : UserControl
         file.Bind(Visual.IsVisibleProperty, new Binding("Country") { Converter = ObjectConverters.IsNotNull });
         dialog.Children.Add(file);
 
-        var buttons = new StackPanel();
-        buttons.Classes.Add("dialog-buttons");
-
-        var cancelButton = new Button { Content = "Cancel" };
-        cancelButton.Classes.Add("outlined");
-        cancelButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
-        buttons.Children.Add(cancelButton);
-
-        var createButton = new Button { Content = "Create", IsDefault = true };
-        createButton.Classes.Add("primary");
-        createButton.Bind(Button.CommandProperty, new Binding("ConfirmCommand"));
-        buttons.Children.Add(createButton);
-
-        dialog.Children.Add(buttons);
+        dialog.Children.Add(DialogButtons(new Button { Content = "Create", IsDefault = true }));
 
         return dialog;
     }

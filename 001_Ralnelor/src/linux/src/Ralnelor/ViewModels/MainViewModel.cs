@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
     private bool _checkingFile;
 
     /// <summary>Lookups against the online services.</summary>
-    public OnlineLookups Lookups => field ??= new(server: Settings.LookupServer);
+    public OnlineLookups Lookups { get; }
 
     /// <summary>The recent packs, openable from the toolbar.</summary>
     public System.Collections.ObjectModel.ObservableCollection<RecentPack> Recent { get; } = new();
@@ -42,6 +42,7 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
         AppearanceService appearance, VectorTiles? tiles = null, IAppUpdater? updater = null)
     {
         Settings = settings;
+        Lookups = new(server: settings.LookupServer);
         Tiles = tiles;
         _store = store;
         Paths = paths;

@@ -14,10 +14,7 @@ namespace Ralnelor.Views
             var dialog = new StackPanel();
             dialog.Classes.Add("dialog");
 
-            var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            title.Classes.Add("h2");
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
-            dialog.Children.Add(title);
+            dialog.Children.Add(DialogTitle());
 
             var fields = new Grid
             {
@@ -71,6 +68,23 @@ namespace Ralnelor.Views
             help.Classes.Add("muted");
             dialog.Children.Add(help);
 
+            dialog.Children.Add(DialogButtons(new Button { Content = "Add", IsDefault = true }));
+
+            return dialog;
+        }
+
+        // The dialog's title, as its view model has it.
+        private static TextBlock DialogTitle()
+        {
+            var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            title.Classes.Add("h2");
+            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            return title;
+        }
+
+        // Cancel, then the button that confirms the dialog.
+        private static StackPanel DialogButtons(Button confirm)
+        {
             var buttons = new StackPanel();
             buttons.Classes.Add("dialog-buttons");
 
@@ -79,14 +93,11 @@ namespace Ralnelor.Views
             cancelButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
             buttons.Children.Add(cancelButton);
 
-            var addButton = new Button { Content = "Add", IsDefault = true };
-            addButton.Classes.Add("primary");
-            addButton.Bind(Button.CommandProperty, new Binding("ConfirmCommand"));
-            buttons.Children.Add(addButton);
+            confirm.Classes.Add("primary");
+            confirm.Bind(Button.CommandProperty, new Binding("ConfirmCommand"));
+            buttons.Children.Add(confirm);
 
-            dialog.Children.Add(buttons);
-
-            return dialog;
+            return buttons;
         }
 
         private static StackPanel Field(string label, Control input, int row, int column)
