@@ -206,7 +206,7 @@ public class DivisionsTests
         using var log = new BindingLog();
         using var opened = new Opened();
 
-        opened.Page.NewDivisionCommand.Execute(null);
+        opened.App.Window.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
         var first = opened.Answer<NewDivisionDialogViewModel>(d =>
         {
             d.Name = "Buskerud";

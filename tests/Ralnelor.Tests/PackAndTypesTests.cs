@@ -92,7 +92,9 @@ public class PackAndTypesTests
     public void The_country_name_schema_description_and_attribution_are_edited_in_the_pack()
     {
         using var o = new Opened(("NO.json", Norway));
+        var heading = Section<PackView>(o, 1).GetVisualDescendants().OfType<SelectableTextBlock>().First(t => t.Classes.Contains("division-name"));
         o.Pack.Name = "Kingdom of Norway";
+        Assert.Equal("Kingdom of Norway", heading.Text);
         o.Pack.SchemaVersion = " ";
         o.Pack.Description = "Norway from 1837";
         o.Pack.Attribution = "Kartverket, CC BY 4.0";

@@ -34,6 +34,7 @@ public partial class MainView : UserControl
         KeyBindings.Add(Shortcut("Ctrl+S", "SaveCommand"));
         KeyBindings.Add(Shortcut("Ctrl+Shift+S", "SaveAsCommand"));
         KeyBindings.Add(Shortcut("Ctrl+O", "OpenPackCommand"));
+        KeyBindings.Add(Shortcut("Ctrl+N", "Divisions.NewDivisionCommand"));
         KeyBindings.Add(Shortcut("Ctrl+Z", "UndoCommand"));
         KeyBindings.Add(Shortcut("Ctrl+Y", "RedoCommand"));
         KeyBindings.Add(Shortcut("Ctrl+Shift+Z", "RedoCommand"));

@@ -42,7 +42,7 @@ public sealed partial class PackPageViewModel : ObservableObject
     public string Name
     {
         get => Pack.Country;
-        set { Pack.Country = value; _document.Edited("Changed the country's name"); }
+        set { Pack.Country = value; _document.Edited("Changed the country's name"); OnPropertyChanged(); }
     }
 
     public string Version
