@@ -27,6 +27,10 @@ public sealed class DesktopAppUpdater : IAppUpdater
     private readonly string _executable;
     private readonly InstallKind _kind;
     private readonly HttpClient _http;
+    // What an update replaces: the executable, or on macOS the .app it is in.
+    private readonly string _target;
+    // Tried when first asked, after a newer version is found, not each time Staðr starts.
+    private readonly Lazy<string?> _cannotInstall;
 
     internal DesktopAppUpdater(string channel, Uri? feed, string currentVersion, string executable,
         InstallKind kind, HttpClient http)
@@ -38,7 +42,8 @@ public sealed class DesktopAppUpdater : IAppUpdater
         _kind = kind;
         _http = http;
         DownloadPage = feed is null ? "" : new Uri(feed, "./").ToString();
-        CannotInstallReason = WhyNot(executable, kind == InstallKind.MacBundle ? Path.GetDirectoryName(Bundle) : Path.GetDirectoryName(executable));
+        _target = kind == InstallKind.MacBundle ? executable[..executable.IndexOf(".app/", StringComparison.Ordinal)] + ".app" : executable;
+        _cannotInstall = new(() => WhyNot(executable, Path.GetDirectoryName(_target)));
     }
 
     public static DesktopAppUpdater ForThisCopy(string channel)
@@ -63,9 +68,7 @@ public sealed class DesktopAppUpdater : IAppUpdater
 
     public string CurrentVersion { get; }
     public string DownloadPage { get; }
-    public string? CannotInstallReason { get; }
-
-    private string Bundle => _executable[.._executable.IndexOf(".app/", StringComparison.Ordinal)] + ".app";
+    public string? CannotInstallReason => _cannotInstall.Value;
 
     private static string? WhyNot(string executable, string? folder)
     {
@@ -75,7 +78,6 @@ public sealed class DesktopAppUpdater : IAppUpdater
             return "this copy runs through dotnet, so there is no build of its own to replace.";
         try
         {
-            File.Delete(Path.Combine(folder, ".stadr-write-test"));
             File.WriteAllBytes(Path.Combine(folder, ".stadr-write-test"), []);
             File.Delete(Path.Combine(folder, ".stadr-write-test"));
             return null;
@@ -123,8 +125,7 @@ public sealed class DesktopAppUpdater : IAppUpdater
             throw new InvalidOperationException(reason);
 
         // Everything is put beside what it replaces, so that the last step is a move within one disk.
-        var target = _kind == InstallKind.MacBundle ? Bundle : _executable;
-        var folder = Path.GetDirectoryName(target)!;
+        var folder = Path.GetDirectoryName(_target)!;
         var download = Path.Combine(folder, $".stadr-{update.Version}.download");
         var staging = Path.Combine(folder, $".stadr-{update.Version}");
         try
@@ -164,17 +165,17 @@ public sealed class DesktopAppUpdater : IAppUpdater
                 await using (var gz = new GZipStream(File.OpenRead(download), CompressionMode.Decompress))
                     await TarFile.ExtractToDirectoryAsync(gz, staging, overwriteFiles: true, CancellationToken.None);
 
-                var name = Path.GetFileName(target);
+                var name = Path.GetFileName(_target);
                 if (!Path.Exists(Path.Combine(staging, name)))
                     throw new InvalidOperationException($"The download holds no {name}.");
 
                 if (_kind == InstallKind.MacBundle)
                 {
-                    if (Directory.Exists(target + ".old"))
-                        Directory.Delete(target + ".old", recursive: true);
-                    Directory.Move(target, target + ".old");
-                    Directory.Move(Path.Combine(staging, name), target);
-                    Directory.Delete(target + ".old", recursive: true);
+                    if (Directory.Exists(_target + ".old"))
+                        Directory.Delete(_target + ".old", recursive: true);
+                    Directory.Move(_target, _target + ".old");
+                    Directory.Move(Path.Combine(staging, name), _target);
+                    Directory.Delete(_target + ".old", recursive: true);
                 }
                 else
                 {
