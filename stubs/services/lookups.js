@@ -96,7 +96,7 @@ const filePath = name => 'http://commons.wikimedia.org/wiki/Special:FilePath/' +
 // The SPARQL JSON answer to CountryQuery: one row for each label, official name, own name, language, flag and
 // the capital's location of the country holding the ISO code.
 function sparql(res, q) {
-  const { countries, cities, flags } = load();
+  const { countries, cities } = load();
   const langs = require('langs');
   const code = (/wdt:P297\s+"([^"]*)"/.exec(q.get('query') || '') || [])[1] || '';
   const c = countries.find(x => x.cca2 === code.toUpperCase() && x.ccn3);
@@ -117,7 +117,7 @@ function sparql(res, q) {
       row('native', text(n.common, short(l3)));
     }
     for (const l3 of Object.keys(c.languages || {})) row('language', { type: 'literal', value: short(l3) });
-    if (fs.existsSync(path.join(flags, c.cca2.toLowerCase() + '.svg')))
+    if (flagOf(c.cca2))
       row('flag', { type: 'uri', value: filePath(flagName(c)) });
 
     const capital = cities.filter(t => t.country === c.cca2 && t.featureCode === 'PPLC')
@@ -132,12 +132,17 @@ function sparql(res, q) {
     { head: { vars: ['country', 'kind', 'value'] }, results: { bindings } });
 }
 
+// The flag file of a country code, if flag-icons has one.
+function flagOf(code) {
+  const file = path.join(load().flags, code.toLowerCase() + '.svg');
+  return fs.existsSync(file) ? file : null;
+}
+
 // The flag file a Commons file name stands for, if any.
 function flagFile(name) {
-  const { countries, flags } = load();
-  const c = countries.find(x => flagName(x) === name.replace(/_/g, ' '));
-  const file = c && path.join(flags, c.cca2.toLowerCase() + '.svg');
-  return file && fs.existsSync(file) ? { file, href: `/files/flags/4x3/${c.cca2.toLowerCase()}.svg` } : null;
+  const c = load().countries.find(x => flagName(x) === name.replace(/_/g, ' '));
+  const file = c && flagOf(c.cca2);
+  return file ? { file, href: `/files/flags/4x3/${c.cca2.toLowerCase()}.svg` } : null;
 }
 
 // Commons' imageinfo answer (formatversion=2): each file's address, licence, maker and whether it needs a credit.
@@ -175,8 +180,7 @@ function download(res, found) {
 }
 
 // Answers the lookups' addresses; returns false for any other, which server.js then handles.
-function handle(req, res, url) {
-  const u = typeof url === 'string' ? new URL(url, `http://${req.headers.host}`) : url;
+function handle(req, res, u) {
   if (req.method !== 'GET') return false;
   if (u.pathname === '/search') return search(res, u.searchParams), true;
   if (u.pathname === '/sparql') return sparql(res, u.searchParams), true;
@@ -185,8 +189,8 @@ function handle(req, res, url) {
     return download(res, flagFile(decodeURIComponent(u.pathname.slice('/wiki/Special:FilePath/'.length))));
   const flag = /^\/files\/flags\/4x3\/([a-z-]+)\.svg$/.exec(u.pathname);
   if (flag) {
-    const file = path.join(load().flags, flag[1] + '.svg');
-    return download(res, fs.existsSync(file) ? { file } : null);
+    const file = flagOf(flag[1]);
+    return download(res, file ? { file } : null);
   }
   return false;
 }
