@@ -82,7 +82,6 @@ public class PackValidatorTests
 
     [Theory]
     [InlineData("periods out of order", "periods")]
-    [InlineData("periods overlap", "periods")]
     [InlineData("summary", "summary")]
     [InlineData("missing parent", "references")]
     [InlineData("own pack link", "references")]
@@ -102,9 +101,10 @@ public class PackValidatorTests
     {
         var pack = Broken("periods overlap");
 
-        Validate(pack).Single().Fix!.Apply(pack);
+        Assert.True(Validate(pack).Single().Fix!.Apply(pack));
 
         Assert.Equal("1949-12-31", pack.Get(A).History[0].EndDate);
+        Assert.DoesNotContain(Validate(pack), i => i.RuleId == "periods");
     }
 
     [Fact]
@@ -118,7 +118,6 @@ public class PackValidatorTests
     }
 
     [Theory]
-    [InlineData(TypeSource.Pack, Severity.Error)]
     [InlineData(TypeSource.SolnolioOverlay, Severity.Error)]
     [InlineData(TypeSource.JoinedPack, Severity.Error)]
     [InlineData(TypeSource.Country, Severity.Warning)]

@@ -61,14 +61,7 @@ public class UndoHistoryTests
         _history.Undo();
         Assert.Equal("first", _history.UndoDescription);
         Assert.Equal("second", _history.RedoDescription);
-    }
 
-    [Fact]
-    public void Descriptions_StayRightAfterUndoingTwice()
-    {
-        Rename("One", "first");
-        Rename("Two", "second");
-        _history.Undo();
         _history.Undo();
         Assert.Equal("first", _history.RedoDescription);
 

@@ -36,6 +36,19 @@ public sealed class AppStart : IDisposable
         }
     }
 
+    /// <summary>Lets the window run until the condition holds, for what runs off its thread (or fails after a while).</summary>
+    public void Until(Func<bool> condition)
+    {
+        var end = DateTime.UtcNow.AddSeconds(10);
+        while (!condition() && DateTime.UtcNow < end)
+        {
+            Settle();
+            using var pause = new CancellationTokenSource(5);
+            Dispatcher.UIThread.MainLoop(pause.Token);   // its timers run as well
+        }
+        Assert.True(condition());
+    }
+
     public void Dispose()
     {
         Window.Close();

@@ -40,7 +40,7 @@ public class DivisionsTests
             PackPath = Path.Combine(Folder, "NO.json");
             File.WriteAllText(PackPath, pack);
             App = new AppStart(PackPath);
-            Until(() => Main.Divisions is not null);
+            App.Until(() => Main.Divisions is not null);
         }
 
         public string Folder { get; }
@@ -93,24 +93,6 @@ public class DivisionsTests
             App.Settle();
         }
 
-        /// <summary>Lets the window run until what was started off its thread is done.</summary>
-        public void Until(Func<bool> done)
-        {
-            for (var i = 0; i < 300 && !done(); i++)
-            {
-                Thread.Sleep(10);
-                App.Settle();
-            }
-            Assert.True(done());
-        }
-
-        /// <summary>The binding errors logged, but for rows of a list let go of when another division is opened.</summary>
-        public static void AssertClean(BindingLog log)
-        {
-            var errors = log.Errors.Where(e => !e.Contains("Ancestor not found")).ToList();
-            Assert.True(errors.Count == 0, string.Join("\n", errors));
-        }
-
         public void Dispose()
         {
             App.Dispose();
@@ -147,7 +129,7 @@ public class DivisionsTests
         opened.Page.AsTree = false;
         Assert.Equal(["Aker", "Akershus", "Bærum", "Oslo"], opened.Names);
         Assert.All(opened.Page.Rows, r => Assert.False(r.InTree));
-        Opened.AssertClean(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -233,7 +215,7 @@ public class DivisionsTests
         var saved = opened.Saved();
         Assert.Equal("Buskerud", Opened.In(saved, added.Id).Name);
         Assert.Contains(saved.Divisions, d => d.Name == "Drammen" && d.ParentId == added.Id);
-        Opened.AssertClean(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -251,7 +233,7 @@ public class DivisionsTests
         Assert.DoesNotContain("Oslo", opened.Names);
         var saved = opened.Saved();
         Assert.Empty(Assert.Single(Opened.In(saved, "no-kommune-aker").Events).ToIds);
-        Opened.AssertClean(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -345,7 +327,7 @@ public class DivisionsTests
 
         row.RemoveCommand.Execute(null);
         Assert.Empty(editor.Events);
-        Opened.AssertClean(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -398,7 +380,7 @@ public class DivisionsTests
         Assert.True(editor.HasInlineGeometry);
 
         editor.MoveBoundaryToFileCommand.Execute(null);
-        opened.Until(() => editor.GeometryStatus.StartsWith("Boundary from"));
+        opened.App.Until(() => editor.GeometryStatus.StartsWith("Boundary from"));
         Assert.True(File.Exists(Path.Combine(opened.Folder, "NO", "no-kommune-oslo.geojson")));
         Assert.False(editor.HasInlineGeometry);
         Assert.StartsWith("Boundary from no-kommune-oslo.geojson", editor.GeometryStatus);
@@ -406,7 +388,7 @@ public class DivisionsTests
         Assert.Equal(("no-kommune-oslo.geojson", false), (oslo.GeometryRef, oslo.Geometry.HasValue));
 
         editor.GeometryRef = "elsewhere.geojson";
-        opened.Until(() => editor.GeometryFileMissing);
+        opened.App.Until(() => editor.GeometryFileMissing);
         editor.GeometryRef = " ";
         Assert.Equal("No boundary.", editor.GeometryStatus);
         Assert.Null(Opened.In(opened.Saved(), "no-kommune-oslo").GeometryRef);

@@ -25,18 +25,6 @@ public class MainWindowTests
         return path;
     }
 
-    /// <summary>Runs the window's queue until the condition holds (or fails after a while).</summary>
-    private static async Task Until(AppStart app, Func<bool> condition)
-    {
-        var end = DateTime.UtcNow.AddSeconds(10);
-        while (!condition() && DateTime.UtcNow < end)
-        {
-            app.Settle();
-            await Task.Delay(10);
-        }
-        Assert.True(condition());
-    }
-
     private static void Edit(PackDocument document, string country)
     {
         document.Pack.Country = country;
@@ -67,7 +55,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task Ctrl_O_opens_the_picked_pack_and_remembers_it_with_its_neighbours()
+    public void Ctrl_O_opens_the_picked_pack_and_remembers_it_with_its_neighbours()
     {
         using var log = new BindingLog();
         using var app = new AppStart();
@@ -76,7 +64,7 @@ public class MainWindowTests
         app.ViewModel.Files = new Picks(norway);
 
         app.Window.KeyPressQwerty(PhysicalKey.O, RawInputModifiers.Control);
-        await Until(app, () => app.ViewModel.Document is not null);
+        app.Until(() => app.ViewModel.Document is not null);
 
         Assert.Equal(norway, app.ViewModel.Document!.Path);
         Assert.Equal(norway, app.ViewModel.Recent[0].Path);
@@ -91,25 +79,25 @@ public class MainWindowTests
         var row = view.PackMenu.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is RecentPack { Name: "SE" });
         Assert.Same(app.ViewModel.OpenRecentCommand, row.Command);
         row.Command!.Execute(row.CommandParameter);
-        await Until(app, () => app.ViewModel.Document?.Path == sweden);
+        app.Until(() => app.ViewModel.Document?.Path == sweden);
         log.AssertClean();
     }
 
     [AvaloniaFact]
-    public async Task The_last_pack_opens_at_start_and_a_recent_pack_that_has_gone_is_dropped()
+    public void The_last_pack_opens_at_start_and_a_recent_pack_that_has_gone_is_dropped()
     {
         using var app = new AppStart();
         var vm = app.ViewModel;
         var norway = WritePack(app.Folder, "NO", "Norway");
         vm.Settings.LastPack = norway;
         var start = vm.StartAsync(null);
-        await Until(app, () => start.IsCompleted);
+        app.Until(() => start.IsCompleted);
         Assert.Equal(norway, vm.Document?.Path);
 
         var gone = Path.Combine(app.Folder, "gone", "DK.json");
         vm.Settings.RecentPacks.Add(gone);
         var open = vm.OpenRecentCommand.ExecuteAsync(new RecentPack(gone));
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
 
         Assert.DoesNotContain(gone, vm.Settings.RecentPacks);
         Assert.Contains("no longer at", vm.Notice);
@@ -117,7 +105,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task A_file_that_is_not_a_pack_gives_the_could_not_open_message()
+    public void A_file_that_is_not_a_pack_gives_the_could_not_open_message()
     {
         using var log = new BindingLog();
         using var app = new AppStart();
@@ -125,11 +113,11 @@ public class MainWindowTests
         File.WriteAllText(bad, "this is not json");
 
         var open = app.ViewModel.OpenAsync(bad);
-        await Until(app, () => app.ViewModel.Dialog is not null);
+        app.Until(() => app.ViewModel.Dialog is not null);
         app.Settle();
         Assert.True(Shows(app, "Could not open the pack"));
         Press(app, "OK");
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
 
         Assert.Null(app.ViewModel.Document);
         Assert.False(app.ViewModel.HasDialog);
@@ -137,7 +125,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task A_new_pack_makes_its_file_and_opens_on_the_pack_section_or_opens_the_one_there()
+    public void A_new_pack_makes_its_file_and_opens_on_the_pack_section_or_opens_the_one_there()
     {
         using var log = new BindingLog();
         using var app = new AppStart();
@@ -148,7 +136,7 @@ public class MainWindowTests
         Shown<AutoCompleteBox>(app).Single().Focus();
         app.Window.KeyTextInput("Norw");
         ListBoxItem? choice = null;
-        await Until(app, () => (choice = Shown<AutoCompleteBox>(app).Single().GetVisualDescendants().OfType<Popup>()
+        app.Until(() => (choice = Shown<AutoCompleteBox>(app).Single().GetVisualDescendants().OfType<Popup>()
             .Single().Child?.GetVisualDescendants().OfType<ListBoxItem>().SingleOrDefault()) is { IsArrangeValid: true });
         var list = TopLevel.GetTopLevel(choice)!;
         var at = choice!.TranslatePoint(new Point(4, 4), list)!.Value;
@@ -156,7 +144,7 @@ public class MainWindowTests
         list.MouseUp(at, MouseButton.Left);
         Shown<TextBox>(app).Single(t => t.PlaceholderText == "The folder to keep the pack in").Text = app.Folder;
         Press(app, "Create");
-        await Until(app, () => create.IsCompleted);
+        app.Until(() => create.IsCompleted);
 
         var file = Path.Combine(app.Folder, "NO.json");
         Assert.True(File.Exists(file));
@@ -171,24 +159,24 @@ public class MainWindowTests
         var dialog = (NewPackDialogViewModel)vm.Dialog!;
         dialog.Country = dialog.Countries.First(c => c.Code == "SE");
         dialog.Close(DialogResult.Confirm);
-        await Until(app, () => create.IsCompleted);
+        app.Until(() => create.IsCompleted);
         Assert.Equal(existing, vm.Document?.Path);
         Assert.Equal("Sverige as it was", vm.Document!.Pack.Country);
         Assert.Contains("already exists", vm.Notice);
     }
 
     [AvaloniaFact]
-    public async Task Save_writes_the_pack_and_save_as_moves_it_to_the_file_asked_for()
+    public void Save_writes_the_pack_and_save_as_moves_it_to_the_file_asked_for()
     {
         using var app = new AppStart();
         var vm = app.ViewModel;
         var norway = WritePack(app.Folder, "NO", "Norway");
         var open = vm.OpenAsync(norway);
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
 
         Edit(vm.Document!, "Noreg");
         var save = vm.SaveCommand.ExecuteAsync(null);
-        await Until(app, () => save.IsCompleted);
+        app.Until(() => save.IsCompleted);
         Assert.Equal("Noreg", PackReader.ReadFile(norway).Country);
         Assert.False(vm.Document!.IsDirty);
 
@@ -196,7 +184,7 @@ public class MainWindowTests
         vm.Files = new Picks(copy);
         Edit(vm.Document, "Kongeriket Noreg");
         save = vm.SaveAsCommand.ExecuteAsync(null);
-        await Until(app, () => save.IsCompleted);
+        app.Until(() => save.IsCompleted);
         Assert.Equal(copy, vm.Document.Path);
         Assert.Equal("Kongeriket Noreg", PackReader.ReadFile(copy).Country);
         Assert.Equal("Noreg", PackReader.ReadFile(norway).Country);
@@ -204,36 +192,36 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task A_save_that_cannot_be_written_is_shown_not_thrown()
+    public void A_save_that_cannot_be_written_is_shown_not_thrown()
     {
         using var app = new AppStart();
         var vm = app.ViewModel;
         var open = vm.OpenAsync(WritePack(app.Folder, "NO", "Norway"));
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
         Edit(vm.Document!, "Noreg");
 
         var aFile = Path.Combine(app.Folder, "a-file");
         File.WriteAllText(aFile, "");
         vm.Files = new Picks(Path.Combine(aFile, "NO.json"));   // its folder is a file
         var save = vm.SaveAsCommand.ExecuteAsync(null);
-        await Until(app, () => vm.Dialog is not null);
+        app.Until(() => vm.Dialog is not null);
 
         Assert.Equal("Could not save the pack", vm.Dialog!.Title);
         vm.Dialog.Close(DialogResult.Confirm);
-        await Until(app, () => save.IsCompleted);
+        app.Until(() => save.IsCompleted);
         Assert.False(save.IsFaulted);
         Assert.True(vm.Document!.IsDirty);
         Assert.Equal(Path.Combine(app.Folder, "NO.json"), vm.Document.Path);
     }
 
     [AvaloniaFact]
-    public async Task Undo_and_redo_from_the_window_carry_the_dirty_mark_and_their_tips()
+    public void Undo_and_redo_from_the_window_carry_the_dirty_mark_and_their_tips()
     {
         using var log = new BindingLog();
         using var app = new AppStart();
         var vm = app.ViewModel;
         var open = vm.OpenAsync(WritePack(app.Folder, "NO", "Norway"));
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
 
         Edit(vm.Document!, "Noreg");
         app.Settle();
@@ -256,22 +244,22 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task Leaving_a_pack_with_changes_asks_to_save_not_save_or_stay()
+    public void Leaving_a_pack_with_changes_asks_to_save_not_save_or_stay()
     {
         using var app = new AppStart();
         var vm = app.ViewModel;
         var norway = WritePack(app.Folder, "NO", "Norway");
         var sweden = WritePack(app.Folder, "SE", "Sweden");
         var open = vm.OpenAsync(norway);
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
 
         // Opening another: Save, then the other opens.
         Edit(vm.Document!, "Noreg");
         open = vm.OpenAsync(sweden);
-        await Until(app, () => vm.Dialog is not null);
+        app.Until(() => vm.Dialog is not null);
         Assert.Equal("Save the changes?", vm.Dialog!.Title);
         Press(app, "Save");
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
         Assert.Equal("Noreg", PackReader.ReadFile(norway).Country);
         Assert.Equal(sweden, vm.Document!.Path);
 
@@ -280,36 +268,36 @@ public class MainWindowTests
         app.Window.Closed += (_, _) => closed = true;
         Edit(vm.Document, "Sverige");
         app.Window.Close();
-        await Until(app, () => vm.Dialog is not null);
+        app.Until(() => vm.Dialog is not null);
         Press(app, "Cancel");
-        await Until(app, () => vm.Dialog is null);
+        app.Until(() => vm.Dialog is null);
         Assert.False(closed);
 
         app.Window.Close();
-        await Until(app, () => vm.Dialog is not null);
+        app.Until(() => vm.Dialog is not null);
         Press(app, "Don't save");
-        await Until(app, () => closed);
+        app.Until(() => closed);
         Assert.Equal("Sweden", PackReader.ReadFile(sweden).Country);
     }
 
     [AvaloniaFact]
-    public async Task Unsaved_changes_kept_in_a_recovery_copy_are_offered_when_the_pack_opens_again()
+    public void Unsaved_changes_kept_in_a_recovery_copy_are_offered_when_the_pack_opens_again()
     {
         using var app = new AppStart();
         var norway = WritePack(app.Folder, "NO", "Norway");
         var open = app.ViewModel.OpenAsync(norway);
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
         Edit(app.ViewModel.Document!, "Noreg");
-        await Until(app, () => File.Exists(app.ViewModel.Document!.RecoveryPath));
+        app.Until(() => File.Exists(app.ViewModel.Document!.RecoveryPath));
 
         // The program ends without saving; the next run opens the pack.
         var settings = new RalnelorSettings();
         var next = new MainViewModel(settings, new SettingsStore(app.Paths.SettingsFile), app.Paths, new AppearanceService());
         open = next.OpenAsync(norway);
-        await Until(app, () => next.Dialog is not null);
+        app.Until(() => next.Dialog is not null);
         Assert.Equal("Unsaved changes were found", next.Dialog!.Title);
         next.Dialog.Close(DialogResult.Confirm);
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
 
         Assert.Equal("Noreg", next.Document!.Pack.Country);
         Assert.True(next.Document.IsDirty);
@@ -317,34 +305,34 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task A_pack_changed_elsewhere_is_offered_for_reload_when_the_window_comes_back()
+    public void A_pack_changed_elsewhere_is_offered_for_reload_when_the_window_comes_back()
     {
         using var app = new AppStart();
         var vm = app.ViewModel;
         var norway = WritePack(app.Folder, "NO", "Norway");
         var open = vm.OpenAsync(norway);
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
 
         WritePack(app.Folder, "NO", "Norway, as git left it");
         File.SetLastWriteTimeUtc(norway, DateTime.UtcNow.AddMinutes(1));
         var activated = vm.ActivatedAsync();
-        await Until(app, () => vm.Dialog is not null);
+        app.Until(() => vm.Dialog is not null);
         Assert.Equal("The pack was changed elsewhere", vm.Dialog!.Title);
         vm.Dialog.Close(DialogResult.Confirm);
-        await Until(app, () => activated.IsCompleted);
+        app.Until(() => activated.IsCompleted);
 
         Assert.Equal("Norway, as git left it", vm.Document!.Pack.Country);
         Assert.False(vm.Document.IsDirty);
     }
 
     [AvaloniaFact]
-    public async Task Ctrl_and_a_number_switch_the_sections()
+    public void Ctrl_and_a_number_switch_the_sections()
     {
         using var log = new BindingLog();
         using var app = new AppStart();
         var vm = app.ViewModel;
         var open = vm.OpenAsync(WritePack(app.Folder, "NO", "Norway"));
-        await Until(app, () => open.IsCompleted);
+        app.Until(() => open.IsCompleted);
         var view = app.Window.GetVisualDescendants().OfType<MainView>().Single();
 
         app.Window.KeyPressQwerty(PhysicalKey.Digit3, RawInputModifiers.Control);

@@ -34,7 +34,7 @@ public class PackAndTypesTests
                 File.WriteAllText(Path.Combine(Folder, name), text);
             }
             App = new AppStart(Path.Combine(Folder, files[0].Name));
-            for (var i = 0; i < 200 && Main.PackPage is null; i++) { Thread.Sleep(10); App.Settle(); }   // read off the UI thread
+            App.Until(() => Main.PackPage is not null);   // read off the UI thread
         }
 
         public string Folder { get; }
@@ -195,7 +195,7 @@ public class PackAndTypesTests
         o.App.Settle();
         Assert.Equal("missing.geojson was not found.", o.Pack.GeometryStatus);
         o.Pack.GeometryRef = "NO.geojson";
-        for (var i = 0; i < 50 && o.Pack.Map.Lines.Count == 0; i++) { await Task.Delay(20); o.App.Settle(); }
+        o.App.Until(() => o.Pack.Map.Lines.Count > 0);
         Assert.Equal("Boundary from NO.geojson (4 points).", o.Pack.GeometryStatus);
         Assert.Single(o.Pack.Map.Lines);
     }

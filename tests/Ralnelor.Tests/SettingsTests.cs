@@ -54,7 +54,7 @@ public class SettingsTests
             }
             if (pack) File.WriteAllText(Path.Combine(Folder, "NO.json"), Norway);
             App = new AppStart(pack ? Path.Combine(Folder, "NO.json") : null);
-            if (pack) Until(() => Main.Document is not null);
+            if (pack) App.Until(() => Main.Document is not null);
             Main.IsSettingsOpen = true;
             App.Settle();
             Select(category);
@@ -83,17 +83,6 @@ public class SettingsTests
             Shown<SettingRow>().Single(r => r.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == setting))
                 .GetVisualDescendants().OfType<T>().First();
 
-        public void Until(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                App.Settle();
-                Thread.Sleep(5);
-            }
-            Assert.True(condition());
-        }
-
         public void Dispose()
         {
             App.Dispose();
@@ -101,11 +90,6 @@ public class SettingsTests
             try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
         }
     }
-
-    /// <summary>Fails on a binding that names a member its data context lacks; a path through something
-    /// not there yet (About before it is first shown, no update checker, no licence text open) is not one.</summary>
-    private static void AssertNoMisnamedBinding(BindingLog log) =>
-        Assert.DoesNotContain(log.Errors, e => !e.EndsWith(": Value is null."));
 
     [AvaloniaFact]
     public void Settings_open_from_the_toggle_and_Ctrl_comma_and_close_with_Done()
@@ -135,7 +119,7 @@ public class SettingsTests
         s.App.Window.KeyPressQwerty(PhysicalKey.Comma, RawInputModifiers.Control);
         s.App.Settle();
         Assert.True(s.Main.IsSettingsOpen);
-        AssertNoMisnamedBinding(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -153,7 +137,7 @@ public class SettingsTests
             Assert.Contains(s.Shown<TextBlock>(), t => t.Classes.Contains("h2") && t.Text == name);
             Assert.Equal(name != "About", s.Shown<TextBlock>().Any(t => t.Text?.StartsWith("Changes apply immediately") == true));
         }
-        AssertNoMisnamedBinding(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -185,7 +169,7 @@ public class SettingsTests
         var saved = s.Saved.Appearance;
         Assert.Equal(("dark", "lichen", "round", "lines", "source-sans-3", "same-as-text"),
             (saved.Theme, saved.Colors, saved.Corners, saved.Depth, saved.TextFont, saved.HeadingFont));
-        AssertNoMisnamedBinding(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -292,7 +276,7 @@ public class SettingsTests
         Assert.Contains("ok", status.Classes);
         Assert.True(s.Main.IssuesPage.CanCompile);
         Assert.Equal(folder, s.Saved.SolnolioFolder);
-        AssertNoMisnamedBinding(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -317,7 +301,7 @@ public class SettingsTests
         s.App.Settle();
         Assert.Contains(s.Main.Document!.Issues, i => i.RuleId == "types");
         Assert.Empty(s.Saved.DisabledRules);
-        AssertNoMisnamedBinding(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -335,7 +319,7 @@ public class SettingsTests
         Assert.False(s.Main.PackPage.CanLookUp);
         var saved = s.Saved;
         Assert.Equal((false, false, false), (saved.RecoveryCopies, saved.OnlineLookups, saved.OnlineMaps));
-        AssertNoMisnamedBinding(log);
+        log.AssertClean();
     }
 
     [AvaloniaFact]
@@ -356,7 +340,7 @@ public class SettingsTests
         Assert.False(box.IsVisible);
 
         show.Command!.Execute(show.CommandParameter);
-        s.Until(() => row.Lines.Count > 0);
+        s.App.Until(() => row.Lines.Count > 0);
         Assert.True(box.IsVisible);
         Assert.Contains("shown", show.Classes);
         Assert.Equal("Copyright 2013-2026 © The AvaloniaUI Project", row.Lines[0]);
@@ -366,7 +350,7 @@ public class SettingsTests
         s.App.Settle();
         Assert.False(box.IsVisible);
         Assert.DoesNotContain("shown", show.Classes);
-        AssertNoMisnamedBinding(log);
+        log.AssertClean();
     }
 
     [Fact]

@@ -107,7 +107,7 @@ public sealed class UpdateTests : IDisposable
             Assert.Contains(shown.OfType<Button>(), b => Equals(b.Content, "Look for a new version") && b.Command == app.ViewModel.Updates!.CheckNowCommand);
             Assert.Contains(shown.OfType<TextBlock>(), t => t.Text == UpdateTexts.Available("1.2.0"));
             Assert.Contains(shown.OfType<ToggleSwitch>(), t => t.IsChecked == true);
-            Assert.DoesNotContain(log.Errors, e => !e.EndsWith(": Value is null."));
+            log.AssertClean();
         }
         finally
         {
