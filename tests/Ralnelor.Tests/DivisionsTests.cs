@@ -282,8 +282,14 @@ public class DivisionsTests
         var editor = opened.Open("no-kommune-baerum");
 
         editor.AddPeriodCommand.Execute(null);
+        opened.App.Settle();
         var added = editor.Periods.Single(p => p.Start == "");   // dated once the start is typed
-        added.Start = "1948";
+        opened.App.Window.GetVisualDescendants().OfType<TextBox>().First(b => b.DataContext == added).Focus();
+        opened.App.Window.KeyTextInput("1948");
+        opened.App.Window.KeyPressQwerty(PhysicalKey.Tab, RawInputModifiers.None);   // reorders the rows
+        opened.App.Settle();
+        opened.App.Window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);   // reaches the window
+        Assert.Equal(2, Opened.In(PackReader.ReadFile(opened.PackPath), "no-kommune-baerum").History.Count);
         added.Name = "Bærum herred";
         added.ParentText = "no-kommune-oslo";
         Assert.Equal("1947-12-31", editor.Periods[0].Record.EndDate);

@@ -342,8 +342,9 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
     public void PeriodDatesChanged()
     {
         // Keeping the periods in order is what most of the format's rules
-        // check, and what reading the file back expects to find.
-        if (PackEdits.SortByDate(Division)) RebuildPeriods();
+        // check, and what reading the file back expects to find. The rows are built again once the focus has
+        // moved on (a Tab out of a date), so the box it moved to goes with its row and the keys reach the window.
+        if (PackEdits.SortByDate(Division)) Avalonia.Threading.Dispatcher.UIThread.Post(RebuildPeriods);
         foreach (var row in Periods) row.Refresh();
     }
 
@@ -404,7 +405,7 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
 
     public void EventDatesChanged()
     {
-        if (PackEdits.SortByDate(Division)) RebuildEvents();
+        if (PackEdits.SortByDate(Division)) Avalonia.Threading.Dispatcher.UIThread.Post(RebuildEvents);
     }
 
     private void RebuildEvents()
