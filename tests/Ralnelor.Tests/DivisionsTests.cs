@@ -398,6 +398,15 @@ public class DivisionsTests
         editor.GeometryRef = " ";
         Assert.Equal("No boundary.", editor.GeometryStatus);
         Assert.Null(Opened.In(opened.Saved(), "no-kommune-oslo").GeometryRef);
+
+        // A file chosen from elsewhere, named as the one in the pack's folder, replaces it once asked.
+        var chosen = Path.Combine(Directory.CreateTempSubdirectory("stadr-elsewhere-").FullName, "no-kommune-oslo.geojson");
+        File.WriteAllText(chosen, """{ "type": "Point", "coordinates": [10.75, 59.91] }""");
+        opened.Main.Files = new MainWindowTests.Picks(chosen);
+        editor.ChooseBoundaryFileCommand.Execute(null);
+        opened.Answer<MessageDialogViewModel>();
+        opened.App.Until(() => editor.GeometryRef == "no-kommune-oslo.geojson");
+        Assert.Equal(File.ReadAllText(chosen), File.ReadAllText(Path.Combine(opened.Folder, "NO", "no-kommune-oslo.geojson")));
     }
 
     [AvaloniaFact]

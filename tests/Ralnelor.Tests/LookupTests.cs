@@ -294,6 +294,7 @@ public class LookupTests
     {
         var host = new Host(new Services(), Search);
         var document = Document(host, out var folder);
+        document.Pack.Geometry = System.Text.Json.JsonDocument.Parse("""{ "type": "Point", "coordinates": [24, 61] }""").RootElement;
         var page = new PackPageViewModel(document, host);
 
         await page.LookUpPlaceCommand.ExecuteAsync(null);
@@ -305,14 +306,16 @@ public class LookupTests
     }
 
     [AvaloniaFact]
-    public async Task The_division_editor_takes_a_place_with_its_boundary_inline_when_asked()
+    public async Task The_division_editor_takes_a_place_with_its_boundary_inline_when_asked_or_as_a_file_in_its_place()
     {
+        var (asFile, questions) = (false, 0);
         var host = new Host(new Services(), async dialog =>
         {
-            ((GeoLookupDialogViewModel)dialog).SaveBoundaryAsFile = false;
+            if (dialog is MessageDialogViewModel) { questions++; return DialogResult.Confirm; }
+            ((GeoLookupDialogViewModel)dialog).SaveBoundaryAsFile = asFile;
             return await Search(dialog);
         });
-        var document = Document(host, out _);
+        var document = Document(host, out var folder);
         var division = document.Pack.Divisions[0];
         var editor = new DivisionEditorViewModel(document, host, new DivisionsViewModel(document, host), division);
 
@@ -321,5 +324,13 @@ public class LookupTests
         Assert.Equal(new Coordinates(61.4991, 23.7871), division.Coordinates);
         Assert.Equal("Polygon", division.Geometry!.Value.GetProperty("type").GetString());
         Assert.Null(division.GeometryRef);
+
+        // As a file, over the boundary now in the pack and, once asked, over the file already there.
+        asFile = true;
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "FI")).FullName, "fi-tampere.geojson");
+        File.WriteAllText(file, "{}");
+        await editor.LookUpCommand.ExecuteAsync(null);
+        Assert.Equal((null, "fi-tampere.geojson", 1), (division.Geometry, division.GeometryRef, questions));
+        Assert.Contains("Polygon", File.ReadAllText(file));
     }
 }

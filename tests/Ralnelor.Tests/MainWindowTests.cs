@@ -45,7 +45,7 @@ public class MainWindowTests
         button.Command!.Execute(button.CommandParameter);
     }
 
-    private sealed class Picks(string? answer) : IFileDialogs
+    internal sealed class Picks(string? answer) : IFileDialogs
     {
         public Task<string?> OpenPackAsync(string? startFolder) => Task.FromResult(answer);
         public Task<string?> SavePackAsync(string suggestedName, string? startFolder) => Task.FromResult(answer);
@@ -163,6 +163,18 @@ public class MainWindowTests
         Assert.Equal(existing, vm.Document?.Path);
         Assert.Equal("Sverige as it was", vm.Document!.Pack.Country);
         Assert.Contains("already exists", vm.Notice);
+
+        // A file that cannot be written there (a folder has its name): said, and the open pack stays.
+        Directory.CreateDirectory(Path.Combine(app.Folder, "DK.json"));
+        create = vm.NewPackCommand.ExecuteAsync(null);
+        dialog = (NewPackDialogViewModel)vm.Dialog!;
+        dialog.Country = dialog.Countries.First(c => c.Code == "DK");
+        dialog.Close(DialogResult.Confirm);
+        app.Until(() => vm.Dialog is MessageDialogViewModel);
+        Assert.Equal("Could not create the pack", vm.Dialog!.Title);
+        vm.Dialog.Close(DialogResult.Confirm);
+        app.Until(() => create.IsCompleted);
+        Assert.Equal(existing, vm.Document?.Path);
     }
 
     [AvaloniaFact]

@@ -522,8 +522,12 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
         Division.Coordinates = new Coordinates(Math.Round(chosen.Lat, 6), Math.Round(chosen.Lng, 6));
         if (chosen.Geometry is { } found && dialog.TakeBoundary)
         {
-            if (dialog.SaveBoundaryAsFile && _document.Path is { } packPath)
+            if (dialog.SaveBoundaryAsFile && _document.Path is { } packPath && await MayReplaceAsync(
+                    Path.Combine(GeometryFiles.AssetFolder(packPath, _document.Pack.Id), Division.Id + ".geojson")))
+            {
                 SaveBoundaryFile(packPath, found);
+                Division.Geometry = null;   // else the boundary stored in the pack hides the file's
+            }
             else
                 Division.Geometry = found;
         }
@@ -583,7 +587,8 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
         {
             Directory.CreateDirectory(assetFolder);
             var inside = Path.Combine(assetFolder, Path.GetFileName(selected));
-            File.Copy(selected, inside, overwrite: false);
+            if (!await MayReplaceAsync(inside)) return;
+            File.Copy(selected, inside, overwrite: true);
             reference = Path.GetFileName(selected);
         }
 
@@ -592,6 +597,16 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(GeometryRef));
         await LoadGeometryAsync();
     }
+
+    /// True when the file is not there yet, or the user lets it be replaced.
+    private async Task<bool> MayReplaceAsync(string file) =>
+        !File.Exists(file) || await _host.ShowDialogAsync(new MessageDialogViewModel
+        {
+            Title = "Replace the file?",
+            Message = $"{Path.GetFileName(file)} already exists in the {_document.Pack.Id} folder. " +
+                      "Replace it with this boundary?",
+            ConfirmText = "Replace", IsDestructive = true,
+        }) == DialogResult.Confirm;
 
     private void SaveBoundaryFile(string packPath, JsonElement geometry)
     {

@@ -226,6 +226,7 @@ public sealed partial class PackPageViewModel : ObservableObject
                 await File.WriteAllTextAsync(Path.Combine(folder, name),
                     GeoJson.FeatureCollection(geometry, Pack.Id, Pack.Country));
                 Pack.GeometryRef = name;
+                Pack.Geometry = null;   // else the boundary stored in the pack hides the file's
             }
             else Pack.Geometry = geometry;
         }

@@ -250,7 +250,20 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
         };
         var document = new PackDocument(skeleton, dialog.FileText, this, isNew: true);
 
-        document.Save();
+        try
+        {
+            document.Save();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await ShowDialogAsync(new MessageDialogViewModel
+            {
+                Title = "Could not create the pack",
+                Message = $"{Path.GetFileName(dialog.FileText)}: {ex.Message}",
+                CancelText = null,
+            });
+            return;
+        }
         Use(document);
         SectionIndex = 1;   // the country, for a pack with nothing in it yet
         Notify($"Created {Path.GetFileName(dialog.FileText)}.");
