@@ -542,13 +542,7 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
 
         var folder = GeometryFiles.AssetFolder(packPath, _document.Pack.Id);
         var file = Path.Combine(folder, Division.Id + ".geojson");
-        if (File.Exists(file) && await _host.ShowDialogAsync(new MessageDialogViewModel
-            {
-                Title = "Replace the file?",
-                Message = $"{Path.GetFileName(file)} already exists in the {_document.Pack.Id} folder. " +
-                          "Replace it with this boundary?",
-                ConfirmText = "Replace", IsDestructive = true,
-            }) != DialogResult.Confirm) return;
+        if (!await MayReplaceAsync(file)) return;
 
         SaveBoundaryFile(packPath, inline);
         Division.Geometry = null;
