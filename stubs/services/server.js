@@ -1,6 +1,6 @@
 // Stand-in, on this machine (127.0.0.1), for the outside servers Staðr reaches:
 // - the vector map tile server (the "mapTileServer" setting, by default
-//   https://tiles.example/tiles/{z}/{x}/{y}.mvt, read by VectorTiles in 001_Ralnelor/src/Sta_r/Services):
+//   https://tiles.example/tiles/{z}/{x}/{y}.mvt, read by VectorTiles in 001_Ralnelor/src/Ralnelor/Services):
 //   GET /tiles/{z}/{x}/{y}.mvt answers a Mapbox Vector Tile in the Protomaps basemap's layers and
 //   properties that VectorMapStyle and MapLabelReader read: earth (land), water (inland seas),
 //   boundaries (kind "country") and places (countries, and towns of 15,000 people and more, with

@@ -1,64 +1,26 @@
-using global::Avalonia;
-using global::Avalonia.Controls;
-using global::Avalonia.Controls.Primitives;
-using global::Avalonia.Data;
-using global::Avalonia.LogicalTree;
-using global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
-using global::Avalonia.Markup.Xaml.Templates;
-using global::Avalonia.Media;
-using global::Avalonia.Styling;
-using global::Ralnelor.ViewModels;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Ralnelor.Core.Model;
+using Ralnelor.ViewModels;
 
 namespace Ralnelor.Views;
 
 public partial class DivisionEditor : UserControl
 {
-    private partial class XamlClosure_10
+    public DivisionEditor()
     {
-        public static object Build_3(System.IServiceProvider provider)
-        {
-            var textBlock = new TextBlock();
-            textBlock.Bind(TextBlock.TextProperty, new Binding("Label"));
-            textBlock.Bind(ToolTip.TipProperty, new Binding("Description"));
-            return textBlock;
-        }
-
-        public static object Build_4(System.IServiceProvider provider)
-        {
-            var button = new Button();
-            button.Classes.Add("menu-row");
-            button.Classes.Add("child-row");
-            button.BindClass("historical", new Binding("!IsCurrent"), null);
-            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenChildCommand")
-            {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
-                {
-                    AncestorType = typeof(UserControl)
-                }
-            });
-            button.Bind(Button.CommandParameterProperty, new Binding());
-
-            var grid = new Grid
-            {
-                ColumnDefinitions = new ColumnDefinitions("*,Auto"),
-                ColumnSpacing = 12
-            };
-            button.Content = grid;
-
-            var nameText = new TextBlock
-            {
-                TextTrimming = TextTrimming.CharacterEllipsis
-            };
-            nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
-            grid.Children.Add(nameText);
-
-            var detailText = new TextBlock();
-            Grid.SetColumn(detailText, 1);
-            detailText.Classes.Add("small");
-            detailText.Bind(TextBlock.TextProperty, new Binding("Note"));
-            grid.Children.Add(detailText);
-
-            return button;
-        }
+        InitializeComponent();
+        Map.Picked += (lat, lng) => (DataContext as DivisionEditorViewModel)?.MapClicked(lat, lng);
+        Timeline.DivisionClicked += id => (DataContext as DivisionEditorViewModel)?.OpenTimelineDivision(id);
     }
+
+    public Panel SectionsPanel => Sections;
+
+    /// <summary>The kinds of event an event row offers.</summary>
+    public IReadOnlyList<EventTypeInfo> EventTypes => EventRow.Types;
+
+    // The rows of the lists, built in code.
+    public static IDataTemplate PeriodRowTemplate { get; } = new FuncDataTemplate<PeriodRow>((_, _) => (Control)XamlClosure_10.Build_1(null!));
+    public static IDataTemplate EventRowTemplate { get; } = new FuncDataTemplate<EventRow>((_, _) => (Control)XamlClosure_10.Build_2(null!));
+    public static IDataTemplate ChildRowTemplate { get; } = new FuncDataTemplate<ChildRow>((_, _) => (Control)XamlClosure_10.Build_4(null!));
 }
