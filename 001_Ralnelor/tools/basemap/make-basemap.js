@@ -1,5 +1,5 @@
 // Builds Assets/Maps/basemap.bin, the world map Staðr draws when online maps are off
-// (read by BaseMap.Read in 002_RalnelorCore/src/Core/Geo/BaseMap.cs), from Natural Earth's
+// (read by BaseMap.Read in 002_RalnelorCore/src/Ralnelor.Core/Geo/BaseMap.cs), from Natural Earth's
 // 1:110m land and countries as npm's world-atlas packs them. Natural Earth is public domain.
 //   cd 001_Ralnelor/tools/basemap && npm ci && node make-basemap.js
 // The format: "AEMP", version 1, the number of categories, then per category its kind
