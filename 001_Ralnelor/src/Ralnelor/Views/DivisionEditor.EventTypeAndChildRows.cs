@@ -13,9 +13,9 @@ namespace Ralnelor.Views;
 
 public partial class DivisionEditor : UserControl
 {
-    private partial class XamlClosure_10
+    private partial class RowTemplates
     {
-        public static object Build_3(System.IServiceProvider provider)
+        public static object BuildEventTypeItem(System.IServiceProvider provider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("Label"));
@@ -23,7 +23,7 @@ public partial class DivisionEditor : UserControl
             return textBlock;
         }
 
-        public static object Build_4(System.IServiceProvider provider)
+        public static object BuildChildRow(System.IServiceProvider provider)
         {
             var button = new Button();
             button.Classes.Add("menu-row");

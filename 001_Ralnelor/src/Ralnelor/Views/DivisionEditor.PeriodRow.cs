@@ -14,9 +14,9 @@ namespace Ralnelor.Views;
 
 public partial class DivisionEditor : UserControl
 {
-    private partial class XamlClosure_10
+    private partial class RowTemplates
     {
-        public static object Build_1(IServiceProvider serviceProvider)
+        public static object BuildPeriodRow(IServiceProvider serviceProvider)
         {
             var row = new Border();
             row.Classes.Add("editor-row");

@@ -9,9 +9,9 @@ namespace Ralnelor.Views;
 
 public partial class SettingsView : UserControl
 {
-    private partial class XamlClosure_16
+    private partial class CreditTemplates
     {
-        public static object Build_13(IServiceProvider serviceProvider)
+        public static object BuildCreditGroup(IServiceProvider serviceProvider)
         {
             var root = new StackPanel { Spacing = 8.0 };
 
@@ -37,7 +37,7 @@ public partial class SettingsView : UserControl
             var credits = new ItemsControl();
             credits.Classes.Add("credits");
             credits.Bind(ItemsControl.ItemsSourceProperty, new Binding("Credits"));
-            credits.ItemTemplate = new FuncDataTemplate<CreditRow>((_, _) => (Control)Build_14(serviceProvider));
+            credits.ItemTemplate = new FuncDataTemplate<CreditRow>((_, _) => BuildCreditRow(serviceProvider));
             card.Child = credits;
 
             return root;

@@ -13,7 +13,7 @@ namespace Ralnelor.Views;
 
 public partial class SettingsView : UserControl
 {
-    private static Control Build_14(IServiceProvider serviceProvider)
+    private static Control BuildCreditRow(IServiceProvider serviceProvider)
     {
         var name = new TextBlock { TextWrapping = TextWrapping.Wrap };
         name.Classes.Add("setting-name");

@@ -407,7 +407,7 @@ public partial class SettingsView : UserControl
 
         var credits = new ItemsControl();
         credits.Bind(ItemsControl.ItemsSourceProperty, new Binding("About.Groups") { FallbackValue = null });
-        credits.ItemTemplate = new FuncDataTemplate<CreditGroupRow>((_, _) => (Control)XamlClosure_16.Build_13(null!));
+        credits.ItemTemplate = new FuncDataTemplate<CreditGroupRow>((_, _) => (Control)CreditTemplates.BuildCreditGroup(null!));
 
         return Page("IsAboutPage", intro, updates, creditsIntro, credits);
     }
