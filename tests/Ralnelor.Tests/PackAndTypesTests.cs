@@ -244,7 +244,7 @@ public class PackAndTypesTests
 
         o.Types.AddTypeCommand.Execute(null);
         var row = o.Types.Types[^1];
-        Assert.True(row.IsNew);
+        Assert.True(row.IsEditable);
         row.Id = "sokn";
         row = o.Types.Types[^1];
         (row.Label, row.English, row.Level, row.Historical, row.IsChurch, row.Shown, row.Words) =
@@ -267,7 +267,7 @@ public class PackAndTypesTests
 
         Assert.Equal(Core.Catalog.CountryTypes.For("NO").Select(t => t.Id), o.Document.Pack.DivisionTypes!.Select(t => t.Id));
         Assert.True(o.Types.HasOwnTypes);
-        Assert.All(o.Types.Types, t => Assert.True(t.IsNew));
+        Assert.All(o.Types.Types, t => Assert.True(t.IsEditable));
     }
 
     [AvaloniaFact]
@@ -289,14 +289,14 @@ public class PackAndTypesTests
         using var o = new Opened(("NO.json", Norway));
         o.Types.AddCoverageCommand.Execute(null);
         var coverage = Assert.Single(o.Types.Coverage);
-        coverage.TypeId = coverage.TypeIds.Single(c => c.Id == "kommune");
+        coverage.Type = coverage.TypeChoices.Single(c => c.Id == "kommune");
         coverage.From = "1838";
         Assert.False(coverage.FromInvalid);
         coverage.From = "soon";
         Assert.True(coverage.FromInvalid);
         o.Types.AddUnionCommand.Execute(null);
         var union = Assert.Single(o.Types.Unions);
-        (union.Id, union.From, union.To) = ("DK, SE", "1814-11-04", "1905-06-07");
+        (union.With, union.From, union.To) = ("DK, SE", "1814-11-04", "1905-06-07");
         o.Document.Flush();
 
         var pack = o.Document.Pack;

@@ -87,21 +87,21 @@ public sealed class TimelineCanvas : Control
             .First(s => ((right - left) / Math.Max(1d, (toYear - fromYear) / (double)s) >= 56) || s == 1000);
         var bodyBottom = 30 + (model.Lanes.Count * LaneHeight);
         var gridPen = new Pen(rule, 1);
-        for (var y0 = (int)(Math.Ceiling(fromYear / (double)spacing) * spacing); y0 <= toYear; y0 += spacing)
+        for (var year = (int)(Math.Ceiling(fromYear / (double)spacing) * spacing); year <= toYear; year += spacing)
         {
-            if (y0 < 1)
+            if (year < 1)
             {
                 continue;
             }
 
-            var x = X(new DateOnly(y0, 1, 1));
+            var x = X(new DateOnly(year, 1, 1));
             if (x < left || x > right)
             {
                 continue;
             }
 
             context.DrawLine(gridPen, new Point(x, 26), new Point(x, bodyBottom));
-            var label = Text(y0.ToString(CultureInfo.InvariantCulture), typeface, fontSize, muted);
+            var label = Text(year.ToString(CultureInfo.InvariantCulture), typeface, fontSize, muted);
             context.DrawText(label, new Point(x - (label.Width / 2), 6));
         }
 

@@ -24,7 +24,7 @@ public static class BaseMapSource
     private static Task? _loading;
 
     /// <summary>The size the outline coordinates are scaled to.</summary>
-    private const double Extent = 4096d;
+    internal const double Extent = 4096d;
 
     /// <summary>
     /// The geometry if the load has finished; otherwise <paramref name="loaded"/> is called once when

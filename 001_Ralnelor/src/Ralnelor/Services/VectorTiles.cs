@@ -356,21 +356,21 @@ public sealed partial class VectorTiles
             // A filled area needs at least three points, a line at least two.
             bool fills = !VectorMapStyle.IsLine(paint);
             StreamGeometry geometry = new();
-            using (StreamGeometryContext drawing = geometry.Open())
+            using (StreamGeometryContext context = geometry.Open())
             {
-                drawing.SetFillRule(FillRule.NonZero);
+                context.SetFillRule(FillRule.NonZero);
                 foreach (int[] coordinates in paints.Parts(paint))
                 {
                     if (coordinates.Length < (fills ? 6 : 4))
                     {
                         continue;
                     }
-                    drawing.BeginFigure(new Avalonia.Point(coordinates[0], coordinates[1]), fills);
+                    context.BeginFigure(new Avalonia.Point(coordinates[0], coordinates[1]), fills);
                     for (int i = 2; i < coordinates.Length; i += 2)
                     {
-                        drawing.LineTo(new Avalonia.Point(coordinates[i], coordinates[i + 1]), isStroked: true);
+                        context.LineTo(new Avalonia.Point(coordinates[i], coordinates[i + 1]), isStroked: true);
                     }
-                    drawing.EndFigure(fills);
+                    context.EndFigure(fills);
                 }
             }
             layers.Add((paint, geometry));

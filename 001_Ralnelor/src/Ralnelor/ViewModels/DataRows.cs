@@ -260,7 +260,7 @@ public sealed partial class NameRow : ObservableObject
 {
     private PackDocument? document;
     private string? owner;
-    private Action<NameRow> @remove = null!;
+    private Action<NameRow> remove = null!;
 
     public NameRow(PackDocument document, AlternativeName name, string owner, Action<NameRow> remove)
     {

@@ -659,10 +659,10 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
     {
         var geometry = Division.Geometry ?? _fileGeometry;
         var lines = geometry != null ? GeoJson.Lines(geometry.Value) : [];
-        Map = new MapContent(lines, Division.Coordinates, Array.Empty<List<(double Lat, double Lng)>>());
+        Map = new MapContent(lines, Division.Coordinates, []);
         OnPropertyChanged(nameof(LatText));
         OnPropertyChanged(nameof(LngText));
-        OnPropertyChanged("HasInlineGeometry");
+        OnPropertyChanged(nameof(HasInlineGeometry));
         OnPropertyChanged(nameof(GeometryStatus));
         OnPropertyChanged(nameof(GeometryFileMissing));
     }
@@ -699,7 +699,6 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
             .Select(i => new IssueRow(i, _document, _host, false)).ToList();
         OnPropertyChanged(nameof(HasChildren));
         OnPropertyChanged(nameof(HasIssues));
-        OnPropertyChanged("ReferenceCount");
         OnPropertyChanged(nameof(Lineage));
         OnPropertyChanged(nameof(ParentName));
         OnPropertyChanged(nameof(ParentMissing));

@@ -6,15 +6,15 @@ using Ralnelor.Core.Model;
 
 namespace Ralnelor.ViewModels;
 
-/// <summary>One division: its range, its place under the holder, and whether anything in it asks to be looked at.</summary>
+/// <summary>One division: its range, its place in the tree, and whether anything in it asks to be looked at.</summary>
 public sealed class DivisionRow : ObservableObject
 {
-    private readonly PackDocument publication;
+    private readonly PackDocument document;
     private readonly DivisionsViewModel page;
 
     public DivisionRow(Division division, PackDocument document, DivisionsViewModel page)
     {
-        this.publication = document;
+        this.document = document;
         this.page = page;
         Division = division;
     }
@@ -25,7 +25,7 @@ public sealed class DivisionRow : ObservableObject
     public string Name => string.IsNullOrWhiteSpace(Division.Name) ? "(no name)" : Division.Name;
     public string Id => Division.Id;
     public bool ShowsId => page.ShowIds;
-    public string Details => publication.TypeLabel(Division.Type) + " · " + IsoDate.Span(Division.StartDate, Division.EndDate);
+    public string Details => document.TypeLabel(Division.Type) + " · " + IsoDate.Span(Division.StartDate, Division.EndDate);
     public bool IsHistorical => !Division.IsCurrent;
 
     /// <summary>How many divisions hold this one, all the way up.</summary>
@@ -45,7 +45,7 @@ public sealed class DivisionRow : ObservableObject
     /// <summary>Call when the validation run changes, so the markers track it.</summary>
     public void Refresh()
     {
-        var issues = publication.IssuesByDivision[Division.Id].ToList();
+        var issues = document.IssuesByDivision[Division.Id].ToList();
         HasError = issues.Any(i => i.Severity == Core.Validation.Severity.Error);
         HasWarning = !HasError && issues.Any(i => i.Severity == Core.Validation.Severity.Warning);
         OnPropertyChanged(string.Empty);

@@ -234,12 +234,12 @@ public sealed partial class DivisionsViewModel : ObservableObject
         };
         if (await _host.ShowDialogAsync(dialog) != DialogResult.Confirm)
             return;
-        int row = Rows.ToList().FindIndex(r => r.Division == division);
+        int index = Rows.ToList().FindIndex(r => r.Division == division);
         PackEdits.DeleteDivision(_document.Pack, division, dialog.RemoveReferences);
         _document.Commit(dialog.RemoveReferences && references.Count > 0
             ? $"Deleted {division.Name} and {references.Count} references to it"
             : $"Deleted {division.Name}");
-        SelectedRow = Rows.Count == 0 ? null : Rows[Math.Clamp(row, 0, Rows.Count - 1)];
+        SelectedRow = Rows.Count == 0 ? null : Rows[Math.Clamp(index, 0, Rows.Count - 1)];
         _host.Notify($"Deleted {division.Name}. Undo with Ctrl+Z.");
     }
 

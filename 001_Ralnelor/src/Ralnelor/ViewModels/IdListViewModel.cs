@@ -84,7 +84,6 @@ public sealed partial class IdListViewModel : ObservableObject
                         : $"{id} is not in the pack",
                 IsMissing: !present));
         }
-        OnPropertyChanged("IsEmpty");
     }
 }
 

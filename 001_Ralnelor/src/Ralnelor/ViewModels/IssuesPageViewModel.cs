@@ -57,7 +57,7 @@ public sealed partial class IssuesPageViewModel : ObservableObject
     private void FixAll(IssueGroup group)
     {
         _document.Flush();
-        var fixed_ = 0;
+        var fixedCount = 0;
         for (var guard = 0; guard < 10000; guard++)
         {
             var issue = PackValidator.Validate(_document.Pack, _document.Types, _document.TypeSource,
@@ -68,13 +68,13 @@ public sealed partial class IssuesPageViewModel : ObservableObject
 
             // A fix that cannot apply is set aside so the loop ends.
             if (fix.Apply(_document.Pack))
-                fixed_++;
+                fixedCount++;
             else
                 group.Skipped.Add(issue!.Message);
         }
 
-        if (fixed_ > 0) _document.Commit($"Fixed {fixed_} issues ({group.Label.ToLowerInvariant()})");
-        _host.Notify(fixed_ == 0 ? "Nothing to fix." : $"Fixed {fixed_} issues. Undo with Ctrl+Z.");
+        if (fixedCount > 0) _document.Commit($"Fixed {fixedCount} issues ({group.Label.ToLowerInvariant()})");
+        _host.Notify(fixedCount == 0 ? "Nothing to fix." : $"Fixed {fixedCount} issues. Undo with Ctrl+Z.");
     }
 
     /// <summary>The other route: a team decided the rule does not apply.</summary>

@@ -175,9 +175,9 @@ public sealed partial class PackPageViewModel : ObservableObject
         if (dialog.TakeCoordinates && info.Lat is { } lat && info.Lng is { } lng)
             Pack.Coordinates = new Coordinates(lat, lng);
 
-        if (_document.Path is { } entry)
+        if (_document.Path is { } path)
         {
-            var folder = GeometryFiles.AssetFolder(entry, Pack.Id);
+            var folder = GeometryFiles.AssetFolder(path, Pack.Id);
             var code = Pack.Id.ToLowerInvariant();
             if (dialog.TakeFlag && info.Flag is { } flag)
                 notes.Add(await Download(flag, "Flag", Path.Combine(folder, code + "-flag" + Path.GetExtension(flag.Name).ToLowerInvariant()),
@@ -218,9 +218,9 @@ public sealed partial class PackPageViewModel : ObservableObject
         Pack.Coordinates = new Coordinates(Math.Round(hit.Lat, 6), Math.Round(hit.Lng, 6));
         if (hit.Geometry is { } geometry && dialog.TakeBoundary)
         {
-            if (dialog.SaveBoundaryAsFile && _document.Path is { } entry)
+            if (dialog.SaveBoundaryAsFile && _document.Path is { } path)
             {
-                var folder = GeometryFiles.AssetFolder(entry, Pack.Id);
+                var folder = GeometryFiles.AssetFolder(path, Pack.Id);
                 Directory.CreateDirectory(folder);
                 var name = Pack.Id + ".geojson";
                 await File.WriteAllTextAsync(Path.Combine(folder, name),

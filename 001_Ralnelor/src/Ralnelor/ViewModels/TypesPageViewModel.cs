@@ -260,7 +260,7 @@ public sealed partial class TypeRow : ObservableObject
     {
         _page = page;
         Entry = entry;
-        IsNew = editable;
+        IsEditable = editable;
     }
 
     public DivisionTypeEntry Entry { get; }
@@ -270,8 +270,8 @@ public sealed partial class TypeRow : ObservableObject
     /// overlay beside the pack or to the country pack (see <see cref="PackDocument"/>) the
     /// rows are shown as what Ættir's compiler will use, untouched.
     /// </summary>
-    public bool IsNew { get; }
-    public bool IsBuiltIn => !IsNew;
+    public bool IsEditable { get; }
+    public bool IsBuiltIn => !IsEditable;
 
     /// <summary>How many places use this type, shown beside it so the ones nothing uses show.</summary>
     [ObservableProperty]
@@ -376,11 +376,11 @@ public sealed partial class CoverageRow(TypesPageViewModel page, CoverageEntry e
     public CoverageEntry Entry { get; } = entry;
 
     /// <summary>The types to choose from, shown as TypeChoiceTemplate shows them.</summary>
-    public IReadOnlyList<TypeChoice> TypeIds => page.TypeChoices;
+    public IReadOnlyList<TypeChoice> TypeChoices => page.TypeChoices;
 
-    public TypeChoice? TypeId
+    public TypeChoice? Type
     {
-        get => TypeIds.FirstOrDefault(c => c.Id == Entry.Type);
+        get => TypeChoices.FirstOrDefault(c => c.Id == Entry.Type);
         set
         {
             if (value is null || value.Id == Entry.Type) return;
@@ -412,7 +412,7 @@ public sealed partial class UnionRow(TypesPageViewModel page, UnionEntry entry) 
     public UnionEntry Entry { get; } = entry;
 
     /// <summary>The countries of the union, as codes separated by commas.</summary>
-    public string Id
+    public string With
     {
         get => string.Join(", ", Entry.With);
         set

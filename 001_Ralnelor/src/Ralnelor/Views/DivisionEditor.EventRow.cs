@@ -22,7 +22,7 @@ namespace Ralnelor.Views
     {
         private partial class RowTemplates
         {
-            public static object BuildEventRow(IServiceProvider prov)
+            public static Control BuildEventRow(IServiceProvider prov)
             {
                 var instance = new Border();
                 instance.BeginInit();
@@ -66,7 +66,7 @@ namespace Ralnelor.Views
                             instance3.Bind(SelectingItemsControl.SelectedItemProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("Type", static obj => ((Row)obj).Type, static (obj, val) => ((Row)obj).Type = (EventTypeInfo)val, typeof(EventTypeInfo)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
                             instance3.HorizontalAlignment = HorizontalAlignment.Stretch;
                             instance3.Bind(ToolTip.TipProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("TypeHelp", static obj => ((Row)obj).TypeHelp, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
-                            instance3.ItemTemplate = new FuncDataTemplate<EventTypeInfo>((_, _) => (Control)BuildEventTypeItem(prov));
+                            instance3.ItemTemplate = new FuncDataTemplate<EventTypeInfo>((_, _) => BuildEventTypeItem(prov));
                             instance3.EndInit();
                         }
                         {

@@ -1,13 +1,13 @@
-using global::Avalonia;
-using global::Avalonia.Controls;
-using global::Avalonia.Controls.Primitives;
-using global::Avalonia.Data;
-using global::Avalonia.LogicalTree;
-using global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
-using global::Avalonia.Markup.Xaml.Templates;
-using global::Avalonia.Media;
-using global::Avalonia.Styling;
-using global::Ralnelor.ViewModels;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.LogicalTree;
+using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
+using Avalonia.Markup.Xaml.Templates;
+using Avalonia.Media;
+using Avalonia.Styling;
+using Ralnelor.ViewModels;
 
 namespace Ralnelor.Views;
 
@@ -15,7 +15,7 @@ public partial class DivisionEditor : UserControl
 {
     private partial class RowTemplates
     {
-        public static object BuildEventTypeItem(System.IServiceProvider provider)
+        public static Control BuildEventTypeItem(System.IServiceProvider provider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("Label"));
@@ -23,7 +23,7 @@ public partial class DivisionEditor : UserControl
             return textBlock;
         }
 
-        public static object BuildChildRow(System.IServiceProvider provider)
+        public static Control BuildChildRow(System.IServiceProvider provider)
         {
             var button = new Button();
             button.Classes.Add("menu-row");

@@ -16,7 +16,7 @@ public partial class DivisionEditor : UserControl
 {
     private partial class RowTemplates
     {
-        public static object BuildPeriodRow(IServiceProvider serviceProvider)
+        public static Control BuildPeriodRow(IServiceProvider serviceProvider)
         {
             var row = new Border();
             row.Classes.Add("editor-row");

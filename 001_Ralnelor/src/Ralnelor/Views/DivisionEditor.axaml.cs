@@ -20,7 +20,7 @@ public partial class DivisionEditor : UserControl
     public IReadOnlyList<EventTypeInfo> EventTypes => EventRow.Types;
 
     // The rows of the lists, built in code.
-    public static IDataTemplate PeriodRowTemplate { get; } = new FuncDataTemplate<PeriodRow>((_, _) => (Control)RowTemplates.BuildPeriodRow(null!));
-    public static IDataTemplate EventRowTemplate { get; } = new FuncDataTemplate<EventRow>((_, _) => (Control)RowTemplates.BuildEventRow(null!));
-    public static IDataTemplate ChildRowTemplate { get; } = new FuncDataTemplate<ChildRow>((_, _) => (Control)RowTemplates.BuildChildRow(null!));
+    public static IDataTemplate PeriodRowTemplate { get; } = new FuncDataTemplate<PeriodRow>((_, _) => RowTemplates.BuildPeriodRow(null!));
+    public static IDataTemplate EventRowTemplate { get; } = new FuncDataTemplate<EventRow>((_, _) => RowTemplates.BuildEventRow(null!));
+    public static IDataTemplate ChildRowTemplate { get; } = new FuncDataTemplate<ChildRow>((_, _) => RowTemplates.BuildChildRow(null!));
 }

@@ -31,11 +31,11 @@ public partial class IdListEditor : UserControl
         Adder.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter
-                && DataContext is IdListViewModel list2
+                && DataContext is IdListViewModel list
                 && !string.IsNullOrWhiteSpace(Adder.Text)
                 && !Adder.IsDropDownOpen)
             {
-                list2.AddCommand.Execute(Adder.Text);
+                list.AddCommand.Execute(Adder.Text);
                 Adder.Text = "";
                 e.Handled = true;
             }

@@ -70,7 +70,7 @@ public partial class MainView : UserControl
             [!SelectingItemsControl.SelectedIndexProperty] = new Binding("SectionIndex"),
             [!IsVisibleProperty] = new Binding("HasPack"),
             [AutomationProperties.NameProperty] = "Sections",
-            ItemsPanel = new FuncTemplate<Panel?>(BuildPackItemsPanel),
+            ItemsPanel = new FuncTemplate<Panel?>(BuildSectionsPanel),
             Items =
             {
                 SectionItem("Divisions (Ctrl+1)", "Ralnelor.Icon.Divisions", "Divisions"),

@@ -8,8 +8,8 @@ namespace Ralnelor.Views;
 
 public partial class MainView : UserControl
 {
-    // Horizontal panel that lays out the pack rows.
-    private static StackPanel BuildPackItemsPanel() => new StackPanel
+    // Horizontal panel that lays out the section tabs.
+    private static StackPanel BuildSectionsPanel() => new StackPanel
     {
         Orientation = Orientation.Horizontal,
         Spacing = 2,

@@ -11,7 +11,7 @@ public partial class SettingsView : UserControl
 {
     private partial class CreditTemplates
     {
-        public static object BuildCreditGroup(IServiceProvider serviceProvider)
+        public static Control BuildCreditGroup(IServiceProvider serviceProvider)
         {
             var root = new StackPanel { Spacing = 8.0 };
 

@@ -160,9 +160,9 @@ public partial class SettingsView : UserControl
         var body = Classed(new StackPanel(), "settings-body");
         body.Children.Add(BuildHeader());
         body.Children.Add(BuildAppearancePage());
-        body.Children.Add(BuildFolderPage());
-        body.Children.Add(BuildHintsPage());
-        body.Children.Add(BuildPrivacyPage());
+        body.Children.Add(BuildSolnolioPage());
+        body.Children.Add(BuildChecksPage());
+        body.Children.Add(BuildEditingPage());
         body.Children.Add(BuildAboutPage());
 
         var scroller = new ScrollViewer { Content = body };
@@ -243,7 +243,7 @@ public partial class SettingsView : UserControl
             size);
     }
 
-    private static Control BuildFolderPage()
+    private static Control BuildSolnolioPage()
     {
         var folder = new TextBox { PlaceholderText = "The folder of Ættir's repository" };
         folder.Bind(TextBox.TextProperty, new Binding("SolnolioFolder") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
@@ -273,7 +273,7 @@ public partial class SettingsView : UserControl
             }));
     }
 
-    private static Control BuildHintsPage()
+    private static Control BuildChecksPage()
     {
         var rules = new ItemsControl();
         rules.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rules"));
@@ -305,7 +305,7 @@ public partial class SettingsView : UserControl
         return Row(text, toggle);
     }
 
-    private static Control BuildPrivacyPage()
+    private static Control BuildEditingPage()
     {
         return Page("IsEditingPage",
             Card(Stack(
@@ -407,7 +407,7 @@ public partial class SettingsView : UserControl
 
         var credits = new ItemsControl();
         credits.Bind(ItemsControl.ItemsSourceProperty, new Binding("About.Groups") { FallbackValue = null });
-        credits.ItemTemplate = new FuncDataTemplate<CreditGroupRow>((_, _) => (Control)CreditTemplates.BuildCreditGroup(null!));
+        credits.ItemTemplate = new FuncDataTemplate<CreditGroupRow>((_, _) => CreditTemplates.BuildCreditGroup(null!));
 
         return Page("IsAboutPage", intro, updates, creditsIntro, credits);
     }
