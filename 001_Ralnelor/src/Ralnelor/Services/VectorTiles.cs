@@ -12,7 +12,7 @@ using Ralnelor.Core.Geo;
 namespace Ralnelor.Services;
 
 /// <summary>
-/// One vector tile as it is drawn: only the lines and fills the sheets use, each as a geometry,
+/// One vector tile as it is drawn: only the lines and fills the style's layers use, each as a geometry,
 /// from Ralnelor.Core.Geo.VectorMapStyle. Everything else in the tile was fetched but is not drawn.
 /// </summary>
 public sealed class VectorTileDrawing(
@@ -35,12 +35,12 @@ public sealed class VectorTileDrawing(
 
 /// <summary>
 /// The vector tiles a map is drawn from, fetched from the server Settings names and cached
-/// under its own folder beside the imagery ones. Wanted ones are drawn from the cache, kept
+/// under its own folder. Wanted ones are drawn from the cache, kept
 /// within limits; a fetch is asked for only while a drawing wants the tile, so scrolling past
 /// costs nothing, and a drawn tile that is not there yet is filled from the tile above it
 /// until its own arrives.
 /// </summary>
-public sealed partial class VectorTiles
+public sealed class VectorTiles
 {
     private readonly Action<Action> _onUiThread;
     private readonly Func<string> _server;

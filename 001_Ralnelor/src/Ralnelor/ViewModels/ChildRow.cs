@@ -1,8 +1,8 @@
 namespace Ralnelor.ViewModels;
 
 /// <summary>
-/// A division's child panel: another division in this pack whose parent range overlaps
-/// this one's — a nested or grouped range. These are cross-references, never edited
+/// A row of a division's children: another division in this pack that lies, or once lay,
+/// under this one. These are cross-references, never edited
 /// from here; each row opens that division.
 /// </summary>
 public sealed record ChildRow(

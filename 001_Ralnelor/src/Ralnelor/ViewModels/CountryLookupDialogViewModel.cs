@@ -4,9 +4,9 @@ using Ralnelor.Core.Online;
 namespace Ralnelor.ViewModels;
 
 /// <summary>
-/// Shows what the online encyclopedia has on one country — flag, coat of arms, native names, coordinates — and lets
-/// the user take what they want into the pack. Works out even with downloads off, in which case the downloadable
-/// bits are greyed and say why.
+/// Shows what Wikidata has on one country — flag, coat of arms, native names, coordinates — and lets
+/// the user take what they want into the pack. Works even before the pack is saved, in which case the downloadable
+/// bits, which go into the pack's folder, are greyed and say why.
 /// </summary>
 /// <remarks>
 /// Built on the country's code rather than on a looked-up country, so it can be shown before anything is fetched;
@@ -26,7 +26,7 @@ public sealed partial class CountryLookupDialogViewModel : DialogViewModel
     /// <summary>The country's code.</summary>
     public string Code { get; }
 
-    /// <summary>Whether downloading is on — when it isn't, what's shown is all there is to it.</summary>
+    /// <summary>Whether the pack has a folder to download into — when it hasn't, what's shown is all there is to it.</summary>
     public bool CanDownload { get; }
 
 
@@ -49,10 +49,10 @@ public sealed partial class CountryLookupDialogViewModel : DialogViewModel
     public partial bool TakeCoordinates { get; set; } = true;
 
 
-    /// <summary>Whether there's a flag to take — and downloading is on.</summary>
+    /// <summary>Whether there's a flag to take — and a folder to take it into.</summary>
     public bool CanTakeFlag => CanDownload && Info?.Flag != null;
 
-    /// <summary>Whether there's a coat of arms to take — and downloading is on.</summary>
+    /// <summary>Whether there's a coat of arms to take — and a folder to take it into.</summary>
     public bool CanTakeCoatOfArms => CanDownload && Info?.CoatOfArms != null;
 
 
@@ -63,8 +63,8 @@ public sealed partial class CountryLookupDialogViewModel : DialogViewModel
     public string CoatOfArmsLabel => FileLabel("The coat of arms", Info?.CoatOfArms);
 
     /// <summary>
-    /// Whether taking any of those images adds a credit — which decides whether the pack grows a <c>CREDITS</c>
-    /// line when they're written in.
+    /// Whether taking any of those images adds a credit — which decides whether the pack's attribution
+    /// grows a line when they're written in.
     /// </summary>
     public bool AddsCredit
     {
@@ -83,7 +83,7 @@ public sealed partial class CountryLookupDialogViewModel : DialogViewModel
             : $"{what}: {file.Name} ({file.LicenceText}{(file.AttributionRequired ? ", credit required" : "")}), saved in the pack's folder";
 
     /// <summary>
-    /// Asks the encyclopedia about the country.
+    /// Asks Wikidata about the country.
     /// </summary>
     public async Task LoadAsync()
     {

@@ -8,7 +8,7 @@ using Ralnelor.Core.Model;
 
 namespace Ralnelor.ViewModels;
 
-/// <summary>One row of the statistics table on a division's page.</summary>
+/// <summary>One row of the statistics table on the Pack section.</summary>
 public sealed record StatRow(string Type, int Current, int Historical)
 {
     /// <summary>How the two figures should read, leaving out the historical count where there is none.</summary>

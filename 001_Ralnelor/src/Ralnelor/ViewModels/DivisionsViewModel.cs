@@ -10,7 +10,7 @@ using System.Collections.ObjectModel;
 
 namespace Ralnelor.ViewModels;
 
-/// <summary>The list-and-editor view of a consolidation pack: divisions on a split, a shared
+/// <summary>The list-and-editor view of a pack: its divisions on a split, a shared
 /// filter bar, and on the right the editor for whatever is selected.</summary>
 public sealed partial class DivisionsViewModel : ObservableObject
 {
@@ -120,7 +120,7 @@ public sealed partial class DivisionsViewModel : ObservableObject
         }
     }
 
-    /// <summary>Plus on a division that has something under it and is not open: open it.
+    /// <summary>Right on a division that has something under it and is not open: open it.
     /// On one that is open: move to the first row under it. False otherwise.</summary>
     public bool OpenSelected()
     {
@@ -137,7 +137,7 @@ public sealed partial class DivisionsViewModel : ObservableObject
         return true;
     }
 
-    /// <summary>Minus on a division that is open: close it. On one that is not, or one that
+    /// <summary>Left on a division that is open: close it. On one that is not, or one that
     /// has nothing under it: move up to what it is under. False at the top.</summary>
     public bool CloseSelected()
     {

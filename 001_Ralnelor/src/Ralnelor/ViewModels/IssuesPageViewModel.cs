@@ -89,7 +89,7 @@ public sealed partial class IssuesPageViewModel : ObservableObject
 
     /// <summary>
     /// Hands the pack to Ættir and shows what it has to say.
-    /// tools/placepack.cs checks the pack's treaties, types and goods mods and writes
+    /// tools/placepack.cs checks the pack's divisions, types and events and writes
     /// sources/{id}/{id}.pack.gz into Ættir's folder. If Ættir refuses, nothing is written.
     /// </summary>
     [RelayCommand]

@@ -68,7 +68,7 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
     /// <summary>Dialogs; wired by the view over the top-level window.</summary>
     public IFileDialogs? Files { get; set; }
 
-    /// <summary>The shaded maps of the current pack's divisions; null when none were given.</summary>
+    /// <summary>The online map's vector tiles; null when none were given.</summary>
     public VectorTiles? Tiles { get; }
 
     /// <summary>Update checking for the published app downloads; null outside those downloads.</summary>

@@ -3,7 +3,7 @@ using Ralnelor.Core.Model;
 
 namespace Ralnelor.ViewModels;
 
-/// <summary>What a map tab has to show, resolved: the area's outline, a specific place, and what
+/// <summary>What a map has to show, resolved: the area's outline, a specific place, and what
 /// else might be wanted for scale. It is only the shapes and their coordinates — colours, labels
 /// and the drawing area are the view's business.</summary>
 public sealed record MapContent(IReadOnlyList<List<(double X, double Y)>> Lines, Coordinates? Point, IReadOnlyList<List<(double X, double Y)>> Context)

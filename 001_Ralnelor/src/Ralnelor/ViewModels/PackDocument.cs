@@ -15,7 +15,7 @@ namespace Ralnelor.ViewModels;
 
 /// <summary>
 /// One open pack — model, path, dirty state, undo, validation, autosave.
-/// Everything the list, the inspector, the map and the toolbar share.
+/// Everything the sections, the division editor, the map and the app bar share.
 /// </summary>
 public sealed partial class PackDocument : ObservableObject
 {
@@ -26,7 +26,7 @@ public sealed partial class PackDocument : ObservableObject
 	private static readonly TimeSpan RecoveryPause = TimeSpan.FromSeconds(3);
 	private UndoHistory _undo;
 	private byte[] _savedBytes;
-	/// <summary>Area types own to this pack — kept across validation refreshes.</summary>
+	/// <summary>Division types of this pack's overlay — kept across validation refreshes.</summary>
 	private List<DivisionTypeEntry> _overlayTypes;
 	private List<DivisionTypeEntry> _joinedTypes;
 	private string? _overlayFor;
@@ -128,7 +128,7 @@ public sealed partial class PackDocument : ObservableObject
 	public void Undo() { Flush(); if (_undo.Undo() is { } p) Replace(p); }
 	public void Redo() { Flush(); if (_undo.Redo() is { } p) Replace(p); }
 
-	/// <summary>Swap in a new model built outside — Insert forms, validation fixes.</summary>
+	/// <summary>Swap in a new model built outside — the file read again, a recovery copy.</summary>
 	public void ReplaceWith(PlacePack pack, string description)
 	{
 		Flush();
@@ -158,7 +158,7 @@ public sealed partial class PackDocument : ObservableObject
 		DeleteRecovery();
 	}
 
-	/// <summary>The saved file changed on disk — overlays, overrides and sources are re-read.</summary>
+	/// <summary>The saved file changed on disk — the overlay and the other packs beside it are read again.</summary>
 	public void Refresh() { _overlayFor = null; AfterChange(); }
 
 	/// <summary>A validation fix, tracked by the document, so undo reaches it.</summary>
@@ -170,11 +170,11 @@ public sealed partial class PackDocument : ObservableObject
 		return true;
 	}
 
-	/// <summary>The type the catalog knows the id by — rule and name the sidebar shows.</summary>
+	/// <summary>The type the catalog knows the id by — level and name the sections show.</summary>
 	public DivisionTypeEntry? TypeOf(string? id) =>
 		id != null ? Types.FirstOrDefault(t => t.Id == id) : null;
 
-	/// <summary>The display name the catalog gives the type — 'INDUSTRY ZONE', not the raw id.</summary>
+	/// <summary>The display name the catalog gives the type — 'Kommune (Municipality)', not the raw id.</summary>
 	public string TypeLabel(string? id) => TypeOf(id)?.DisplayName ?? (!string.IsNullOrEmpty(id) ? id : "No type");
 
 	/// <summary>

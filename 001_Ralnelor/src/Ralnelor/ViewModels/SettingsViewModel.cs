@@ -154,7 +154,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         get
         {
             double s = Effective.Scale;
-            return s > 0.5 && s < 3 ? Effective.Scale : 1;
+            return s > 0.5 && s < 3 ? s : 1;
         }
     }
 

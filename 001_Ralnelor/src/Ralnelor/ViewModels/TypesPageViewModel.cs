@@ -87,10 +87,9 @@ public sealed partial class TypesPageViewModel : ObservableObject
     [RelayCommand]
     private void AddUnknown(UnknownType unknown)
     {
-        var pack = Pack;
-        if (pack.DivisionTypes is null)
+        if (Pack.DivisionTypes is null)
         {
-            pack.DivisionTypes = _document.Types.Select(t => t.Clone()).ToList();
+            Pack.DivisionTypes = _document.Types.Select(t => t.Clone()).ToList();
         }
         Pack.DivisionTypes.Add(
             new DivisionTypeEntry

@@ -95,7 +95,6 @@ public partial class DialogHost : UserControl
 
         var results = new ListBox();
         dialog.Children.Add(results);
-        results.Classes.Add("people-list");
         results.Classes.Add("lookup-results");
         results.Bind(ItemsControl.ItemsSourceProperty, new Binding("Results"));
         results.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Chosen"));

@@ -103,7 +103,7 @@ public partial class MainView : UserControl
         PackMenu = new StackPanel
         {
             Name = "PackMenu",
-            Classes = { "db-menu" },
+            Classes = { "pack-menu" },
             Children =
             {
                 new StackPanel
@@ -182,7 +182,7 @@ public partial class MainView : UserControl
             Flyout = new Flyout
             {
                 Placement = PlacementMode.BottomEdgeAlignedRight,
-                FlyoutPresenterClasses = { "db-menu" },
+                FlyoutPresenterClasses = { "pack-menu" },
                 Content = PackMenu,
             },
             Content = new StackPanel
