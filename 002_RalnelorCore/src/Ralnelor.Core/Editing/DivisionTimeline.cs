@@ -19,15 +19,15 @@ public sealed record TimelineModel
 
     /// <summary>Creates a model with the lanes and markers given, over the date range given.</summary>
     public TimelineModel(
-        IReadOnlyList<TimelineLane> Lanes,
-        IReadOnlyList<TimelineMarker> Markers,
-        DateOnly From,
-        DateOnly To)
+        IReadOnlyList<TimelineLane> lanes,
+        IReadOnlyList<TimelineMarker> markers,
+        DateOnly from,
+        DateOnly to)
     {
-        this.Lanes = Lanes;
-        this.Markers = Markers;
-        this.From = From;
-        this.To = To;
+        Lanes = lanes;
+        Markers = markers;
+        From = from;
+        To = to;
     }
 
     /// <summary>A model with nothing on it.</summary>
@@ -153,10 +153,10 @@ public static class DivisionTimeline
             }
         }
 
-        List<TimelineMarker> seedMarkers = division.Events
+        List<TimelineMarker> markers = division.Events
             .Select(e => IsoDate.Parse(e.Date) is { } d
                 ? new TimelineMarker(d, EventTypes.Label(e.Type), e.Type)
-                : (TimelineMarker?)null)
+                : null)
             .OfType<TimelineMarker>()
             .OrderBy(m => m.Date)
             .ToList();
@@ -164,15 +164,15 @@ public static class DivisionTimeline
         List<DateOnly> datesInRange = lanes
             .SelectMany(l => l.Bars)
             .SelectMany(b => new[] { b.Start, b.End ?? today })
-            .Concat(seedMarkers.Select(m => m.Date))
+            .Concat(markers.Select(m => m.Date))
             .ToList();
 
         if (datesInRange.Count == 0)
         {
-            return new TimelineModel(lanes, seedMarkers, today, today);
+            return new TimelineModel(lanes, markers, today, today);
         }
 
-        return new TimelineModel(lanes, seedMarkers, datesInRange.Min(), datesInRange.Max());
+        return new TimelineModel(lanes, markers, datesInRange.Min(), datesInRange.Max());
     }
 
     private static List<TimelineBar> Bars(Division d)
@@ -191,9 +191,9 @@ public static class DivisionTimeline
             }
         }
 
-        if (bars.Count == 0 && IsoDate.Parse(d.StartDate) is { } ss)
+        if (bars.Count == 0 && IsoDate.Parse(d.StartDate) is { } start)
         {
-            bars.Add(new TimelineBar(ss, IsoDate.Parse(d.EndDate), d.Name, d.Type, d.Id));
+            bars.Add(new TimelineBar(start, IsoDate.Parse(d.EndDate), d.Name, d.Type, d.Id));
         }
 
         return bars;

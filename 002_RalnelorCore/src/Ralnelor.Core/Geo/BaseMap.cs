@@ -46,7 +46,7 @@ public sealed class BaseMap
             {
                 var ringCount = (int)Varint(data, ref at);
                 var rings = new List<double[]>(ringCount);
-                double west = 1, south = 1, east = 0, north = 0;
+                double left = 1, top = 1, right = 0, bottom = 0;
                 for (var ringIndex = 0; ringIndex < ringCount; ringIndex++)
                 {
                     var pointCount = (int)Varint(data, ref at);
@@ -59,14 +59,14 @@ public sealed class BaseMap
                         var world = WebMercator.ToWorld(new GeoPoint(latitude / 100d, longitude / 100d));
                         ring[point * 2] = world.X;
                         ring[point * 2 + 1] = world.Y;
-                        west = Math.Min(west, world.X);
-                        east = Math.Max(east, world.X);
-                        south = Math.Min(south, world.Y);
-                        north = Math.Max(north, world.Y);
+                        left = Math.Min(left, world.X);
+                        right = Math.Max(right, world.X);
+                        top = Math.Min(top, world.Y);
+                        bottom = Math.Max(bottom, world.Y);
                     }
                     rings.Add(ring);
                 }
-                destination.Add(new BaseMapShape(rings, new WorldRect(west, south, east, north)));
+                destination.Add(new BaseMapShape(rings, new WorldRect(left, top, right, bottom)));
             }
         }
         return new BaseMap(grouped[0], grouped[1], grouped[2]);

@@ -28,7 +28,7 @@ public static class GeoJson
                     .Select(f => f.TryGetProperty("geometry", out var x) && x.ValueKind == JsonValueKind.Object
                         ? x : (JsonElement?)null)
                     .Where(x => x.HasValue)
-                    .Select(x => x!.Value)
+                    .Select(x => x.Value)
                     .ToList();
                 if (geometries.Count == 0) return null;
                 if (geometries.Count == 1) return geometries[0].Clone();

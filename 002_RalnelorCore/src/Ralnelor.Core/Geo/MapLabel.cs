@@ -2,9 +2,9 @@ namespace Ralnelor.Core.Geo;
 
 /// <summary>A name to place on the map image, with the zoom range it is wanted at.</summary>
 /// <remarks>
-/// <c>Text</c> is the document's name for the place in the language asked for, <c>MinZoom</c> is the
-/// zoom where the document's own <c>min_zoom</c> says the place is wanted, and <c>Rank</c>, the
-/// document's own <c>sort_key</c>, decides who keeps the space when two cannot fit.
+/// <c>Text</c> is the feature's name for the place in the language asked for, <c>MinZoom</c> is the
+/// zoom where the feature's own <c>min_zoom</c> says the place is wanted, and <c>Rank</c>, the
+/// feature's own <c>sort_key</c>, decides who keeps the space when two cannot fit.
 /// </remarks>
 public sealed record MapLabel(
     string Text,

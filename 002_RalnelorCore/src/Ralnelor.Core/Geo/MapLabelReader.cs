@@ -2,8 +2,8 @@ namespace Ralnelor.Core.Geo;
 
 /// <summary>The place names in one decoded tile, read out of the Protomaps basemap.</summary>
 /// <remarks>
-/// The kind, rank, and first zoom of a place are the document's own <c>kind</c>, <c>sort_key</c>, and
-/// <c>min_zoom</c>; a default stands in only where the document leaves one out.
+/// The kind, rank, and first zoom of a place are the feature's own <c>kind</c>, <c>sort_key</c>, and
+/// <c>min_zoom</c>; a default stands in only where the feature leaves one out.
 /// </remarks>
 public static class MapLabelReader
 {
@@ -15,7 +15,7 @@ public static class MapLabelReader
         {
             "" => "name",
 
-            // Norwegian has no separate document: both bokmal and nynorsk codes name `name:no`.
+            // Norwegian has no separate name: both bokmal and nynorsk codes name `name:no`.
             "nb" or "nn" or "no" => "name:no",
 
             "zh" => "name:zh-Hans",
@@ -60,11 +60,11 @@ public static class MapLabelReader
                 continue;
             }
 
-            var minZoom = feature.TryGet(minZoomKey, out var document) && document.AsNumber is { } wanted
+            var minZoom = feature.TryGet(minZoomKey, out var minZoomValue) && minZoomValue.AsNumber is { } wanted
                 ? wanted
                 : DefaultMinZoom(category);
 
-            var rank = feature.TryGet(rankKey, out var sorted) && sorted.AsNumber is { } order
+            var rank = feature.TryGet(rankKey, out var rankValue) && rankValue.AsNumber is { } order
                 ? (long)order
                 : DefaultRank(category, kind);
 
@@ -74,7 +74,7 @@ public static class MapLabelReader
         }
     }
 
-    /// <summary>Which of the curated categories a document's feature is, or <c>null</c> for one outside
+    /// <summary>Which of the curated categories a feature is, or <c>null</c> for one outside
     /// them.</summary>
     public static MapLabelKind? KindOf(string layer, string? kind, string? detail) => (layer, kind) switch
     {

@@ -30,15 +30,15 @@ public static class VectorMapStyle
 
             result.Labels.AddRange(MapLabelReader.Read(layer, nameKey));
 
-            var kind = layer.KeyIndex("kind");
-            var detail = layer.KeyIndex("kind_detail");
-            var tunnel = layer.KeyIndex("is_tunnel");
+            var kindKey = layer.KeyIndex("kind");
+            var detailKey = layer.KeyIndex("kind_detail");
+            var tunnelKey = layer.KeyIndex("is_tunnel");
             foreach (var feature in layer.Features)
             {
-                var k = feature.TryGet(kind, out var values) ? values.Text : null;
-                var d = feature.TryGet(detail, out values) ? values.ToString() : null;
-                var underground = feature.TryGet(tunnel, out values) && values.Kind == VectorValueKind.Boolean && values.Integer != 0;
-                if (PaintOf(layer.Name, k, d, underground, feature.Kind, zoom) is not { } paint
+                var kind = feature.TryGet(kindKey, out var value) ? value.Text : null;
+                var detail = feature.TryGet(detailKey, out value) ? value.ToString() : null;
+                var underground = feature.TryGet(tunnelKey, out value) && value.Kind == VectorValueKind.Boolean && value.Integer != 0;
+                if (PaintOf(layer.Name, kind, detail, underground, feature.Kind, zoom) is not { } paint
                     || (IsLine(paint) ? feature.Kind != VectorGeometryKind.Line : feature.Kind != VectorGeometryKind.Polygon))
                 {
                     continue;
@@ -101,12 +101,12 @@ public static class VectorMapStyle
 
         // A casing goes under the roads, once they are broad enough to carry
         // one; all other lines carry none.
-        var third = paint is MapPaint.RoadMinor or MapPaint.RoadMajor or MapPaint.Highway
+        var casing = paint is MapPaint.RoadMinor or MapPaint.RoadMajor or MapPaint.Highway
             ? width >= 1.2 ? width + 1.5 : 0
             : 0;
 
         // Tunnels, paths, ferries and region borders are dashed, the rest solid.
-        return new(width, third, paint is MapPaint.Tunnel or MapPaint.Path or MapPaint.Ferry or MapPaint.RegionBorder);
+        return new(width, casing, paint is MapPaint.Tunnel or MapPaint.Path or MapPaint.Ferry or MapPaint.RegionBorder);
     }
 
     // A width interpolated along these stops, and not beyond either end.

@@ -5,7 +5,7 @@ namespace Ralnelor.Core.Geo;
 /// came from.
 /// </summary>
 /// <remarks>
-/// A paint is the page's unit, so a clip is a path per paint, and one paint can draw from features of
+/// A paint is the drawing's unit, so a clip is a path per paint, and one paint can draw from features of
 /// several layers.
 /// </remarks>
 public sealed class VectorTilePaints
@@ -16,12 +16,12 @@ public sealed class VectorTilePaints
     /// <summary>The geometry painted <paramref name="paint"/>, in paint units.</summary>
     /// <remarks>
     /// Whole parts: a polygon is its outer ring then its holes, a line is one stroke, and a point
-    /// feature contributes one part per point - so the list is the page's path list, count included.
+    /// feature contributes one part per point - so the list is the drawing's path list, count included.
     /// </remarks>
     public IReadOnlyList<int[]> Parts(MapPaint paint)
         => _parts.TryGetValue(paint, out var parts) ? parts : [];
 
-    /// <summary>Every vertex kept across the parts, the cost a page's flattening pass scales with.</summary>
+    /// <summary>Every vertex kept across the parts, the cost a drawing's flattening pass scales with.</summary>
     public int PointCount { get; private set; }
 
     /// <summary>The labelled places, in feature order within their layer.</summary>

@@ -150,7 +150,7 @@ public static class VectorTileReader
 
 /// <summary>A minimal protocol-buffers reader over one message's bytes: varints, the three wire
 /// types the tile format uses, and packed repeated fields.</summary>
-internal ref partial struct ProtoReader
+internal ref struct ProtoReader
 {
     private readonly ReadOnlySpan<byte> _data;
     private int _at;

@@ -267,7 +267,7 @@ public static class PackReader
     {
         if (e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var n)) return n;
         throw new PackFormatException(
-            $"{at}: expected a whole number, found {Kind(e)} {e.GetRawText().ToString(System.Globalization.CultureInfo.InvariantCulture)}.");
+            $"{at}: expected a whole number, found {Kind(e)} {e.GetRawText()}.");
     }
 
     private static string Kind(JsonElement e) => e.ValueKind switch

@@ -86,7 +86,7 @@ public sealed record Coordinates(double Lat, double Lng) {
   public bool IsValid => Lat is >= -90 and <= 90 && Lng is >= -180 and <= 180;
 }
 
-/// <summary>One pack's RootDivisionTypes row.</summary>
+/// <summary>One pack's coverage row: from when it holds every division of a type.</summary>
 public sealed class CoverageEntry {
   public string Type { get; set; } = "";
   public string CompleteFrom { get; set; } = "";

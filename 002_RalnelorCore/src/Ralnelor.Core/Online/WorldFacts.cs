@@ -4,11 +4,11 @@ using System.Text.Json;
 namespace Ralnelor.Core.Online;
 
 /// <summary>
-/// Pieces of the online worldbook's shapes that a view binds to directly, so they live here —
-/// WPF-free, and testable without a renderer — rather than being re-derived in XAML or in a
+/// Pieces of the online lookups' answers that a view binds to directly, so they live here —
+/// UI-free, and testable without a renderer — rather than being re-derived in XAML or in a
 /// view model.
 /// </summary>
-public sealed partial record GeoResult(
+public sealed record GeoResult(
     string Name,
     string DisplayName,
     string Kind,
@@ -29,7 +29,7 @@ public sealed partial record GeoResult(
 public sealed record NativeName(string Language, string Common, string Official);
 
 /// <summary>
-/// A file on Wikimedia Commons, credited exactly the way the Atlas describes it: the file's
+/// A file on Wikimedia Commons, credited exactly the way Commons describes it: the file's
 /// own name and page, its author, and its licence — CC0 · CC BY-SA…, the actual string, never
 /// a guess.
 /// </summary>
@@ -52,8 +52,8 @@ public sealed record CommonsFile(
 }
 
 /// <summary>
-/// A country's place in the worldbook — its names, flag, coat of arms and position. Every name
-/// a view shows comes off one of these, so a worldbook grows by binding one more property, not
+/// A country as Wikidata and Commons give it — its names, flag, coat of arms and position. Every name
+/// a view shows comes off one of these, so a lookup grows by binding one more property, not
 /// by reaching past the seam into a service's JSON.
 /// </summary>
 public sealed record CountryInfo(

@@ -24,19 +24,19 @@ public sealed class AppearanceSettings
     /// <summary>"system" | "dark" | "light".</summary>
     public string Theme { get; set; } = "system";
 
-    /// <summary>"fjord" | "amber". "style" is an accepted read alias (Ættir's name for it).</summary>
+    /// <summary>"fjord" | "lichen" | "graphite". "style" is an accepted read alias (Ættir's name for it).</summary>
     public string Colors { get; set; } = "fjord";
 
-    /// <summary>"soft" | "crisp".</summary>
+    /// <summary>"soft" | "square" | "round".</summary>
     public string Corners { get; set; } = "soft";
 
-    /// <summary>"shadows" | "borders" | "flat".</summary>
+    /// <summary>"shadows" | "lines".</summary>
     public string Depth { get; set; } = "shadows";
 
-    /// <summary>"inter" | "system".</summary>
+    /// <summary>"inter" | "noto-sans" | "source-sans-3" | "ibm-plex-sans" | "atkinson-hyperlegible-next".</summary>
     public string TextFont { get; set; } = "inter";
 
-    /// <summary>"source-serif-4" | "inter".</summary>
+    /// <summary>"source-serif-4" | "newsreader" | "noto-serif" | "same-as-text".</summary>
     public string HeadingFont { get; set; } = "source-serif-4";
 
     /// <summary>Whether to follow Ættir's settings.json.</summary>
@@ -49,7 +49,7 @@ public sealed class AppearanceSettings
     public bool ReduceMotion { get; set; }
 }
 
-/// <summary>How RALNELOR notices an update.</summary>
+/// <summary>How Staðr notices an update.</summary>
 public sealed class UpdateSettings
 {
     /// <summary>Check at start.</summary>
@@ -60,7 +60,7 @@ public sealed class UpdateSettings
 }
 
 /// <summary>
-///     What the Pack Tree looked like for one pack: which folders were collapsed and which row
+///     What the divisions' tree looked like for one pack: which divisions were opened or closed and which one
 ///     was selected, kept per pack.
 /// </summary>
 public sealed class SavedPackTree
@@ -68,19 +68,19 @@ public sealed class SavedPackTree
     /// <summary>The pack file.</summary>
     public string Path { get; set; } = "";
 
-    /// <summary>The branches the user has toggled ("type/category").</summary>
+    /// <summary>The divisions the user has opened or closed, by id.</summary>
     public List<string> Toggled { get; set; } = [];
 
-    /// <summary>Whether the tree was collapsed to type-level folders.</summary>
+    /// <summary>Whether the tree starts collapsed.</summary>
     public bool Collapsed { get; set; }
 
-    /// <summary>The Editor's Properties section open last — an index into the label row, not the pixel offset.</summary>
+    /// <summary>The division editor's section open last — an index into the label row, not the pixel offset.</summary>
     public int EditorSection { get; set; }
 
     /// <summary>The exact pixel position of that section.</summary>
     public double EditorSectionOffset { get; set; }
 
-    /// <summary>The selected piece, by folder path.</summary>
+    /// <summary>The selected division, by id.</summary>
     public string? Selected { get; set; }
 }
 
@@ -137,7 +137,7 @@ public sealed class RalnelorSettings
     /// <summary>Width of the panel in device-independent pixels.</summary>
     public double IssuesWidth { get; set; } = 320;
 
-    /// <summary>Naming, duplicate-geometry and empty-folder rules as well as the ship blockers.</summary>
+    /// <summary>Whether issues of the Hint severity are shown.</summary>
     public bool ShowHints { get; set; } = true;
 
     /// <summary>Write a byte-for-byte copy of the pack before a file-changing action runs.</summary>

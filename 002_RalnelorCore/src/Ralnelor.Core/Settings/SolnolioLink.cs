@@ -16,7 +16,7 @@ namespace Ralnelor.Core.Settings;
 public static class SolnolioLink
 {
     /// <summary>
-    ///     Where Ættir keeps its settings: %AppData%\Aettir\settings.json.
+    ///     Where Ættir keeps its settings: %AppData%\Solnolio\settings.json.
     /// </summary>
     public static string SettingsFile =>
         Path.Combine(

@@ -293,9 +293,9 @@ public static partial class PackValidator
                 Text(e.Notes, id, "an event's notes");
                 foreach (var other in e.FromIds)
                 {
-                    if (PackLink.TryParse(other, out var cpack, out var cdiv))
+                    if (PackLink.TryParse(other, out var country, out var otherId))
                     {
-                        Link(d, e, other, cpack, cdiv, otherIsSuccessor: false);
+                        Link(d, e, other, country, otherId, otherIsSuccessor: false);
                     }
                     else if (Reference(other, id, $"The {EventTypes.Label(e.Type).ToLowerInvariant()} event of {e.Date} (from)") is { } them)
                     {
@@ -304,9 +304,9 @@ public static partial class PackValidator
                 }
                 foreach (var other in e.ToIds)
                 {
-                    if (PackLink.TryParse(other, out var cpack, out var cdiv))
+                    if (PackLink.TryParse(other, out var country, out var otherId))
                     {
-                        Link(d, e, other, cpack, cdiv, otherIsSuccessor: true);
+                        Link(d, e, other, country, otherId, otherIsSuccessor: true);
                     }
                     else if (Reference(other, id, $"The {EventTypes.Label(e.Type).ToLowerInvariant()} event of {e.Date} (to)") is { } them)
                     {
@@ -402,9 +402,9 @@ public static partial class PackValidator
             }
             // A list that says which types a country has makes a missing one an
             // error; where nothing says, any type may be fine.
-            var severity = this._typeSource is TypeSource.Pack or TypeSource.SolnolioOverlay
+            var severity = _typeSource is TypeSource.Pack or TypeSource.SolnolioOverlay
                         or TypeSource.JoinedPack ? Severity.Error : Severity.Warning;
-            var listedIn = this._typeSource switch
+            var listedIn = _typeSource switch
             {
                 TypeSource.Pack => "the pack's types",
                 TypeSource.SolnolioOverlay => "the types of the overlay beside the pack",
