@@ -14,7 +14,7 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using Ralnelor.Controls;
 using Ralnelor.Core.Model;
-using Row = Ralnelor.ViewModels.EventRow;
+using Ralnelor.ViewModels;
 
 namespace Ralnelor.Views
 {
@@ -24,154 +24,154 @@ namespace Ralnelor.Views
         {
             public static Control BuildEventRow(IServiceProvider prov)
             {
-                var instance = new Border();
-                instance.BeginInit();
-                instance.Classes.Add("editor-row");
+                var row = new Border();
+                row.BeginInit();
+                row.Classes.Add("editor-row");
                 {
-                    var instance1 = new StackPanel();
-                    instance1.BeginInit();
-                    instance.Child = instance1;
-                    instance1.Spacing = 6d;
+                    var rowStack = new StackPanel();
+                    rowStack.BeginInit();
+                    row.Child = rowStack;
+                    rowStack.Spacing = 6d;
                     {
-                        var instance2 = new Grid();
-                        instance2.BeginInit();
-                        instance1.Children.Add(instance2);
-                        instance2.ColumnDefinitions = new ColumnDefinitions
+                        var grid = new Grid();
+                        grid.BeginInit();
+                        rowStack.Children.Add(grid);
+                        grid.ColumnDefinitions = new ColumnDefinitions
                         {
                             new ColumnDefinition(new GridLength(130, GridUnitType.Pixel)),
                             new ColumnDefinition(new GridLength(190, GridUnitType.Pixel)),
                             new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
                             new ColumnDefinition(new GridLength(0, GridUnitType.Auto))
                         };
-                        instance2.ColumnSpacing = 8d;
+                        grid.ColumnSpacing = 8d;
                         {
-                            var instance3 = new TextBox();
-                            instance3.BeginInit();
-                            instance2.Children.Add(instance3);
-                            instance3.Bind(TextBox.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("Date", static obj => ((Row)obj).Date, static (obj, val) => ((Row)obj).Date = (string)val, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build())
+                            var dateBox = new TextBox();
+                            dateBox.BeginInit();
+                            grid.Children.Add(dateBox);
+                            dateBox.Bind(TextBox.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("Date", static obj => ((EventRow)obj).Date, static (obj, val) => ((EventRow)obj).Date = (string)val, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build())
                             {
                                 UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
                             }.ProvideValue(prov));
-                            instance3.BindClass("bad", new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("DateIsBad", static obj => ((Row)obj).DateIsBad, null, typeof(bool)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov), null);
-                            instance3.PlaceholderText = "Date";
-                            instance3.Bind(ToolTip.TipProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("DateError", static obj => ((Row)obj).DateError, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
-                            instance3.EndInit();
+                            dateBox.BindClass("bad", new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("DateIsBad", static obj => ((EventRow)obj).DateIsBad, null, typeof(bool)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov), null);
+                            dateBox.PlaceholderText = "Date";
+                            dateBox.Bind(ToolTip.TipProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("DateError", static obj => ((EventRow)obj).DateError, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            dateBox.EndInit();
                         }
                         {
-                            var instance3 = new ComboBox();
-                            instance3.BeginInit();
-                            instance2.Children.Add(instance3);
-                            Grid.SetColumn(instance3, 1);
-                            instance3.Bind(ItemsControl.ItemsSourceProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Ancestor(typeof(DivisionEditor), 0).Property(new ClrPropertyInfo("EventTypes", static obj => ((DivisionEditor)obj).EventTypes, null, typeof(IReadOnlyList<EventTypeInfo>)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
-                            instance3.Bind(SelectingItemsControl.SelectedItemProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("Type", static obj => ((Row)obj).Type, static (obj, val) => ((Row)obj).Type = (EventTypeInfo)val, typeof(EventTypeInfo)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
-                            instance3.HorizontalAlignment = HorizontalAlignment.Stretch;
-                            instance3.Bind(ToolTip.TipProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("TypeHelp", static obj => ((Row)obj).TypeHelp, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
-                            instance3.ItemTemplate = new FuncDataTemplate<EventTypeInfo>((_, _) => BuildEventTypeItem(prov));
-                            instance3.EndInit();
+                            var typeBox = new ComboBox();
+                            typeBox.BeginInit();
+                            grid.Children.Add(typeBox);
+                            Grid.SetColumn(typeBox, 1);
+                            typeBox.Bind(ItemsControl.ItemsSourceProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Ancestor(typeof(DivisionEditor), 0).Property(new ClrPropertyInfo("EventTypes", static obj => ((DivisionEditor)obj).EventTypes, null, typeof(IReadOnlyList<EventTypeInfo>)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            typeBox.Bind(SelectingItemsControl.SelectedItemProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("Type", static obj => ((EventRow)obj).Type, static (obj, val) => ((EventRow)obj).Type = (EventTypeInfo)val, typeof(EventTypeInfo)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            typeBox.HorizontalAlignment = HorizontalAlignment.Stretch;
+                            typeBox.Bind(ToolTip.TipProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("TypeHelp", static obj => ((EventRow)obj).TypeHelp, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            typeBox.ItemTemplate = new FuncDataTemplate<EventTypeInfo>((_, _) => BuildEventTypeItem(prov));
+                            typeBox.EndInit();
                         }
                         {
-                            var instance3 = new TextBlock();
-                            instance3.BeginInit();
-                            instance2.Children.Add(instance3);
-                            Grid.SetColumn(instance3, 2);
-                            instance3.Classes.Add("small-help");
-                            instance3.Classes.Add("muted");
-                            instance3.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("TypeHelp", static obj => ((Row)obj).TypeHelp, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
-                            instance3.VerticalAlignment = VerticalAlignment.Center;
-                            instance3.TextWrapping = TextWrapping.Wrap;
-                            instance3.EndInit();
+                            var typeHelp = new TextBlock();
+                            typeHelp.BeginInit();
+                            grid.Children.Add(typeHelp);
+                            Grid.SetColumn(typeHelp, 2);
+                            typeHelp.Classes.Add("small-help");
+                            typeHelp.Classes.Add("muted");
+                            typeHelp.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("TypeHelp", static obj => ((EventRow)obj).TypeHelp, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            typeHelp.VerticalAlignment = VerticalAlignment.Center;
+                            typeHelp.TextWrapping = TextWrapping.Wrap;
+                            typeHelp.EndInit();
                         }
                         {
-                            var instance3 = new Button();
-                            instance3.BeginInit();
-                            instance2.Children.Add(instance3);
-                            Grid.SetColumn(instance3, 3);
-                            instance3.Classes.Add("flat");
-                            instance3.Classes.Add("square");
-                            instance3.Classes.Add("danger");
-                            instance3.Bind(Button.CommandProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("RemoveCommand", static obj => ((Row)obj).RemoveCommand, null, typeof(IRelayCommand)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
-                            ToolTip.SetTip(instance3, "Remove this event");
-                            AutomationProperties.SetName(instance3, "Remove event");
+                            var removeButton = new Button();
+                            removeButton.BeginInit();
+                            grid.Children.Add(removeButton);
+                            Grid.SetColumn(removeButton, 3);
+                            removeButton.Classes.Add("flat");
+                            removeButton.Classes.Add("square");
+                            removeButton.Classes.Add("danger");
+                            removeButton.Bind(Button.CommandProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("RemoveCommand", static obj => ((EventRow)obj).RemoveCommand, null, typeof(IRelayCommand)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            ToolTip.SetTip(removeButton, "Remove this event");
+                            AutomationProperties.SetName(removeButton, "Remove event");
                             {
-                                var instanceX = new Icon();
-                                instanceX.BeginInit();
-                                instance3.Content = instanceX;
-                                instanceX.Bind(Icon.DataProperty, instanceX.GetResourceObservable("Solnolio.Icon.Trash"));
-                                instanceX.Size = 14d;
-                                instanceX.EndInit();
+                                var trashIcon = new Icon();
+                                trashIcon.BeginInit();
+                                removeButton.Content = trashIcon;
+                                trashIcon.Bind(Icon.DataProperty, trashIcon.GetResourceObservable("Solnolio.Icon.Trash"));
+                                trashIcon.Size = 14d;
+                                trashIcon.EndInit();
                             }
-                            instance3.EndInit();
+                            removeButton.EndInit();
                         }
-                        instance2.EndInit();
+                        grid.EndInit();
                     }
                     {
-                        var instance2 = new Grid();
-                        instance2.BeginInit();
-                        instance1.Children.Add(instance2);
-                        instance2.ColumnDefinitions = new ColumnDefinitions
+                        var linksGrid = new Grid();
+                        linksGrid.BeginInit();
+                        rowStack.Children.Add(linksGrid);
+                        linksGrid.ColumnDefinitions = new ColumnDefinitions
                         {
                             new ColumnDefinition(new GridLength(50, GridUnitType.Pixel)),
                             new ColumnDefinition(new GridLength(1, GridUnitType.Star))
                         };
-                        instance2.RowDefinitions = new RowDefinitions
+                        linksGrid.RowDefinitions = new RowDefinitions
                         {
                             new RowDefinition(new GridLength(0, GridUnitType.Auto)),
                             new RowDefinition(new GridLength(0, GridUnitType.Auto))
                         };
-                        instance2.ColumnSpacing = 8d;
-                        instance2.RowSpacing = 4d;
+                        linksGrid.ColumnSpacing = 8d;
+                        linksGrid.RowSpacing = 4d;
                         {
-                            var instance3 = new TextBlock();
-                            instance3.BeginInit();
-                            instance2.Children.Add(instance3);
-                            instance3.Classes.Add("detail-label");
-                            instance3.Text = "From";
-                            instance3.VerticalAlignment = VerticalAlignment.Center;
-                            instance3.EndInit();
+                            var fromLabel = new TextBlock();
+                            fromLabel.BeginInit();
+                            linksGrid.Children.Add(fromLabel);
+                            fromLabel.Classes.Add("detail-label");
+                            fromLabel.Text = "From";
+                            fromLabel.VerticalAlignment = VerticalAlignment.Center;
+                            fromLabel.EndInit();
                         }
                         {
-                            var instance3 = new IdListEditor();
-                            instance3.BeginInit();
-                            instance2.Children.Add(instance3);
-                            Grid.SetColumn(instance3, 1);
-                            instance3.Bind(StyledElement.DataContextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("From", static obj => ((Row)obj).From, null, typeof(IReadOnlyList<string>)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
-                            instance3.EndInit();
+                            var fromList = new IdListEditor();
+                            fromList.BeginInit();
+                            linksGrid.Children.Add(fromList);
+                            Grid.SetColumn(fromList, 1);
+                            fromList.Bind(StyledElement.DataContextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("From", static obj => ((EventRow)obj).From, null, typeof(IReadOnlyList<string>)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            fromList.EndInit();
                         }
                         {
-                            var instance3 = new TextBlock();
-                            instance3.BeginInit();
-                            instance2.Children.Add(instance3);
-                            Grid.SetRow(instance3, 1);
-                            instance3.Classes.Add("detail-label");
-                            instance3.Text = "To";
-                            instance3.VerticalAlignment = VerticalAlignment.Center;
-                            instance3.EndInit();
+                            var toLabel = new TextBlock();
+                            toLabel.BeginInit();
+                            linksGrid.Children.Add(toLabel);
+                            Grid.SetRow(toLabel, 1);
+                            toLabel.Classes.Add("detail-label");
+                            toLabel.Text = "To";
+                            toLabel.VerticalAlignment = VerticalAlignment.Center;
+                            toLabel.EndInit();
                         }
                         {
-                            var instance3 = new IdListEditor();
-                            instance3.BeginInit();
-                            instance2.Children.Add(instance3);
-                            Grid.SetRow(instance3, 1);
-                            Grid.SetColumn(instance3, 1);
-                            instance3.Bind(StyledElement.DataContextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("To", static obj => ((Row)obj).To, null, typeof(IReadOnlyList<string>)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
-                            instance3.EndInit();
+                            var toList = new IdListEditor();
+                            toList.BeginInit();
+                            linksGrid.Children.Add(toList);
+                            Grid.SetRow(toList, 1);
+                            Grid.SetColumn(toList, 1);
+                            toList.Bind(StyledElement.DataContextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("To", static obj => ((EventRow)obj).To, null, typeof(IReadOnlyList<string>)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                            toList.EndInit();
                         }
-                        instance2.EndInit();
+                        linksGrid.EndInit();
                     }
                     {
-                        var instance2 = new TextBox();
-                        instance2.BeginInit();
-                        instance1.Children.Add(instance2);
-                        instance2.Bind(TextBox.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("Notes", static obj => ((Row)obj).Notes, static (obj, val) => ((Row)obj).Notes = (string)val, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
-                        instance2.PlaceholderText = "Notes";
-                        instance2.AcceptsReturn = true;
-                        instance2.TextWrapping = TextWrapping.Wrap;
-                        instance2.EndInit();
+                        var notesBox = new TextBox();
+                        notesBox.BeginInit();
+                        rowStack.Children.Add(notesBox);
+                        notesBox.Bind(TextBox.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(new ClrPropertyInfo("Notes", static obj => ((EventRow)obj).Notes, static (obj, val) => ((EventRow)obj).Notes = (string)val, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()).ProvideValue(prov));
+                        notesBox.PlaceholderText = "Notes";
+                        notesBox.AcceptsReturn = true;
+                        notesBox.TextWrapping = TextWrapping.Wrap;
+                        notesBox.EndInit();
                     }
-                    instance1.EndInit();
+                    rowStack.EndInit();
                 }
-                instance.EndInit();
-                return instance;
+                row.EndInit();
+                return row;
             }
         }
     }
