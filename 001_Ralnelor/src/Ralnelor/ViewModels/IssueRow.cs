@@ -5,7 +5,7 @@ using Ralnelor.Core.Validation;
 namespace Ralnelor.ViewModels;
 
 /// <summary>
-/// One row of the Issues section. The panel lists the whole pack, so a row for a
+/// One row of the Issues section. The section lists the whole pack, so a row for a
 /// division-less issue says so; one under a division opens that division on demand.
 /// </summary>
 public sealed partial class IssueRow : ObservableObject

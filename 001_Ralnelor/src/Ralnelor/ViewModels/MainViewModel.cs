@@ -250,20 +250,8 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
         };
         var document = new PackDocument(skeleton, dialog.FileText, this, isNew: true);
 
-        try
-        {
-            document.Save();
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            await ShowDialogAsync(new MessageDialogViewModel
-            {
-                Title = "Could not create the pack",
-                Message = $"{Path.GetFileName(dialog.FileText)}: {ex.Message}",
-                CancelText = null,
-            });
+        if (!await SavedAsync(document, dialog.FileText, "Could not create the pack"))
             return;
-        }
         Use(document);
         SectionIndex = 1;   // the country, for a pack with nothing in it yet
         Notify($"Created {Path.GetFileName(dialog.FileText)}.");
@@ -291,24 +279,32 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
                 return false;
         }
 
+        if (!await SavedAsync(document, path, "Could not save the pack"))
+            return false;
+
+        Remember(path);
+        Notify($"Saved {Path.GetFileName(path)}.");
+        return true;
+    }
+
+    /// <summary>Writes the pack to the path; a file that cannot be written is said under the title given.</summary>
+    private async Task<bool> SavedAsync(PackDocument document, string path, string failure)
+    {
         try
         {
             document.Save(path);
+            return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             await ShowDialogAsync(new MessageDialogViewModel
             {
-                Title = "Could not save the pack",
+                Title = failure,
                 Message = $"{Path.GetFileName(path)}: {ex.Message}",
                 CancelText = null,
             });
             return false;
         }
-
-        Remember(path);
-        Notify($"Saved {Path.GetFileName(path)}.");
-        return true;
     }
 
     [RelayCommand]
