@@ -48,6 +48,7 @@ public class SolnolioLinkTests
     [InlineData("""{ "appearance": { "theme": """)]
     [InlineData("{}")]
     [InlineData("""{ "appearance": "dark" }""")]
+    [InlineData("[]")]
     public void ReadAppearance_IsNullWhenThereIsNoOpinion(string? content) => Assert.Null(Read(content));
 
     [Fact]

@@ -26,7 +26,7 @@ public class VectorMapStyleTests
     [InlineData("roads", "rail", null, true, Line, 10, Tunnel)]
     [InlineData("roads", "minor_road", null, true, Line, 15, null)]
     [InlineData("roads", "major_road", null, false, Line, 7, RoadMajor)]
-    [InlineData("roads", "major_road", "parking_aisle", false, Line, 15, null)]
+    [InlineData("roads", "minor_road", "parking_aisle", false, Line, 15, null)]
     [InlineData("roads", "minor_road", "service", false, Line, 13, null)]
     [InlineData("roads", "minor_road", "service", false, Line, 14, RoadMinor)]
     [InlineData("roads", "other", null, false, Line, 12, RoadMinor)]
@@ -90,12 +90,14 @@ public class VectorMapStyleTests
         var tile = VectorTileReader.Read(Mvt.Tile(new Mvt.Layer("water")
             .Feature(2, Mvt.Line((0, 0), (1, 0), (2, 0), (3, 0), (10, 0), (11, 0)), ("kind", "river"))
             .Feature(3, Mvt.Square(0, 0, 2))
-            .Feature(3, Mvt.Square(0, 0, 100))));
+            .Feature(3, Mvt.Square(0, 0, 100)),
+            new Mvt.Layer("landcover").Feature(3, Mvt.Square(0, 0, 2), ("kind", "wood"))));
 
         var paints = VectorMapStyle.Sort(tile, zoom: 10, tolerance: 3);
 
         Assert.Equal([[0, 0, 3, 0, 10, 0, 11, 0]], paints.Parts(River));
         Assert.Equal([[0, 0, 100, 0, 100, 100, 0, 100]], paints.Parts(Water));
         Assert.Equal(8, paints.PointCount);
+        Assert.Equal([Water, River], paints.Paints); // the tiny wood left nothing to paint
     }
 }

@@ -141,7 +141,7 @@ public static class VectorMapStyle
         _ => kind switch
         {
             "highway" => MapPaint.Highway,
-            "major_road" when detail is "driveway" or "drive-through" or "parking_aisle" => null,
+            "minor_road" when detail is "driveway" or "drive-through" or "parking_aisle" => null,
             "major_road" when zoom >= 7 => MapPaint.RoadMajor,
             "minor_road" when detail == "service" => zoom >= 14 ? MapPaint.RoadMinor : null,
             "minor_road" or "other" when zoom >= 12 => MapPaint.RoadMinor,

@@ -56,6 +56,11 @@ public sealed class VectorTilePaints
             list.Add(simplified);
             PointCount += simplified.Length / 2;
         }
+
+        if (list.Count == 0)
+        {
+            _parts.Remove(paint);
+        }
     }
 
     /// <summary>The part with the vertices that lie within the tolerance of the last kept one removed.</summary>

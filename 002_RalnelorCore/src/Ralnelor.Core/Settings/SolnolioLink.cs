@@ -41,7 +41,8 @@ public static class SolnolioLink
                 AllowTrailingCommas = true,
                 CommentHandling = JsonCommentHandling.Skip
             });
-            if (!document.RootElement.TryGetProperty("appearance", out JsonElement a) ||
+            if (document.RootElement.ValueKind != JsonValueKind.Object ||
+                !document.RootElement.TryGetProperty("appearance", out JsonElement a) ||
                 a.ValueKind != JsonValueKind.Object)
                 return null;
 
