@@ -393,8 +393,11 @@ public class DivisionsTests
         var oslo = Opened.In(opened.Saved(), "no-kommune-oslo");
         Assert.Equal(("no-kommune-oslo.geojson", false), (oslo.GeometryRef, oslo.Geometry.HasValue));
 
+        editor.GeometryRef = "no-kommune-oslo.geojson";   // still loading when it changes again
         editor.GeometryRef = "elsewhere.geojson";
-        opened.App.Until(() => editor.GeometryFileMissing);
+        Thread.Sleep(200);
+        opened.App.Settle();
+        Assert.True(editor.GeometryFileMissing);
         editor.GeometryRef = " ";
         Assert.Equal("No boundary.", editor.GeometryStatus);
         Assert.Null(Opened.In(opened.Saved(), "no-kommune-oslo").GeometryRef);

@@ -236,14 +236,17 @@ public class SettingsTests
         Assert.Equal(2, s.Page.Scale);
     }
 
-    [AvaloniaFact]
-    public void Changing_the_size_while_looking_like_Aettir_steps_from_its_size_and_stops_following()
+    [AvaloniaTheory]
+    [InlineData("1.25", 1, 1.5)]
+    [InlineData("2.5", -1, 2)]   // above the last step: down to it
+    [InlineData("1.25", 0, 1)]   // reset
+    public void Changing_the_size_while_looking_like_Aettir_steps_from_its_size_and_stops_following(string aettir, int step, double scale)
     {
-        using var s = new Opened(aettir: """{ "appearance": { "theme": "dark", "scale": 1.25 } }""");
+        using var s = new Opened(aettir: $$"""{ "appearance": { "theme": "dark", "scale": {{aettir}} } }""");
 
-        s.Page.ScaleUpCommand.Execute(null);
+        (step > 0 ? s.Page.ScaleUpCommand : step < 0 ? s.Page.ScaleDownCommand : s.Page.ResetScaleCommand).Execute(null);
 
-        Assert.Equal(1.5, s.Page.Scale);
+        Assert.Equal(scale, s.Page.Scale);
         Assert.False(s.Page.FollowSolnolio);
         Assert.Equal(ThemeVariant.Default, Application.Current!.RequestedThemeVariant);
     }

@@ -648,9 +648,12 @@ public sealed partial class DivisionEditorViewModel : ObservableObject
     private async Task LoadGeometryAsync()
     {
         var reference = Division.GeometryRef;
-        _fileGeometry = Division.Geometry != null
+        var loaded = Division.Geometry != null
             ? null
             : await GeometryFiles.LoadAsync(GeometryFiles.Resolve(_document.Path, _document.Pack.Id, reference));
+        if (reference != Division.GeometryRef)
+            return;   // the reference changed while this was loading; a later load shows the new one
+        _fileGeometry = loaded;
         _loadedRef = reference;
         RefreshGeography();
     }

@@ -413,7 +413,7 @@ public sealed partial class MainViewModel : ObservableObject, IEditorHost, IDocu
                 document.KnowFileChanged();
             }
         }
-        catch (Exception ex) when (ex is IOException or PackFormatException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or PackFormatException)
         {
             Notify("Could not read the changed file: " + ex.Message);
         }

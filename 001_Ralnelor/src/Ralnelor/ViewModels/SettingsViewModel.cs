@@ -172,6 +172,10 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void ResetScale()
     {
         _settings.Appearance.Scale = 1;
+        if (FollowSolnolio && SolnolioFound)
+        {
+            _settings.Appearance.FollowSolnolio = false;
+        }
         Apply();
     }
 
@@ -179,7 +183,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void StepScale(int direction)
     {
         int i = Array.FindIndex(Steps, s => s >= Scale - 0.001);
-        i = Math.Clamp((i < 0 ? 3 : i) + direction, 0, Steps.Length - 1);
+        i = Math.Clamp((i < 0 ? Steps.Length : i) + direction, 0, Steps.Length - 1);
         _settings.Appearance.Scale = Steps[i];
         if (FollowSolnolio && SolnolioFound)
         {
